@@ -1,0 +1,469 @@
+using System;
+using System.Collections;
+using iTextSharp.text.pdf;
+using iTextSharp.text;
+using System.IO;
+
+namespace DorlaRex.Pdf
+{
+    /// <summary>
+    /// Static iTextSharp helpers for PDF forms. Every method reads the whole input stream, and
+    /// those that write send a new PDF to the output stream.
+    /// </summary>
+    public class PdfFiller
+    {
+        /**
+         * Fills form fields in a pdf.
+         * 
+         * @param inPDF input pdf stream
+         * @param outPDF output pdf stream
+         * @param fieldsToFill Hashtable that contains field names as keys, values to set as values
+         * @param flatten is flattening active
+         * @param append append to existing document or rewrite
+         */
+        public static void fillPdf(Stream inputPdf, Stream outputPdf, Hashtable fieldsToFill, bool flatten, bool append)
+        {
+            // No embedded font given, so values keep the field's own font.
+            fillPdf(inputPdf, outputPdf, fieldsToFill, flatten, append, null, null);
+        }
+
+        /// <summary>
+        /// A value equal to this keeps the field's current value, but still flattens it or makes it
+        /// read-only.
+        /// </summary>
+        public const String FLATTEN_FIELD_ORIG_VALUE = "___skip";
+
+        /// <summary>
+        /// A value equal to this only makes the field read-only. It is never flattened, even when
+        /// flatten is true.
+        /// </summary>
+        public const String FLATTEN_FIELD_SET_READONLY = "___readonly";
+
+
+        public static void fillPdf(Stream inputPdf, Stream outputPdf, Hashtable fieldsToFill, bool flatten, bool append, String fontFilePath, String fontEncoding)
+        {
+            try
+            {
+                PdfReader reader = new PdfReader(inputPdf);
+
+                // With a null map nothing is written, so the output stream stays empty.
+                if (fieldsToFill != null)
+                {
+                    // Append mode writes an incremental update; this is what keeps earlier
+                    // signatures valid.
+                    PdfStamper stamper = new PdfStamper(reader, outputPdf, '\0', append);
+                    if (flatten)
+                    {
+                        // Turns on flattening, but only the fields passed to PartialFormFlattening
+                        // below are flattened; the others stay live.
+                        stamper.FormFlattening = true;
+                    }
+
+                    AcroFields form = stamper.AcroFields;
+
+                    BaseFont bf = null;
+                    if (fontFilePath != null)
+                    {
+                        bf = BaseFont.CreateFont(fontFilePath,
+                                fontEncoding == null ? BaseFont.CP1254 : fontEncoding, true);
+                    }
+                    Hashtable h = form.Fields;
+                    // Iterates the document's fields, not the map, so keys naming fields that do
+                    // not exist are ignored without error.
+                    foreach (String s in h.Keys)
+                    {
+                        String val = (String)fieldsToFill[s];
+                        // Fields missing from the map are left as they are: not filled, flattened
+                        // or locked.
+                        if (val != null)
+                        {
+                            if (val.Equals(FLATTEN_FIELD_SET_READONLY))
+                            {
+                                form.SetFieldProperty(s, "setfflags", PdfFormField.FF_READ_ONLY, null);
+                                continue;
+                            }
+                            else if (!val.Equals(FLATTEN_FIELD_ORIG_VALUE))
+                            {
+                                if (bf != null)
+                                {
+                                    form.SetFieldProperty(s, "textfont", bf, null);
+                                }
+                                form.SetField(s, val);
+                            }
+                            if (flatten)
+                            {
+                                stamper.PartialFormFlattening(s);
+                            }
+                            else
+                            {
+                                // Without flattening, a filled field is locked read-only instead,
+                                // so it still cannot be edited later.
+                                form.SetFieldProperty(s, "setfflags", PdfFormField.FF_READ_ONLY, null);
+                            }
+                        }
+                    }
+                    reader.Close();
+                    // The stamper's close is what writes the output, so any step placed after it
+                    // does not reach the file.
+                    stamper.Close();
+                }
+            }
+            catch (DocumentException e)
+            {
+                throw new DorlaRexException("pdf-04", "Error writing pdf", e);
+            }
+            catch (System.IO.IOException e)
+            {
+                throw new DorlaRexException("pdf-03", "I/O Error", e);
+            }
+        }
+
+        public static void attachFile(Stream inputPdf, Stream outputPdf, byte[] fileBytes, String fileName, String fileDescription)
+        {
+            try
+            {
+                PdfReader reader = new PdfReader(inputPdf);
+                PdfStamper stamper = new PdfStamper(reader, outputPdf, '\0');
+                // Fourth argument is the name shown for the attachment; the description becomes
+                // the annotation text. Empty path, bytes come from fileBytes.
+                stamper.AddFileAttachment(fileDescription, fileBytes, "", fileName);
+                stamper.Close();
+            }
+            catch (DocumentException e)
+            {
+                throw new DorlaRexException("pdf-04", "Error writing pdf", e);
+            }
+            catch (System.IO.IOException e)
+            {
+                throw new DorlaRexException("pdf-03", "I/O Error", e);
+            }
+        }
+
+        /** Get all attachments of pdf. Returns list when key=fileName, value=fileBytes */
+        public static Hashtable getAttachments(Stream inputPdf)
+        {
+            Hashtable list = new Hashtable();
+            try
+            {
+                PdfReader reader = new PdfReader(inputPdf);
+                PdfDictionary dict = reader.Catalog;
+
+                PdfDictionary names = (PdfDictionary)PdfReader.GetPdfObject(dict.Get(PdfName.NAMES));
+                if (names != null)
+                {
+                    PdfDictionary embedded = (PdfDictionary)PdfReader.GetPdfObject(names.Get(new PdfName("EmbeddedFiles")));
+                    if (embedded != null)
+                    {
+                        Hashtable files = PdfNameTree.ReadTree(embedded);
+                        foreach (Object key in files.Keys)
+                        {
+                            PdfDictionary fileDict = (PdfDictionary)PdfReader.GetPdfObject((PdfObject)files[key]);
+                            // Keyed by the /F name, so two attachments with the same name make Add
+                            // throw, which the catch turns into a partial result.
+                            PdfString fileName = (PdfString)PdfReader.GetPdfObject(fileDict.Get(PdfName.F));
+
+                            list.Add(fileName.ToString(), getAttachmentBytes(reader, fileDict));
+                        }
+                    }
+                }
+                reader.Close();
+            }
+            catch (Exception e)
+            {
+                Console.Write(e.StackTrace);
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// Lists every field name except signature fields. An I/O error returns an empty list
+        /// instead of throwing.
+        /// </summary>
+        public static ArrayList enumerateFormFields(Stream inputPdf)
+        {
+            ArrayList f = new ArrayList();
+            try
+            {
+                PdfReader reader = new PdfReader(inputPdf);
+
+                AcroFields form = reader.AcroFields;
+                foreach (String s in form.Fields.Keys)
+                {
+                    int type = form.GetFieldType(s);
+                    if (type != AcroFields.FIELD_TYPE_SIGNATURE)
+                    {
+                        f.Add(s);
+                    }
+                }
+                reader.Close();
+            }
+            catch (System.IO.IOException e)
+            {
+                Console.WriteLine(e.StackTrace);
+            }
+            return f;
+        }
+
+        /// <summary>
+        /// Returns null unless the filespec has type F or Filespec and an /EF entry holding an /F
+        /// stream; the value is the decoded bytes of that stream.
+        /// </summary>
+        private static byte[] getAttachmentBytes(PdfReader reader, PdfDictionary filespec)
+        {
+            if (filespec == null)
+                return null;
+            PdfName type = (PdfName)PdfReader.GetPdfObject(filespec.Get(PdfName.TYPE));
+            if (!PdfName.F.Equals(type) && !PdfName.FILESPEC.Equals(type))
+                return null;
+            PdfDictionary ef = (PdfDictionary)PdfReader.GetPdfObject(filespec.Get(PdfName.EF));
+            if (ef == null)
+                return null;
+            PRStream stream = (PRStream)PdfReader.GetPdfObject(ef.Get(PdfName.F));
+            if (stream == null)
+                return null;
+
+            byte[] b = PdfReader.GetStreamBytes(stream);
+            return b;
+        }
+
+        public static void addSignField(Stream inputPdf, Stream outputPdf, string signFieldName, int page, float x, float y, float w, float h, bool visible, bool append)
+        {
+            try
+            {
+                PdfReader reader = new PdfReader(inputPdf);
+
+                PdfStamper stamper = new PdfStamper(reader, outputPdf, '\0', append);
+                PdfFormField field = PdfFormField.CreateSignature(stamper.Writer);
+                Rectangle Rectangle;
+                if (visible)
+                {
+                    Rectangle = new Rectangle(x, y, x + w, y + h);
+                    field.Flags = PdfAnnotation.FLAGS_PRINT;
+                }
+                else
+                {
+                    // Hidden fields still need a widget, so a small fixed rectangle is used and
+                    // the position arguments are ignored.
+                    Rectangle = new Rectangle(10, 10, 20, 20);
+                    field.Flags = PdfAnnotation.FLAGS_HIDDEN;
+                }
+
+                field.SetWidget(Rectangle, null);
+                // The default appearance uses Helvetica with size 0, which means auto-size, in
+                // black.
+                field.Put(PdfName.DA, new PdfString("/Helv 0 Tf 0 g"));
+                field.FieldName = signFieldName;
+                // Page numbers start at 1, as in iTextSharp.
+                field.Page = page;
+                stamper.AddAnnotation(field, page);
+                stamper.Close();
+                reader.Close();
+
+            }
+            catch (Exception ex)
+            {
+                throw new DorlaRexException("pdf-07", "Error adding signature field: " + ex.Message, ex);
+            }
+        }
+        /// <summary>
+        /// Rewrites the whole file rather than appending, so existing signatures in the input are
+        /// invalidated.
+        /// </summary>
+        public static void addSignField(Stream inputPdf, Stream outputPdf, string signFieldName, int page, float x, float y, float w, float h, bool visible)
+        {
+            addSignField(inputPdf, outputPdf, signFieldName, page, x, y, w, h, visible, false);
+        }
+
+        public static void addAnnotation(Stream inputPdf, Stream outputPdf, String title, String content, int page, float x, float y, float w, float h)
+        {
+            try
+            {
+                PdfReader reader = new PdfReader(inputPdf);
+                // Always appends, so an annotation can be added after signing without breaking
+                // earlier signatures.
+                PdfStamper stamper = new PdfStamper(reader, outputPdf, '\0', true);
+
+                PdfAnnotation field = new PdfAnnotation(stamper.Writer, new Rectangle(x, y, x + w, y + h));
+                field.Flags = PdfAnnotation.FLAGS_PRINT;
+                field.Page = page;
+                field.Put(PdfName.SUBTYPE, PdfName.TEXT);
+                // Title and text are encoded as UTF-16BE so non-Latin characters survive.
+                field.Put(PdfName.T, new PdfString(title, "UnicodeBig"));
+                field.Put(PdfName.CONTENTS, new PdfString(content, "UnicodeBig"));
+
+                stamper.AddAnnotation(field, page);
+                stamper.Close();
+                reader.Close();
+
+            }
+            catch (Exception ex)
+            {
+                throw new DorlaRexException("pdf-08", "Error adding annotation: " + ex.Message, ex);
+            }
+        }
+
+
+
+        /// <summary>
+        /// Returns {width, height} in PDF points; for example an A4 page gives about {595, 842}. A
+        /// bad page number makes iTextSharp throw.
+        /// </summary>
+        public static float[] getPageSize(Stream pdf, int page)
+        {
+            float[] size = null;
+            try
+            {
+                PdfReader reader = new PdfReader(pdf);
+                Rectangle pageRectangle = reader.GetPageSize(page);
+                size = new float[2];
+                size[0] = pageRectangle.Width;
+                size[1] = pageRectangle.Height;
+                reader.Close();
+            }
+            catch (System.IO.IOException e)
+            {
+                throw new DorlaRexException("pdf-03", "Error getting page size", e);
+            }
+            return size;
+        }
+
+        public static ArrayList enumerateSignatureFields(Stream pdf)
+        {
+            ArrayList r = new ArrayList();
+            try
+            {
+                PdfReader reader = new PdfReader(pdf);
+
+                AcroFields form = reader.AcroFields;
+                foreach (String s in form.Fields.Keys)
+                {
+                    int type = form.GetFieldType(s);
+                    if (type == AcroFields.FIELD_TYPE_SIGNATURE)
+                    {
+                        r.Add(s);
+                    }
+                }
+                reader.Close();
+
+            }
+            catch (System.IO.IOException e)
+            {
+                throw new DorlaRexException("pdf-03", "Error enumerating signature fields", e);
+            }
+            return r;
+        }
+
+        /// <summary>
+        /// The value for each field is {page, x, y, width, height}, taken from its first widget;
+        /// for example the corners (10,20) and (110,70) give width 100 and height 50. A field name
+        /// that does not exist makes the lookup throw.
+        /// </summary>
+        public static Hashtable getFieldPosition(Stream pdf, ArrayList fieldNames)
+        {
+            Hashtable positions = new Hashtable();
+            try
+            {
+                PdfReader reader = new PdfReader(pdf);
+                AcroFields form = reader.AcroFields;
+
+                foreach (String s in fieldNames)
+                {
+                    float[] r = form.GetFieldPositions(s);
+                    // The array is the size of the whole result, so a field with several widgets
+                    // leaves the extra slots as 0.
+                    float[] rr = new float[r.Length];
+                    rr[0] = r[0];
+                    rr[1] = r[1];
+                    rr[2] = r[2];
+                    rr[3] = Math.Abs(r[1] - r[3]);
+                    rr[4] = Math.Abs(r[2] - r[4]);
+                    positions.Add(s, rr);
+                }
+                reader.Close();
+
+            }
+            catch (System.IO.IOException e)
+            {
+                throw new DorlaRexException("pdf-03", "Error getting field positions", e);
+            }
+            return positions;
+        }
+
+        public static bool removeField(Stream inPdf, Stream outPdf, String fieldName)
+        {
+            bool r = false;
+            try
+            {
+                PdfReader reader = new PdfReader(inPdf);
+                AcroFields form = reader.AcroFields;
+                // The field is removed from the reader before the stamper is made, so the output
+                // leaves it out. Returns false when the field was not found, and the file is still
+                // written.
+                r = form.RemoveField(fieldName);
+                // A full rewrite, not an append.
+                PdfStamper stamper = new PdfStamper(reader, outPdf);
+                reader.Close();
+                stamper.Close();
+
+            }
+            catch (System.IO.IOException e)
+            {
+                throw new DorlaRexException("pdf-03", "Error removing field", e);
+            }
+            catch (DocumentException e)
+            {
+                throw new DorlaRexException("pdf-03", "Error removing field", e);
+            }
+            return r;
+        }
+
+
+        public static void addFormField(Stream inputPdf, Stream outputPdf, String formFieldName, int page, float x, float y, float w, float h)
+        {
+            try
+            {
+                PdfReader reader = new PdfReader(inputPdf);
+
+                PdfStamper stamper = new PdfStamper(reader, outputPdf, '\0', false);
+
+                // A multiline, non-password text field with no length limit.
+                PdfFormField field = PdfFormField.CreateTextField(stamper.Writer, true, false, 0);
+                Rectangle Rectangle = new Rectangle(x, y, x + w, y + h);
+                field.Flags = PdfAnnotation.FLAGS_PRINT;
+
+                field.SetWidget(Rectangle, null);
+                field.Put(PdfName.DA, new PdfString("/Helv 0 Tf 0 g"));
+                field.FieldName = formFieldName;
+
+                field.Page = page;
+                stamper.AddAnnotation(field, page);
+
+                stamper.Close();
+                reader.Close();
+
+            }
+            catch (Exception ex)
+            {
+                throw new DorlaRexException("pdf-09", "Error adding form field: " + ex.Message, ex);
+            }
+        }
+
+
+        private static void test(String[] args)
+        {
+            try
+            {
+
+                Hashtable fs = getAttachments(File.OpenRead("c:/tmpMideVia/tempReceipt.pdf"));
+                foreach (Object s in fs.Keys)
+                {
+                    Console.WriteLine("Anahtar: " + s + " bytes: " + fs[s]);
+                }
+            }
+            catch (FileNotFoundException e)
+            {
+                Console.WriteLine(e.StackTrace);
+            }
+        }
+    }
+}
