@@ -1,4 +1,6 @@
 using System;
+using System.util;
+using System.Collections.Generic;
 using System.Collections;
 using iTextSharp.text.pdf;
 using iTextSharp.text;
@@ -65,9 +67,9 @@ namespace DorlaRex.Pdf
                     if (fontFilePath != null)
                     {
                         bf = BaseFont.CreateFont(fontFilePath,
-                                fontEncoding == null ? BaseFont.CP1254 : fontEncoding, true);
+                                fontEncoding == null ? "Cp1254" : fontEncoding, true);
                     }
-                    Hashtable h = form.Fields;
+                    INullValueDictionary<string, AcroFields.Item> h = form.Fields;
                     // Iterates the document's fields, not the map, so keys naming fields that do
                     // not exist are ignored without error.
                     foreach (String s in h.Keys)
@@ -148,14 +150,14 @@ namespace DorlaRex.Pdf
                 PdfReader reader = new PdfReader(inputPdf);
                 PdfDictionary dict = reader.Catalog;
 
-                PdfDictionary names = (PdfDictionary)PdfReader.GetPdfObject(dict.Get(PdfName.NAMES));
+                PdfDictionary names = (PdfDictionary)PdfReader.GetPdfObject(dict.Get(PdfName.Names));
                 if (names != null)
                 {
                     PdfDictionary embedded = (PdfDictionary)PdfReader.GetPdfObject(names.Get(new PdfName("EmbeddedFiles")));
                     if (embedded != null)
                     {
-                        Hashtable files = PdfNameTree.ReadTree(embedded);
-                        foreach (Object key in files.Keys)
+                        INullValueDictionary<string, PdfObject> files = PdfNameTree.ReadTree(embedded);
+                        foreach (string key in files.Keys)
                         {
                             PdfDictionary fileDict = (PdfDictionary)PdfReader.GetPdfObject((PdfObject)files[key]);
                             // Keyed by the /F name, so two attachments with the same name make Add
@@ -213,12 +215,12 @@ namespace DorlaRex.Pdf
             if (filespec == null)
                 return null;
             PdfName type = (PdfName)PdfReader.GetPdfObject(filespec.Get(PdfName.TYPE));
-            if (!PdfName.F.Equals(type) && !PdfName.FILESPEC.Equals(type))
+            if (!PdfName.F.Equals(type) && !PdfName.Filespec.Equals(type))
                 return null;
             PdfDictionary ef = (PdfDictionary)PdfReader.GetPdfObject(filespec.Get(PdfName.EF));
             if (ef == null)
                 return null;
-            PRStream stream = (PRStream)PdfReader.GetPdfObject(ef.Get(PdfName.F));
+            PrStream stream = (PrStream)PdfReader.GetPdfObject(ef.Get(PdfName.F));
             if (stream == null)
                 return null;
 
@@ -251,7 +253,7 @@ namespace DorlaRex.Pdf
                 field.SetWidget(Rectangle, null);
                 // The default appearance uses Helvetica with size 0, which means auto-size, in
                 // black.
-                field.Put(PdfName.DA, new PdfString("/Helv 0 Tf 0 g"));
+                field.Put(PdfName.Da, new PdfString("/Helv 0 Tf 0 g"));
                 field.FieldName = signFieldName;
                 // Page numbers start at 1, as in iTextSharp.
                 field.Page = page;
@@ -286,10 +288,10 @@ namespace DorlaRex.Pdf
                 PdfAnnotation field = new PdfAnnotation(stamper.Writer, new Rectangle(x, y, x + w, y + h));
                 field.Flags = PdfAnnotation.FLAGS_PRINT;
                 field.Page = page;
-                field.Put(PdfName.SUBTYPE, PdfName.TEXT);
+                field.Put(PdfName.Subtype, PdfName.Text);
                 // Title and text are encoded as UTF-16BE so non-Latin characters survive.
                 field.Put(PdfName.T, new PdfString(title, "UnicodeBig"));
-                field.Put(PdfName.CONTENTS, new PdfString(content, "UnicodeBig"));
+                field.Put(PdfName.Contents, new PdfString(content, "UnicodeBig"));
 
                 stamper.AddAnnotation(field, page);
                 stamper.Close();
@@ -432,7 +434,7 @@ namespace DorlaRex.Pdf
                 field.Flags = PdfAnnotation.FLAGS_PRINT;
 
                 field.SetWidget(Rectangle, null);
-                field.Put(PdfName.DA, new PdfString("/Helv 0 Tf 0 g"));
+                field.Put(PdfName.Da, new PdfString("/Helv 0 Tf 0 g"));
                 field.FieldName = formFieldName;
 
                 field.Page = page;

@@ -2,6 +2,8 @@ using DorlaRex.Api;
 using DorlaRex.Domain;
 using DorlaRex.Domain.Verification;
 using System;
+using System.util;
+using System.Collections.Generic;
 using System.Collections;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
@@ -13,11 +15,9 @@ using Org.BouncyCastle.Crypto;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using System.Text;
-using DorlaRex.Domain.Exceptions;
 using Org.BouncyCastle.Asn1;
 using X509Certificate = System.Security.Cryptography.X509Certificates.X509Certificate;
 using Org.BouncyCastle.Cms;
-using DorlaRex.Exceptions;
 using DorlaRex.Lib.Kamusm;
 
 namespace DorlaRex.Pdf
@@ -243,7 +243,7 @@ namespace DorlaRex.Pdf
                     }
 
                     AcroFields formTemp = stampertTemp.AcroFields;
-                    Hashtable fieldsTemp = formTemp.Fields;
+                    INullValueDictionary<string, AcroFields.Item> fieldsTemp = formTemp.Fields;
                     // Only fields present both in the document and in the table are touched. Table
                     // keys with no matching field are ignored.
                     foreach (string fieldName in fieldsTemp.Keys)
@@ -337,7 +337,7 @@ namespace DorlaRex.Pdf
                             {
                                 // The subfilter tells readers the contents are a detached CAdES
                                 // signature.
-                                PdfSignature signatureDictionary = new PdfSignature(PdfName.ADOBE_PPKLITE, new PdfName("ETSI.CAdES.detached"));
+                                PdfSignature signatureDictionary = new PdfSignature(PdfName.AdobePpklite, new PdfName("ETSI.CAdES.detached"));
                                 signatureDictionary.Date = (new PdfDate());
 
                                 // Null descriptive values are turned into empty strings before
@@ -373,12 +373,12 @@ namespace DorlaRex.Pdf
                                     cmsSignatureSize = 10000;
 
 
-                                Hashtable exc = new Hashtable();
+                                NullValueDictionary<PdfName, int> exc = new NullValueDictionary<PdfName, int>();
                                 // Reserve room for the signature before the document is closed.
                                 // Each byte becomes two hex digits, plus the two angle brackets of
                                 // the hex string, so 10000 bytes reserves 20002 characters. sign()
                                 // later writes exactly this many characters at the same offset.
-                                exc.Add(PdfName.CONTENTS, cmsSignatureSize * 2 + 2);
+                                exc.Add(PdfName.Contents, cmsSignatureSize * 2 + 2);
                                 appearance.PreClose(exc);
 
                                 // The range stream is every byte of the prepared file except the
@@ -399,7 +399,7 @@ namespace DorlaRex.Pdf
                                 {
                                     Hashtable excs = appearance
                                             .GetExclusionLocations();
-                                    PdfLiteral literalTemp = (PdfLiteral)excs[PdfName.CONTENTS];
+                                    PdfLiteral literalTemp = (PdfLiteral)excs[PdfName.Contents];
 
                                     if (literalTemp == null)
                                     {
@@ -688,7 +688,7 @@ namespace DorlaRex.Pdf
                             // The raw bytes of each stream are registered again.
                             PdfIndirectReference certRef = certArray.GetAsIndirectObject(i);
                             int certNumber = certRef.Number;
-                            PRStream stream = (PRStream)reader.GetPdfObject(certNumber);
+                            PrStream stream = (PrStream)reader.GetPdfObject(certNumber);
                             byte[] bytes = PdfReader.GetStreamBytes(stream);
                             dss.registerCertificate(bytes);
                         }
@@ -702,7 +702,7 @@ namespace DorlaRex.Pdf
                         {
                             PdfIndirectReference ocspRef = ocspArray.GetAsIndirectObject(i);
                             int ocspNumber = ocspRef.Number;
-                            var stream = (PRStream)reader.GetPdfObject(ocspNumber);
+                            var stream = (PrStream)reader.GetPdfObject(ocspNumber);
                             var bytes = PdfReader.GetStreamBytes(stream);
                             dss.registerOcspResp(bytes);
                         }
@@ -716,7 +716,7 @@ namespace DorlaRex.Pdf
                         {
                             PdfIndirectReference crlRef = crlArray.GetAsIndirectObject(i);
                             int crlNumber = crlRef.Number;
-                            var stream = (PRStream)reader.GetPdfObject(crlNumber);
+                            var stream = (PrStream)reader.GetPdfObject(crlNumber);
                             var bytes = PdfReader.GetStreamBytes(stream);
                             dss.registerCrl(bytes);
                         }
@@ -845,7 +845,7 @@ namespace DorlaRex.Pdf
                 PdfStamper stp = PdfStamper.CreateSignature(reader, timestampedPdf, '\0', null, true);
                 PdfSignatureAppearance sap = stp.SignatureAppearance;
 
-                PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKLITE, new PdfName("ETSI.RFC3161"));
+                PdfSignature dic = new PdfSignature(PdfName.AdobePpklite, new PdfName("ETSI.RFC3161"));
                 // The dictionary is marked as a DocTimeStamp with subfilter ETSI.RFC3161, so its
                 // contents are a bare timestamp token and not a CMS signature.
                 dic.Put(PdfName.V, new PdfNumber(0));
@@ -854,10 +854,10 @@ namespace DorlaRex.Pdf
                 sap.CryptoDictionary = dic;
 
                 int contentEstimated = 6000;
-                Hashtable exc = new Hashtable();
+                NullValueDictionary<PdfName, int> exc = new NullValueDictionary<PdfName, int>();
                 // This reserves 6000 bytes, which is 12002 hex characters including the brackets.
                 // A token larger than 6000 bytes would not fit in the buffer below.
-                exc[PdfName.CONTENTS] = contentEstimated * 2 + 2;
+                exc[PdfName.Contents] = contentEstimated * 2 + 2;
                 sap.PreClose(exc);
 
                 byte[] content = streamToByteArray(sap.RangeStream);
@@ -878,7 +878,7 @@ namespace DorlaRex.Pdf
 
                 PdfDictionary dic2 = new PdfDictionary();
                 PdfString str = new PdfString(paddedSig).SetHexWriting(true);
-                dic2.Put(PdfName.CONTENTS, str);
+                dic2.Put(PdfName.Contents, str);
 
                 sap.Close(dic2);
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Collections;
 using System.Security.Cryptography;
@@ -103,7 +104,7 @@ namespace DorlaRex.Pdf
                     // sorted descending order by their position in the file.
 
                     AcroFields acroFields = reader.AcroFields;
-                    ArrayList signatureNames = acroFields.GetSignatureNames();
+                    IList<string> signatureNames = acroFields.GetSignatureNames();
                     // The date is declared outside the loop, so a field without an M entry is
                     // verified with the date left over from the previous field, or null for the
                     // first one.
@@ -113,7 +114,7 @@ namespace DorlaRex.Pdf
 
                         PdfDictionary dict = acroFields.GetSignatureDictionary(signatureName);
 
-                        PdfString contents = (PdfString)PdfReader.GetPdfObject(dict.Get(PdfName.CONTENTS));
+                        PdfString contents = (PdfString)PdfReader.GetPdfObject(dict.Get(PdfName.Contents));
                         PdfString signDate = (PdfString)PdfReader.GetPdfObject(dict.Get(PdfName.M));
 
                         if (signDate != null)
@@ -214,7 +215,7 @@ namespace DorlaRex.Pdf
 				AcroFields acroFields = reader.AcroFields;
 				// get signature names (i.e., signature fields names) in the document 
 				// sorted descending order by their position in the file.
-				ArrayList signatureNames = acroFields.GetSignatureNames();
+				IList<string> signatureNames = acroFields.GetSignatureNames();
 
 				// collect signers based on the sorted signature names
 				int index = 1;
@@ -229,7 +230,7 @@ namespace DorlaRex.Pdf
 
 						PdfDictionary dict = acroFields.GetSignatureDictionary(signatureName);
 
-						PdfString contents = (PdfString) PdfReader.GetPdfObject(dict.Get(PdfName.CONTENTS));
+						PdfString contents = (PdfString) PdfReader.GetPdfObject(dict.Get(PdfName.Contents));
 
 						byte[] cms = contents.GetOriginalBytes();
 						byte[] content = getByteRange(reader, dict);
@@ -264,7 +265,7 @@ namespace DorlaRex.Pdf
         /// </summary>
         private byte[] getByteRangeHash(PdfReader reader, PdfDictionary v, string digestAlgorithm)
         {
-            PdfArray b = (PdfArray)PdfReader.GetPdfObject(v.Get(PdfName.BYTERANGE));
+            PdfArray b = (PdfArray)PdfReader.GetPdfObject(v.Get(PdfName.Byterange));
             RandomAccessFileOrArray rf = reader.SafeFile;
             try
             {
@@ -275,7 +276,7 @@ namespace DorlaRex.Pdf
                 MemoryStream mStream = new MemoryStream();
                 rf.ReOpen();
                 byte[] buf = new byte[8192];
-                ArrayList arrayList = b.ArrayList;
+                IList<PdfObject> arrayList = b.ArrayList;
                 // k advances twice per pass, once inside the length read and once at the end, so
                 // the ByteRange array must hold an even number of entries or the length lookup
                 // goes out of range.
@@ -323,7 +324,7 @@ namespace DorlaRex.Pdf
         /// </summary>
         private byte[] getByteRange(PdfReader reader, PdfDictionary v)
         {
-            PdfArray b = (PdfArray)PdfReader.GetPdfObject(v.Get(PdfName.BYTERANGE));
+            PdfArray b = (PdfArray)PdfReader.GetPdfObject(v.Get(PdfName.Byterange));
 
             RandomAccessFileOrArray rf = reader.SafeFile;
             MemoryStream bout = new MemoryStream();
@@ -331,7 +332,7 @@ namespace DorlaRex.Pdf
             {
                 rf.ReOpen();
                 byte[] buf = new byte[8192];
-                ArrayList arrayList = b.ArrayList;
+                IList<PdfObject> arrayList = b.ArrayList;
                 for (int k = 0; k < arrayList.Count; )
                 {
                     int start = ((PdfNumber)arrayList[k]).IntValue;

@@ -365,9 +365,9 @@ namespace DorlaRex.Pkcs11
             privateKeyInfo = new PrivateKeyInfo();
             privateKeyInfo.PrivateKeySession =  session; 
             privateKeyInfo.PrivateKey  = privateKey;
-            // Add throws if this certificate already has an entry, which happens when login is
-            // repeated with cacheKeys false after an earlier login.
-            privateKeyInfos.Add(certificate.X509Certificate, privateKeyInfo);
+            // An earlier entry of this certificate, as left by a login with cacheKeys false, is
+            // replaced.
+            privateKeyInfos[certificate.X509Certificate] = privateKeyInfo;
 		
         }
 	
@@ -472,9 +472,8 @@ namespace DorlaRex.Pkcs11
 					log(e);
 				}
 			}
-			// moduleNames is not cleared, so getCertificates after deinitialize would look up
-			// modules no longer in the table.
 			modules.Clear();
+			moduleNames.Clear();
 
 			privateKeyInfos.Clear();
 

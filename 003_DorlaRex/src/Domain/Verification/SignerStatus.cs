@@ -167,9 +167,9 @@ namespace DorlaRex.Domain.Verification
 			// must then be set. Any unrecognized certificate status maps to UNKNOWN.
 			if(status!=VALID)return status;
 			int  certResult=signerCertificateVerificationResult.getStatus();
-			if(certResult==CertificateVerificationResult.VALID)return VALID;
-			if(certResult==CertificateVerificationResult.INVALID)return INVALID;
-			if(certResult==CertificateVerificationResult.UNKNOWN)return UNKNOWN;
+			if(certResult==CertificateVerificationResult.CERT_VALID)return VALID;
+			if(certResult==CertificateVerificationResult.CERT_INVALID)return INVALID;
+			if(certResult==CertificateVerificationResult.CERT_UNKNOWN)return UNKNOWN;
 			return UNKNOWN;
 		}
 
