@@ -10,12 +10,11 @@ namespace Security.Tests
     [Collection("token")]
     public class Pkcs11ShellTests : IDisposable
     {
-        private static readonly TestToken token = new TestToken();
         private readonly Pkcs11Shell shell = new Pkcs11Shell();
 
         public Pkcs11ShellTests()
         {
-            token.Use();
+            TestToken.Shared.Use();
             shell.addModule(TestToken.Driver);
         }
 

@@ -11,6 +11,7 @@ namespace Security.Tests
         public const string Driver = "/usr/lib/softhsm/libsofthsm2.so";
 
         public static readonly string RepoRoot = FindRoot();
+        public static readonly TestToken Shared = new TestToken();
 
         public string Folder { get; private set; }
         public string Conf { get { return Path.Combine(Folder, "softhsm2.conf"); } }

@@ -1895,8 +1895,10 @@ namespace DorlaRex.Api {
         }
 
         private string getResultStr(Stream stream) {
-            StreamReader reader = new StreamReader(stream, Encoding.UTF8);
-            return reader.ReadToEnd();
+            // Closing the response stream releases its connection for the next request.
+            using (StreamReader reader = new StreamReader(stream, Encoding.UTF8)) {
+                return reader.ReadToEnd();
+            }
         }
 
         private HttpWebRequest prepareWebRequest(Uri requestURI) {

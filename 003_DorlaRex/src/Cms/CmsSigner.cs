@@ -162,6 +162,16 @@ namespace DorlaRex.Cms
             this.extendedSignatureFormat = extendedSignatureFormat;
         }
 
+        public void setEmbedOcsp(bool embedOcsp)
+        {
+            this.embedOcsp = embedOcsp;
+        }
+
+        public void setEmbedCrl(bool embedCrl)
+        {
+            this.embedCrl = embedCrl;
+        }
+
         public void setParallelSignature(bool parallelSignature)
         {
             this.parallelSignature = parallelSignature;
