@@ -1,18 +1,23 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using DorlaRex;
 using DorlaRex.Api;
 using DorlaRex.Cms;
+using DorlaRex.Domain;
 using DorlaRex.Domain.Verification;
+using Org.BouncyCastle.Cms;
 using Xunit;
+using SignatureVerificationResult = DorlaRex.Domain.Verification.SignatureVerificationResult;
 
 namespace Security.Tests
 {
     [Collection("token")]
     public class CmsSignerTests : TokenSession
     {
-        private static readonly byte[] Content = Encoding.UTF8.GetBytes("content to sign");
+        public static readonly byte[] Content = Encoding.UTF8.GetBytes("content to sign");
         private readonly MideViaClientAPI client = StandIn.Client();
 
         private CmsSigner NewSigner(byte[] content)
@@ -31,8 +36,14 @@ namespace Security.Tests
             return output.ToArray();
         }
 
+        public byte[] SignAttached(byte[] content)
+        {
+            SignatureVerificationResult result;
+            return SignWith(NewSigner(content), out result);
+        }
+
         [Fact]
-        public void Attached_SignatureVerifiesValid()
+        public void Attached_VerifiesValid_AndInvalidOnceTheContentChanges()
         {
             SignatureVerificationResult result;
             byte[] cms = SignWith(NewSigner(Content), out result);
@@ -41,6 +52,148 @@ namespace Security.Tests
             SignatureVerificationResult verified = client.verifySignature(Convert.ToBase64String(cms), "");
             Assert.Equal(SignatureVerificationResult.VALID, verified.getStatus());
             Assert.Equal(Content, verified.getContent());
+
+            byte[] changed = (byte[])cms.Clone();
+            changed[Encoding.ASCII.GetString(cms).IndexOf("content to sign")] ^= 0x20;
+            SignatureVerificationResult invalid = client.verifySignature(Convert.ToBase64String(changed), "");
+            Assert.Equal(SignatureVerificationResult.INVALID, invalid.getStatus());
+            Assert.Contains(invalid.getAllErrors("en").Cast<VerificationError>(), e => e.getErrorCode() == "vs-03");
+            Assert.Contains("vs-03", invalid.debug("en"));
+            Assert.Contains("vs-03", invalid.debug("tr"));
+            Assert.Equal(SignatureVerificationResult.INVALID, new SignatureVerificationResult(invalid.toXMLEncoded()).getStatus());
+        }
+
+        [Fact]
+        public void Detached_VerifiesWithContentOrHash_AndInvalidForOtherContent()
+        {
+            CmsSigner signer = NewSigner(Content);
+            signer.setDetachedSignature(true);
+            SignatureVerificationResult result;
+            byte[] cms = SignWith(signer, out result);
+
+            Assert.Equal(SignatureVerificationResult.VALID, result.getStatus());
+            Assert.Null(new CmsSignedData(cms).SignedContent);
+            string hash = Convert.ToBase64String(SHA256.Create().ComputeHash(Content));
+            Assert.Equal(SignatureVerificationResult.VALID, client.verifySignature(new MemoryStream(cms), hash).getStatus());
+            Assert.Equal(SignatureVerificationResult.VALID, client.verifySignature(new MemoryStream(cms), null, null, null, new MemoryStream(Content)).getStatus());
+            Assert.Equal(SignatureVerificationResult.INVALID, client.verifySignature(new MemoryStream(cms), null, null, null, new MemoryStream(new byte[3])).getStatus());
+        }
+
+        [Fact]
+        public void Parallel_AddsASecondSigner()
+        {
+            CmsSigner signer = NewSigner(SignAttached(Content));
+            signer.setParallelSignature(true);
+            SignatureVerificationResult result;
+            byte[] cms = SignWith(signer, out result);
+
+            SignatureVerificationResult verified = client.verifySignature(Convert.ToBase64String(cms), "");
+            Assert.Equal(2, verified.getSigners().Count);
+            Assert.Equal(SignatureVerificationResult.VALID, verified.getStatus());
+            Assert.Equal(Content, verified.getContent());
+        }
+
+        [Fact]
+        public void Serial_CounterSignsTheSignerAtThePath_PathIntoCounterSignatures()
+        {
+            CmsSigner first = NewSigner(SignAttached(Content));
+            first.setSerialSignature(true);
+            first.setSerialSignerPath("0");
+            SignatureVerificationResult result;
+            byte[] once = SignWith(first, out result);
+
+            CmsSigner second = NewSigner(once);
+            second.setSerialSignature(true);
+            second.setSerialSignerPath("0.0");
+            byte[] twice = SignWith(second, out result);
+
+            SignatureVerificationResult verified = client.verifySignature(Convert.ToBase64String(twice), "");
+            SignerStatus top = (SignerStatus)Assert.Single(verified.getSigners());
+            SignerStatus counter = (SignerStatus)((SignatureVerificationResult)Assert.Single(top.getCounterSignatures())).getSigners()[0];
+            Assert.Single(counter.getCounterSignatures());
+            Assert.Equal(SignatureVerificationResult.VALID, verified.getStatus());
+            SignatureVerificationResult atPath = client.verifySignature(new MemoryStream(twice), "", null, "0.0");
+            Assert.Equal(counter.getSignature(), ((SignerStatus)Assert.Single(atPath.getSigners())).getSignature());
+        }
+
+        [Fact]
+        public void MultipleSignature_Errors_Cms03ForUnsignedContent_Cms04ForBoth()
+        {
+            CmsSigner parallel = NewSigner(Content);
+            parallel.setParallelSignature(true);
+            Assert.Equal("cms-03", Assert.Throws<DorlaRexException>(() => parallel.getDataToSign(true)).getErrorCode());
+            CmsSigner serial = NewSigner(Content);
+            serial.setSerialSignature(true);
+            Assert.Equal("cms-03", Assert.Throws<DorlaRexException>(() => serial.getDataToSign(true)).getErrorCode());
+            serial.setParallelSignature(true);
+            Assert.Equal("cms-04", Assert.Throws<DorlaRexException>(() => serial.getDataToSign(true)).getErrorCode());
+        }
+
+        [Fact]
+        public void Options_TimestampsRevocationDataAndSignedAttributes_ReadBack()
+        {
+            CmsSigner signer = NewSigner(Content);
+            signer.setTimeStampSignature(true);
+            signer.setContentTimestamp(true);
+            signer.setEmbedOcsp(true);
+            signer.setEmbedCrl(true);
+            signer.setCommitmentType(CmsSigner.COMMITMENT_TYPE_PROOF_OF_ORIGIN);
+            signer.setSignerLocation(new SignerLocation("TR", "Ankara", "Street 1"));
+            signer.setContentIndentifier("content-1");
+            signer.setContentHintDescription("a hint");
+            signer.setContentReference(new ContentReference("1.2.840.113549.1.7.1", "other-id", "other-value"));
+            signer.setClaimedRole("Manager");
+            signer.setSignaturePolicy(new SignaturePolicyIdentifier("2.16.792.1.61.0.1.5070.3.1.1", MideViaClientAPI.DIGEST_SHA2, "cG9saWN5", "http://policy.example/p"));
+            SignatureVerificationResult result;
+            byte[] cms = SignWith(signer, out result);
+
+            SignerStatus status = (SignerStatus)result.getSigners()[0];
+            Assert.Equal(SignatureVerificationResult.VALID, result.getStatus());
+            Assert.Single(status.getTimeStamps());
+            Assert.Equal(SignatureVerificationResult.VALID, ((SignatureVerificationResult)status.getTimeStamps()[0]).getStatus());
+            CmsSignedData parsed = new CmsSignedData(cms);
+            Assert.Single(parsed.GetCrls().EnumerateMatches(null));
+            Org.BouncyCastle.Asn1.Cms.AttributeTable attributes = parsed.GetSignerInfos().GetSigners().First().SignedAttributes;
+            Assert.NotNull(attributes[new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113583.1.1.8")]);
+            Assert.NotNull(attributes[new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.9.16.2.20")]);
+
+            SignedAttributes read = client.getSignedAttributes(cms, "0");
+            Assert.True(Math.Abs((read.getSigningTime() - DateTime.Now).TotalMinutes) < 5);
+            Assert.Equal(CmsSigner.COMMITMENT_TYPE_PROOF_OF_ORIGIN, read.getCommitmentType());
+            Assert.Equal("Ankara", read.getSignerLocation().getLocalityName());
+            Assert.Equal("Street 1", read.getSignerLocation().getPostalAddress());
+            Assert.Equal("content-1", read.getContentIdentifier());
+            Assert.Equal("a hint", read.getContentHintDescription());
+            Assert.Equal("other-value", read.getContentReference().getOtherSignatureValue());
+            Assert.Equal("Manager", read.getClaimedRole());
+            Assert.Equal("http://policy.example/p", read.getSignaturePolicyIdentifier().getSpuri());
+            Assert.Equal("cG9saWN5", read.getSignaturePolicyIdentifier().getHashValue());
+        }
+
+        [Fact]
+        public void AttachSignature_GivesAnAttachedCmsThatVerifies()
+        {
+            CmsSigner signer = NewSigner(Content);
+            signer.setDetachedSignature(true);
+            SignatureVerificationResult result;
+            byte[] detached = SignWith(signer, out result);
+
+            SignatureResponse attached = client.attachSignature(detached, Content);
+            Assert.True(attached.isResult());
+            SignatureVerificationResult verified = client.verifySignature(attached.getCmsSignedData(), "");
+            Assert.Equal(SignatureVerificationResult.VALID, verified.getStatus());
+            Assert.Equal(Content, verified.getContent());
+        }
+
+        [Fact]
+        public void TransformSignature_ToCadesXLong_AddsASignatureTimestamp()
+        {
+            MemoryStream output = new MemoryStream();
+            SignatureVerificationResult result = client.transformSignature(SignAttached(Content), MideViaClientAPI.CADES_X_LONG, output, "");
+
+            Assert.Equal(SignatureVerificationResult.VALID, result.getStatus());
+            Assert.Single(((SignerStatus)result.getSigners()[0]).getTimeStamps());
+            Assert.Single(new CmsSignedData(output.ToArray()).GetCrls().EnumerateMatches(null));
         }
     }
 }

@@ -277,7 +277,7 @@ namespace MideViaStandIn
         {
             SignerStatus status = new SignerStatus();
             IssuerAndSerialNumber id = IssuerAndSerialNumber.GetInstance(signer.SignerID.ID);
-            X509Certificate certificate = certificates.First(c => c.SerialNumber.Equals(id.SerialNumber.Value) && c.IssuerDN.Equivalent(id.Name));
+            X509Certificate certificate = certificates.First(c => c.SerialNumber.Equals(id.SerialNumber.Value) && c.IssuerDN.Equivalent(id.Issuer));
             string digestOid = signer.DigestAlgorithm.Algorithm.Id;
             Org.BouncyCastle.Asn1.Cms.AttributeTable table = new Org.BouncyCastle.Asn1.Cms.AttributeTable(signer.SignedAttrs);
             byte[] messageDigest = ((Asn1OctetString)First(table, PkcsObjectIdentifiers.Pkcs9AtMessageDigest)).GetOctets();

@@ -110,7 +110,7 @@ namespace MideViaStandIn
         public OcspResp Ocsp(X509Certificate certificate)
         {
             BasicOcspRespGenerator generator = new BasicOcspRespGenerator(new RespID(CaCertificate.SubjectDN));
-            CertificateID id = new CertificateID(CertificateID.HashSha1, CaCertificate, certificate.SerialNumber);
+            CertificateID id = new CertificateID(Org.BouncyCastle.Asn1.Oiw.OiwObjectIdentifiers.IdSha1.Id, CaCertificate, certificate.SerialNumber);
             DateTime date;
             CertificateStatus status = IsRevoked(certificate.SerialNumber, out date)
                 ? new RevokedStatus(date, CrlReason.KeyCompromise) : CertificateStatus.Good;
