@@ -13,5 +13,13 @@ namespace RalsaNex.Tester.Views.Interfaces
         {
             set;
         }
+
+        /// <summary>
+        /// The PIN the user typed, for the login that the sample signing starts with.
+        /// </summary>
+        string Pin
+        {
+            get;
+        }
     }
 }
