@@ -252,7 +252,8 @@ namespace MideViaStandIn
             SignedData signedData;
             try
             {
-                ContentInfo info = ContentInfo.GetInstance(Asn1Object.FromByteArray(cms));
+                // A PDF's /Contents holds the CMS followed by zero padding: the first object is read.
+                ContentInfo info = ContentInfo.GetInstance(new Asn1InputStream(cms).ReadObject());
                 if (!info.ContentType.Equals(CmsObjectIdentifiers.SignedData)) throw new ArgumentException("not signed data");
                 signedData = SignedData.GetInstance(info.Content);
             }
