@@ -342,6 +342,7 @@ namespace MideViaStandIn
         /// <summary>A timestamp token verified as a signature, its imprint checked against the SHA-256 hash of the data.</summary>
         public SignatureVerificationResult VerifyTimestampToken(byte[] token, byte[] stampedData)
         {
+            token = new Asn1InputStream(token).ReadObject().GetEncoded(Asn1Encodable.Der);
             SignatureVerificationResult result = Verify(token, null, null);
             result.setType("TS");
             TimeStampToken parsed = new TimeStampToken(new CmsSignedData(token));

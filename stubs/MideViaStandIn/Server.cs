@@ -15,6 +15,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.X509;
+using iTextSharp.text.pdf;
 using DorlaRex.Domain.Verification;
 using SignerInfo = Org.BouncyCastle.Asn1.Cms.SignerInfo;
 
@@ -47,6 +48,7 @@ namespace MideViaStandIn
                 { "/api/requestSignature.htm", Signature },
                 { "/api/verifySignature2.htm", VerifySignature },
                 { "/api/verifyCertificate.htm", VerifyCertificate },
+                { "/api/verifyPAdESSignature.htm", VerifyPades },
                 { "/api/requestSignedAttributes.htm", SignedAttributes },
                 { "/api/queryOCSP.htm", r => Ok(Tag("response-data", Convert.ToBase64String(Pki.Ocsp(Certificate(r)).GetEncoded()))) },
                 { "/api/queryCRL.htm", Crl },
@@ -240,6 +242,32 @@ namespace MideViaStandIn
                 result.setSigners(new System.Collections.ArrayList { signer });
             }
             return Ok(result.toXMLEncoded());
+        }
+
+        /// <summary>
+        /// One result per signature field of a PDF, keyed by signature-field-name: a CAdES signature
+        /// verified over its byte range, a document timestamp as a timestamp over its byte range.
+        /// </summary>
+        private string VerifyPades(Request r)
+        {
+            byte[] pdf = r.File("signature");
+            AcroFields fields = new PdfReader(pdf).AcroFields;
+            StringBuilder results = new StringBuilder("<signature-verification-results>\n");
+            foreach (string name in fields.GetSignatureNames())
+            {
+                if (r.Get("signatureName") != "" && r.Get("signatureName") != name) continue;
+                PdfDictionary signature = fields.GetSignatureDictionary(name);
+                byte[] contents = signature.GetAsString(PdfName.Contents).GetOriginalBytes();
+                PdfArray range = signature.GetAsArray(PdfName.Byterange);
+                MemoryStream signed = new MemoryStream();
+                for (int i = 0; i < range.Size; i += 2)
+                    signed.Write(pdf, range.GetAsNumber(i).IntValue, range.GetAsNumber(i + 1).IntValue);
+                bool timestamp = "ETSI.RFC3161".Equals(PdfName.DecodeName(signature.GetAsName(PdfName.Subfilter).ToString()));
+                SignatureVerificationResult result = timestamp ? Cms.VerifyTimestampToken(contents, signed.ToArray()) : Cms.Verify(contents, signed.ToArray(), null);
+                string xml = result.toXMLEncoded();
+                results.Append(xml.Insert(xml.IndexOf('\n') + 1, Tag("signature-field-name", name)));
+            }
+            return Ok(results.Append("</signature-verification-results>\n").ToString());
         }
 
         private string VerifyCertificate(Request r)
