@@ -31,7 +31,6 @@ namespace Security.Tests
             MideViaClientAPI client = new MideViaClientAPI();
             client.MideViaUrl = Server.Url;
             client.DebugMode = false;
-            client.setMideViaReadTimeout(5000);
             if (login) client.login(User, Password);
             return client;
         }

@@ -21,7 +21,7 @@ using SignerInfo = Org.BouncyCastle.Asn1.Cms.SignerInfo;
 
 namespace MideViaStandIn
 {
-    public class Server
+    public partial class Server
     {
         private const string Cookie = "MVSESSION";
         private readonly HttpListener listener = new HttpListener();
@@ -56,6 +56,15 @@ namespace MideViaStandIn
                 { "/api/verifyTimestamp.htm", VerifyTimestamp },
                 { "/api/attachSignature.htm", Attach },
                 { "/api/transformSignature.htm", Transform },
+                { "/bssp/mobileSign.htm", MobileSign },
+                { "/bssp/queryMobileSignCertificateRef.htm", QueryMobileCertificate },
+                { "/user/getMobileSignCertificate.htm", GetMobileCertificate },
+                { "/user/addMobileSignCertificate.htm", AddMobileCertificate },
+                { "/adminapi/archiveSignature.htm", Archive },
+                { "/adminapi/getArchive.htm", GetArchive },
+                { "/exchangeapi/addDocument.htm", r => Document(r, null) },
+                { "/exchangeapi/modifyDocument.htm", r => Document(r, r.Get("_documentReference")) },
+                { "/exchangeapi/removeDocument.htm", RemoveDocument },
             };
         }
 
@@ -80,7 +89,8 @@ namespace MideViaStandIn
 
         private void Handle(HttpListenerContext context)
         {
-            string answer;
+            string answer = null;
+            byte[] conversion = null;
             try
             {
                 Request request = new Request(context.Request);
@@ -118,6 +128,10 @@ namespace MideViaStandIn
                 {
                     answer = Fail("3", "Not logged in");
                 }
+                else if (path == "/conversion/convertFiles.htm")
+                {
+                    conversion = ConvertFiles(request);
+                }
                 else if (routes.ContainsKey(path))
                 {
                     answer = routes[path](request);
@@ -130,9 +144,11 @@ namespace MideViaStandIn
             catch (Exception e)
             {
                 Console.Error.WriteLine(e);
+                conversion = null;
                 answer = Fail("99", e.GetType().Name + ": " + e.Message.Replace("<", "(").Replace(">", ")"));
             }
-            byte[] bytes = Encoding.UTF8.GetBytes("<response>\n" + answer + "</response>\n");
+            // A conversion answers one tag a line, then its output as it is.
+            byte[] bytes = conversion != null ? conversion : Encoding.UTF8.GetBytes("<response>\n" + answer + "</response>\n");
             context.Response.ContentType = "text/xml; charset=UTF-8";
             context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
@@ -335,6 +351,7 @@ namespace MideViaStandIn
     {
         public readonly Dictionary<string, string> Fields = new Dictionary<string, string>();
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+        public readonly Dictionary<string, string> FileNames = new Dictionary<string, string>();
         public Dictionary<string, DateTime> SigningTimes;
 
         public Request(HttpListenerRequest request)
@@ -387,7 +404,12 @@ namespace MideViaStandIn
                 Array.Copy(data, valueStart, value, 0, value.Length);
                 int nameStart = headers.IndexOf("name=\"") + 6;
                 string name = headers.Substring(nameStart, headers.IndexOf('"', nameStart) - nameStart);
-                if (headers.Contains("filename=")) Files[name] = value;
+                if (headers.Contains("filename="))
+                {
+                    int fileNameStart = headers.IndexOf("filename=\"") + 10;
+                    FileNames[name] = headers.Substring(fileNameStart, headers.IndexOf('"', fileNameStart) - fileNameStart);
+                    Files[name] = value;
+                }
                 else Fields[name] = Encoding.UTF8.GetString(value);
                 start = next;
             }

@@ -1535,6 +1535,7 @@ namespace DorlaRex.Api {
                         sb.Append(line);
                     }
                 }
+                sr.Close();
 
                 // Only an explicit "false" result is treated as failure. An absent result tag
                 // leaves "" and is decoded as success.
@@ -1631,6 +1632,7 @@ namespace DorlaRex.Api {
                 }
 
                 if (result.Equals("false")) {
+                    resultStream.Close();
                     conversionResponse.setResult(false);
                     conversionResponse.setStatusCode(statusCode);
                     conversionResponse.setStatusMessage(statusMessage);
@@ -1638,6 +1640,7 @@ namespace DorlaRex.Api {
                     return conversionResponse;
                 }
                 this.copyStream(resultStream, outputStream);
+                resultStream.Close();
                 conversionResponse.setResult(true);
                 conversionResponse.setStatusCode(statusCode);
                 conversionResponse.setStatusMessage(statusMessage);

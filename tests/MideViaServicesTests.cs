@@ -1,0 +1,136 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using DorlaRex;
+using DorlaRex.Api;
+using DorlaRex.Domain;
+using iTextSharp.text.pdf;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>Mobile signature, archive, conversion and formal documents through the stand-in.</summary>
+    public class MideViaServicesTests
+    {
+        private const string Phone = "05550000001";
+        private readonly MideViaClientAPI client = StandIn.Client();
+
+        private static bool Verifies(string certificate, byte[] data, string signature, HashAlgorithmName hash)
+        {
+            RSA key = (RSA)new X509Certificate2(Convert.FromBase64String(certificate)).PublicKey.Key;
+            return key.VerifyData(data, Convert.FromBase64String(signature), hash, RSASignaturePadding.Pkcs1);
+        }
+
+        [Fact]
+        public void QueryMobileCertificate_GivesThePhonesCertificateAndAlgorithms()
+        {
+            QueryCertificateResponse reference = client.queryMobileSignCertificateReference(Phone, "Operator");
+            QueryCertificateResponse query = client.queryMobileSignCertificate(Phone, "Operator");
+            Assert.Contains(Phone, reference.getMobileSignCertificate().getSubject());
+            Assert.True(reference.isAlgorithmSupported(DigestAlgorithm.SHA256));
+            Assert.False(reference.isAlgorithmSupported(DigestAlgorithm.SHA512));
+            Assert.Equal(reference.getMobileSignCertificate().getCertificate(), query.getMobileSignCertificate().getCertificate());
+            Assert.Equal(query.getMobileSignCertificate().getCertificate(), client.queryMobileSignCertificateRef(Phone, "Operator").getCertificate());
+        }
+
+        [Fact]
+        public void MobileSign_GivesASignatureTheCertificateVerifies_AndRefusesALongTimeOut()
+        {
+            byte[] data = Encoding.UTF8.GetBytes("sign on the phone");
+            MobileSignRequest request = new MobileSignRequest(Phone, "Operator", "Please sign", Convert.ToBase64String(data), 60, DigestAlgorithm.SHA256);
+            request.setLogDescription("test");
+            MobileSignResponse thrown = client.mobileSignature(request);
+            MobileSignResponse answered = client.mobileSign(request);
+            Assert.True(Verifies(thrown.getCertificate(), data, thrown.getSignature(), HashAlgorithmName.SHA256));
+            Assert.True(Verifies(answered.getCertificate(), data, answered.getSignature(), HashAlgorithmName.SHA256));
+
+            client.setMideViaReadTimeout(30000);
+            Assert.Equal("100", Assert.Throws<DorlaRexException>(() => client.mobileSignature(request)).getErrorCode());
+            MobileSignResponse refused = client.mobileSign(request);
+            Assert.False(refused.isResult());
+            Assert.Equal("100", refused.getStatusCode());
+        }
+
+        [Fact]
+        public void AddMobileCertificate_ThenGetMobileCertificate_GivesItBack()
+        {
+            string certificate = client.queryMobileSignCertificate(Phone, "Operator").getMobileSignCertificate().getCertificate();
+            Assert.Null(client.getMobileSignCertificate("05550000099"));
+            client.addMobileSignCertificate("05550000002", certificate, 0);
+            Assert.Equal(certificate, client.getMobileSignCertificate("05550000002").getCertificate());
+        }
+
+        [Fact]
+        public void ArchiveSignature_ThenRetrieve_GivesTheSameBytes_UnknownPathNull()
+        {
+            string file = Path.GetTempFileName();
+            byte[] data = { 1, 2, 3, 0, 255 };
+            File.WriteAllBytes(file, data);
+            client.archiveSignature(new FileInfo(file), "meta", "archive/one.p7s");
+            Assert.Equal(data, PdfSignerBytes(client.retrieveArchivedSignature("archive/one.p7s")));
+            Assert.Null(client.retrieveArchivedSignature("archive/none.p7s"));
+        }
+
+        private static byte[] PdfSignerBytes(Stream stream)
+        {
+            return DorlaRex.Pdf.PdfSigner.streamToByteArray(stream);
+        }
+
+        private static string PdfText(byte[] pdf)
+        {
+            return Encoding.ASCII.GetString(new PdfReader(pdf).GetPageContent(1));
+        }
+
+        [Fact]
+        public void Conversion_WritesAPdfNamingEachFile_RefusedConversionFalse()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "letter-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(file, "Dear reader");
+            MemoryStream fromFiles = new MemoryStream();
+            Assert.True(client.convertFiles(new ArrayList { new FileInfo(file) }, fromFiles).isResult());
+            Assert.Contains(Path.GetFileName(file), PdfText(fromFiles.ToArray()));
+            Assert.Contains("Dear reader", PdfText(fromFiles.ToArray()));
+
+            MemoryStream fromStreams = new MemoryStream();
+            ArrayList streams = new ArrayList { new MemoryStream(Encoding.UTF8.GetBytes("first text")), new MemoryStream(new byte[] { 0, 1, 2 }) };
+            Assert.True(client.convertStreams(streams, new ArrayList { "first.txt", "second.bin" }, fromStreams, MideViaClientAPI.CONVERSION_OPTION_PDF, null).isResult());
+            string text = PdfText(fromStreams.ToArray());
+            Assert.Contains("first.txt", text);
+            Assert.Contains("second.bin", text);
+
+            ConversionResponse refused = client.convertStreams(new ArrayList { new MemoryStream(new byte[1]) }, new ArrayList { "a.txt" }, new MemoryStream(), MideViaClientAPI.CONVERSION_OPTION_SWF, null);
+            Assert.False(refused.isResult());
+            Assert.Equal("40", refused.getStatusCode());
+        }
+
+        [Fact]
+        public void FormalDocuments_AddModifyRemove_RefuseTakenAndUnknownReferences()
+        {
+            string reference = "DOC-" + Guid.NewGuid().ToString("N");
+            FormalDocument document = new FormalDocument();
+            document.setDocumentReference(reference);
+            document.setDescription("A formal letter");
+            document.setNumber("1");
+            document.setConfidentiality("normal");
+            document.setPriority("high");
+            document.setEntryOwner("tester");
+            document.setDate(DateTime.Now);
+            Assert.True(client.addDocument(document).isResult());
+            DocumentResponse taken = client.addDocument(document);
+            Assert.False(taken.isResult());
+            Assert.Equal("51", taken.getStatusCode());
+
+            document.setDescription("Changed");
+            Assert.True(client.modifyDocument(reference, document).isResult());
+            Assert.False(client.modifyDocument("DOC-unknown", document).isResult());
+
+            Assert.True(client.removeDocument(reference).isResult());
+            DocumentResponse unknown = client.removeDocument(reference);
+            Assert.False(unknown.isResult());
+            Assert.Equal("50", unknown.getStatusCode());
+        }
+    }
+}
