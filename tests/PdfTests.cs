@@ -71,6 +71,8 @@ namespace Security.Tests
             PdfReader reader = new PdfReader(signed);
             PdfDictionary dictionary = reader.AcroFields.GetSignatureDictionary("Signature1");
             Assert.Equal("Approval", dictionary.GetAsString(PdfName.Reason).ToString());
+            Assert.Equal("Ankara", dictionary.GetAsString(PdfName.Location).ToString());
+            Assert.Equal("contact@example.org", dictionary.GetAsString(PdfName.Contactinfo).ToString());
             PdfVerificationResult verified = new PdfVerifier(client).verify(signed, MideViaClientAPI.DIGEST_SHA2, false);
             Assert.Equal(SignatureVerificationResult.VALID, verified.getSignatureVerificationResult("Signature1").getStatus());
         }

@@ -45,10 +45,21 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void AddModule_OfMissingFile_GivesPkcs11_01()
+        public void AddModule_MissingFileGivesPkcs11_01_DriverThatCannotStartPkcs11_00()
         {
             DorlaRexException e = Assert.Throws<DorlaRexException>(() => shell.addModule("/nonexistent/libnone.so"));
             Assert.Equal("pkcs11-01", e.getErrorCode());
+
+            shell.deinitialize();
+            Environment.SetEnvironmentVariable("SOFTHSM2_CONF", "/nonexistent/softhsm2.conf");
+            try
+            {
+                Assert.Equal("pkcs11-00", Assert.Throws<DorlaRexException>(() => new Pkcs11Shell().addModule(TestToken.Driver)).getErrorCode());
+            }
+            finally
+            {
+                TestToken.Shared.Use();
+            }
         }
 
         [Fact]
