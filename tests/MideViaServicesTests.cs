@@ -70,13 +70,8 @@ namespace Security.Tests
             byte[] data = { 1, 2, 3, 0, 255 };
             File.WriteAllBytes(file, data);
             client.archiveSignature(new FileInfo(file), "meta", "archive/one.p7s");
-            Assert.Equal(data, PdfSignerBytes(client.retrieveArchivedSignature("archive/one.p7s")));
+            Assert.Equal(data, DorlaRex.Pdf.PdfSigner.streamToByteArray(client.retrieveArchivedSignature("archive/one.p7s")));
             Assert.Null(client.retrieveArchivedSignature("archive/none.p7s"));
-        }
-
-        private static byte[] PdfSignerBytes(Stream stream)
-        {
-            return DorlaRex.Pdf.PdfSigner.streamToByteArray(stream);
         }
 
         private static string PdfText(byte[] pdf)

@@ -150,7 +150,7 @@ namespace MideViaStandIn
         }
 
         /// <summary>A SignedData holding one new signer, or the given one with a parallel or counter-signature added.</summary>
-        public byte[] BuildSignedData(SignerInfo signer, X509Certificate certificate, byte[] content, byte[] existing, bool parallel, int[] serialPath, bool embedCrl)
+        public byte[] BuildSignedData(SignerInfo signer, X509Certificate certificate, byte[] content, byte[] existing, int[] serialPath, bool embedCrl)
         {
             List<SignerInfo> signers = new List<SignerInfo>();
             List<Asn1Encodable> certificates = new List<Asn1Encodable> { certificate.CertificateStructure };

@@ -239,7 +239,7 @@ namespace MideViaStandIn
             byte[] existing = multiple ? r.File("encapsulatedContent") ?? r.File("externalContent") : null;
             bool detached = r.Get("detachedSignature") == "True" || (options & 16) != 0;
             byte[] content = multiple || detached ? null : r.File("encapsulatedContent");
-            byte[] cms = Cms.BuildSignedData(signer, certificate, content, existing, (options & 1) != 0,
+            byte[] cms = Cms.BuildSignedData(signer, certificate, content, existing,
                 (options & 2) != 0 ? CmsService.ParsePath(r.Get("serialSignerPath")) : null, (options & 8) != 0);
             SignatureVerificationResult verification = Cms.Verify(cms, null, (options & 2) != 0 ? null : digest);
             return Ok(Tag("cms-signed-data", Convert.ToBase64String(cms)), verification.toXMLEncoded());
