@@ -52,6 +52,8 @@ namespace Security.Tests
             SignatureVerificationResult verified = client.verifySignature(Convert.ToBase64String(cms), "");
             Assert.Equal(SignatureVerificationResult.VALID, verified.getStatus());
             Assert.Equal(Content, verified.getContent());
+            Assert.Contains("content to sign" + Environment.NewLine, verified.debug("en"), StringComparison.Ordinal);
+            Assert.Equal("2021-03-05 15:30", VerificationError.getLocalizedDate(new DateTime(2021, 3, 5, 15, 30, 0), "en"));
 
             byte[] changed = (byte[])cms.Clone();
             changed[Encoding.ASCII.GetString(cms).IndexOf("content to sign")] ^= 0x20;
@@ -94,6 +96,27 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void DetachedParallel_OnASignatureFile_KeepsTheExistingSigner()
+        {
+            CmsSigner first = NewSigner(Content);
+            first.setDetachedSignature(true);
+            SignatureVerificationResult result;
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, SignWith(first, out result));
+
+            CmsSigner signer = NewSigner(null);
+            signer.setEncapsulatedContent(new FileInfo(file));
+            signer.setDetachedSignature(true);
+            signer.setParallelSignature(true);
+            signer.setExternalContent(Content);
+            byte[] cms = SignWith(signer, out result);
+
+            SignatureVerificationResult verified = client.verifySignature(new MemoryStream(cms), null, null, null, new MemoryStream(Content));
+            Assert.Equal(2, verified.getSigners().Count);
+            Assert.Equal(SignatureVerificationResult.VALID, verified.getStatus());
+        }
+
+        [Fact]
         public void Serial_CounterSignsTheSignerAtThePath_PathIntoCounterSignatures()
         {
             CmsSigner first = NewSigner(SignAttached(Content));
@@ -127,6 +150,10 @@ namespace Security.Tests
             Assert.Equal("cms-03", Assert.Throws<DorlaRexException>(() => serial.getDataToSign(true)).getErrorCode());
             serial.setParallelSignature(true);
             Assert.Equal("cms-04", Assert.Throws<DorlaRexException>(() => serial.getDataToSign(true)).getErrorCode());
+            CmsSigner nowhere = NewSigner(SignAttached(Content));
+            nowhere.setSerialSignature(true);
+            nowhere.setSerialSignerPath("1");
+            Assert.Equal("cms-05", Assert.Throws<DorlaRexException>(() => nowhere.getDataToSign(true)).getErrorCode());
         }
 
         [Fact]
@@ -140,7 +167,7 @@ namespace Security.Tests
             signer.setCommitmentType(CmsSigner.COMMITMENT_TYPE_PROOF_OF_ORIGIN);
             signer.setSignerLocation(new SignerLocation("TR", "Ankara", "Street 1"));
             signer.setContentIndentifier("content-1");
-            signer.setContentHintDescription("a hint");
+            signer.setContentHintDescription("Ar-Ge & Satış");
             signer.setContentReference(new ContentReference("1.2.840.113549.1.7.1", "other-id", "other-value"));
             signer.setClaimedRole("Manager");
             signer.setSignaturePolicy(new SignaturePolicyIdentifier("2.16.792.1.61.0.1.5070.3.1.1", MideViaClientAPI.DIGEST_SHA2, "cG9saWN5", "http://policy.example/p"));
@@ -163,11 +190,32 @@ namespace Security.Tests
             Assert.Equal("Ankara", read.getSignerLocation().getLocalityName());
             Assert.Equal("Street 1", read.getSignerLocation().getPostalAddress());
             Assert.Equal("content-1", read.getContentIdentifier());
-            Assert.Equal("a hint", read.getContentHintDescription());
+            Assert.Equal("Ar-Ge & Satış", read.getContentHintDescription());
             Assert.Equal("other-value", read.getContentReference().getOtherSignatureValue());
             Assert.Equal("Manager", read.getClaimedRole());
             Assert.Equal("http://policy.example/p", read.getSignaturePolicyIdentifier().getSpuri());
             Assert.Equal("cG9saWN5", read.getSignaturePolicyIdentifier().getHashValue());
+        }
+
+        [Fact]
+        public void ContentTimestamp_StampsTheSignedContent_FromAFile_AndUnderAParallelSignature()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, Content);
+            CmsSigner fromFile = NewSigner(null);
+            fromFile.setEncapsulatedContent(new FileInfo(file));
+            CmsSigner parallel = NewSigner(SignAttached(Content));
+            parallel.setParallelSignature(true);
+            byte[] hash = SHA256.Create().ComputeHash(Content);
+
+            foreach (CmsSigner signer in new[] { fromFile, parallel })
+            {
+                signer.setContentTimestamp(true);
+                SignatureVerificationResult result;
+                CmsSignedData cms = new CmsSignedData(SignWith(signer, out result));
+                Org.BouncyCastle.Asn1.Cms.Attribute stamp = cms.GetSignerInfos().GetSigners().Select(s => s.SignedAttributes?[new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.9.16.2.20")]).Single(a => a != null);
+                Assert.Equal(hash, new Org.BouncyCastle.Tsp.TimeStampToken(new CmsSignedData(stamp.AttrValues[0].GetEncoded())).TimeStampInfo.GetMessageImprintDigest());
+            }
         }
 
         [Fact]

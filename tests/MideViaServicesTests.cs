@@ -69,8 +69,8 @@ namespace Security.Tests
             string file = Path.GetTempFileName();
             byte[] data = { 1, 2, 3, 0, 255 };
             File.WriteAllBytes(file, data);
-            client.archiveSignature(new FileInfo(file), "meta", "archive/one.p7s");
-            Assert.Equal(data, DorlaRex.Pdf.PdfSigner.streamToByteArray(client.retrieveArchivedSignature("archive/one.p7s")));
+            client.archiveSignature(new FileInfo(file), "meta", "R&D/2026/a.p7s");
+            Assert.Equal(data, DorlaRex.Pdf.PdfSigner.streamToByteArray(client.retrieveArchivedSignature("R&D/2026/a.p7s")));
             Assert.Null(client.retrieveArchivedSignature("archive/none.p7s"));
         }
 

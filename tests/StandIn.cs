@@ -12,7 +12,7 @@ namespace Security.Tests
     public static class StandIn
     {
         public const string User = "tester";
-        public const string Password = "secret";
+        public const string Password = "se&cr+t%20";
         public static readonly Server Server = Start();
 
         private static Server Start()

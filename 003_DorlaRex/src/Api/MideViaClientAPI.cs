@@ -108,9 +108,7 @@ namespace DorlaRex.Api {
             this.username = username;
             this.password = password;
 
-            // Values are concatenated without escaping, so '&' or '+' in the credentials would
-            // alter the form fields.
-            string paramStr = "username=" + username + "&password=" + password;
+            string paramStr = "username=" + EscapeDataString(username) + "&password=" + EscapeDataString(password);
             string resultStr = getResultStr(makeRequest(getURL("/aa/login.htm"), paramStr));
             string statusCode = subStrBetween(resultStr, "<status-code>", "</status-code>");
             string statusMessage = subStrBetween(resultStr, "<status-message>", "</status-message>");
@@ -1451,8 +1449,8 @@ namespace DorlaRex.Api {
             }
             checkLogin();
 
-            // The path is sent without escaping, and no exception handling wraps the request.
-            string paramStr = "path=" + path;
+            // No exception handling wraps the request.
+            string paramStr = "path=" + EscapeDataString(path);
             string resultStr = getResultStr(makeRequest(getURL("/adminapi/getArchive.htm"), paramStr));
 
             StringTokenizer tokenizer = new StringTokenizer(resultStr, "<>");
@@ -1986,16 +1984,18 @@ namespace DorlaRex.Api {
         }
 
         /// <summary>
-        /// Escapes only '+', '=', '/' and space, which are the characters of Base64 and of a form
-        /// delimiter that would otherwise change meaning. '&amp;' and non-ASCII characters pass
+        /// Escapes only '%', '+', '=', '/', space and '&amp;', which are the characters of Base64 and
+        /// of a form delimiter that would otherwise change meaning. Non-ASCII characters pass
         /// through unescaped. A null argument throws NullReferenceException, so callers check
         /// optional values before calling.
         /// </summary>
         private static string EscapeDataString(string dataToEscape) {
+            dataToEscape = dataToEscape.Replace("%", "%25");
             dataToEscape = dataToEscape.Replace("+", "%2B");
             dataToEscape = dataToEscape.Replace("=", "%3D");
             dataToEscape = dataToEscape.Replace("/", "%2F");
             dataToEscape = dataToEscape.Replace(" ", "%20");
+            dataToEscape = dataToEscape.Replace("&", "%26");
             return dataToEscape;
         }
 

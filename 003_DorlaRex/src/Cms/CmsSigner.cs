@@ -48,6 +48,10 @@ namespace DorlaRex.Cms
         private byte[] messageDigest = null;
         private FileInfo encapsulatedContent = null;
         private byte[] encapsulatedContentAlt = null;
+        /// <summary>
+        /// The content being signed, as init last read it; the content timestamp stamps it.
+        /// </summary>
+        private byte[] signedContent = null;
         private EndUserInfo endUserInfo = null;
         private bool detachedSignature = false;
         private bool parallelSignature = false;
@@ -228,6 +232,7 @@ namespace DorlaRex.Cms
                 {
                     contentOctect = encapsulatedContentAlt;
                 }
+                signedContent = contentOctect;
 
                 // A parallel signature covers the same content as the existing signature. The
                 // digest is therefore taken over the content recovered from the signed data, not
@@ -263,6 +268,7 @@ namespace DorlaRex.Cms
                             throw new DorlaRexException("cms-02", "Content not found in the signature. External message digest must be specified if multiple signature will be employed in detached signature", null);
                         }
                     }
+                    signedContent = content;
                     if (digestAlgorithm == "1.3.14.3.2.26")
                     {
                         messageDigest = System.Security.Cryptography.SHA1.Create().ComputeHash(content);
@@ -308,7 +314,7 @@ namespace DorlaRex.Cms
                             messageDigest = System.Security.Cryptography.SHA256.Create().ComputeHash(Convert.FromBase64String(signerStatus.getSignature()));
                         }
                     }
-                    catch (IndexOutOfRangeException e)
+                    catch (ArgumentOutOfRangeException e)
                     {
                         throw new DorlaRexException("cms-05", "Cannot sign in serial, the serial signer path does not point to an available signer." + e.Message, e);
                     }
@@ -361,12 +367,12 @@ namespace DorlaRex.Cms
                     ocspResponse = ocspResponseX.getOcspResponse();
                 }
             }
-            // The content timestamp is requested at most once and cached. It stamps the
-            // encapsulatedContentAlt bytes. A status other than "0" leaves it null, and the
-            // request continues without it.
+            // The content timestamp is requested at most once and cached. It stamps the content
+            // being signed. A status other than "0" leaves it null, and the request continues
+            // without it.
             if (addContentTimestamp && contentTimestamp == null)
             {
-                TimestampResponse contentTimestampResponse = clientAPI.requestTimestamp(this.encapsulatedContentAlt, endUserInfo, false);
+                TimestampResponse contentTimestampResponse = clientAPI.requestTimestamp(this.signedContent, endUserInfo, false);
                 if (contentTimestampResponse.getStatusCode().Equals("0"))
                 {
                     this.contentTimestamp = contentTimestampResponse.getTimestamp();
@@ -435,8 +441,8 @@ namespace DorlaRex.Cms
                 request.setExtendedSignatureFormat(extendedSignatureFormat);
                 request.setDetached(detachedSignature);
                 // Attached signatures send both content sources. Detached ones send
-                // encapsulatedContentAlt only for extended formats 896 and 640, or when adding a
-                // parallel or serial signature.
+                // encapsulatedContentAlt only for extended formats 896 and 640, and the existing
+                // signature, from either setter, when adding a parallel or serial signature.
                 if (!detachedSignature)
                 {
                     request.setEncapsulatedContent(encapsulatedContent);
@@ -450,7 +456,7 @@ namespace DorlaRex.Cms
                     }
                     if (parallelSignature || serialSignature)
                     {
-                        request.setExternalContent(encapsulatedContentAlt);
+                        request.setExternalContent(encapsulatedContent != null ? streamToByteArray(encapsulatedContent.OpenRead()) : encapsulatedContentAlt);
                     }
                 }
                 request.setParallelSignature(parallelSignature);

@@ -233,10 +233,9 @@ namespace DorlaRex.Domain.Verification
 
             if (this.content != null)
             {
-                // The preview is always a 20-byte buffer. Content shorter than that leaves
-                // trailing zero bytes, so a 5-byte content still decodes 20 bytes. A multi-byte
-                // UTF-8 character cut at byte 20 comes out as a replacement character.
-                byte[] data = new byte[20];
+                // The preview is the content's first bytes, up to 20. A multi-byte UTF-8
+                // character cut at byte 20 comes out as a replacement character.
+                byte[] data = new byte[Math.Min(20, this.content.Length)];
                 
                 if (this.content.Length > 20)
                 {

@@ -311,9 +311,8 @@ namespace DorlaRex.Domain.Verification
         }
 
         /// <summary>
-        /// DateTime.MinValue is treated as "no date" and gives "". "hh" is the 12-hour clock with
-        /// no AM/PM marker, so 14:30 and 02:30 print the same, e.g. "05.03.2021 02:30" in Turkish
-        /// form.
+        /// DateTime.MinValue is treated as "no date" and gives "". The hour is on the 24-hour
+        /// clock, e.g. "05.03.2021 14:30" in Turkish form.
         /// </summary>
         public static String getLocalizedDate(DateTime date, String lang) {
             if(date == DateTime.MinValue){
@@ -321,10 +320,10 @@ namespace DorlaRex.Domain.Verification
             }
 
             if (lang.Equals(LANG_TR)) {
-                return date.ToString("dd.MM.yyyy hh:mm");
+                return date.ToString("dd.MM.yyyy HH:mm");
             }
 
-            return date.ToString("yyyy-MM-dd hh:mm");
+            return date.ToString("yyyy-MM-dd HH:mm");
         }
         
         /// <summary>
