@@ -79,6 +79,9 @@ namespace Security.Tests
             Assert.Equal(SignatureVerificationResult.VALID, client.verifySignature(new MemoryStream(cms), hash).getStatus());
             Assert.Equal(SignatureVerificationResult.VALID, client.verifySignature(new MemoryStream(cms), null, null, null, new MemoryStream(Content)).getStatus());
             Assert.Equal(SignatureVerificationResult.INVALID, client.verifySignature(new MemoryStream(cms), null, null, null, new MemoryStream(new byte[3])).getStatus());
+            SignatureVerificationResult neither = client.verifySignature(new MemoryStream(cms), "");
+            Assert.Equal(SignatureVerificationResult.INVALID, neither.getStatus());
+            Assert.Contains(neither.getAllErrors("en").Cast<VerificationError>(), e => e.getErrorCode() == "vs-05");
         }
 
         [Fact]
@@ -233,15 +236,43 @@ namespace Security.Tests
             Assert.Equal(Content, verified.getContent());
         }
 
-        [Fact]
-        public void TransformSignature_ToCadesXLong_AddsASignatureTimestamp()
+        [Theory]
+        [InlineData(MideViaClientAPI.CADES_X_LONG, "CAdES-X-Long", "")]
+        [InlineData(MideViaClientAPI.CADES_X_LONG_T1, "CAdES-X-Long-Type-1", " 25")]
+        [InlineData(MideViaClientAPI.CADES_X_LONG_T2, "CAdES-X-Long-Type-2", " 26")]
+        [InlineData(MideViaClientAPI.CADES_A, "CAdES-A", " 25 48")]
+        [InlineData(MideViaClientAPI.CADES_A_NOESC, "CAdES-A", " 48")]
+        public void TransformSignature_BuildsTheFormatAsked(int format, string name, string timestamps)
         {
             MemoryStream output = new MemoryStream();
-            SignatureVerificationResult result = client.transformSignature(SignAttached(Content), MideViaClientAPI.CADES_X_LONG, output, "");
+            SignatureVerificationResult result = client.transformSignature(SignAttached(Content), format, output, "");
 
+            SignerStatus status = (SignerStatus)result.getSigners()[0];
             Assert.Equal(SignatureVerificationResult.VALID, result.getStatus());
-            Assert.Single(((SignerStatus)result.getSigners()[0]).getTimeStamps());
-            Assert.Single(new CmsSignedData(output.ToArray()).GetCrls().EnumerateMatches(null));
+            Assert.Equal(name, status.getSignatureFormat());
+            SignerInformation signer = new CmsSignedData(output.ToArray()).GetSignerInfos().GetSigners().First();
+            Assert.Equal(("14 21 22 23 24" + timestamps).Split(' ').Select(n => "1.2.840.113549.1.9.16.2." + n).OrderBy(n => n),
+                signer.UnsignedAttributes.ToAsn1EncodableVector().Cast<Org.BouncyCastle.Asn1.Cms.Attribute>().Select(a => a.AttrType.Id).OrderBy(n => n));
+            Assert.Equal(timestamps.Contains("25") || timestamps.Contains("26"), status.getValidationDataTimeStampDate() > DateTime.MinValue);
+            Assert.Equal(timestamps.Contains("48"), status.getArchiveTimeStampDate() > DateTime.MinValue);
+            Assert.All(status.getValidationDataTimeStamps().Cast<SignatureVerificationResult>().Concat(status.getArchiveTimeStamps().Cast<SignatureVerificationResult>()),
+                t => Assert.Equal(SignatureVerificationResult.VALID, t.getStatus()));
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, output.ToArray());
+            TestToken.Run("openssl", "cms -verify -inform DER -in " + file + " -out /dev/null -CAfile " + Path.Combine(TestToken.RepoRoot, "stubs", "MideViaStandIn", "pki", "ca.pem"));
+        }
+
+        [Fact]
+        public void TransformSignature_AtASignerPath_LeavesTheOtherSigner()
+        {
+            CmsSigner signer = NewSigner(SignAttached(Content));
+            signer.setParallelSignature(true);
+            SignatureVerificationResult result;
+            MemoryStream output = new MemoryStream();
+            SignatureVerificationResult transformed = client.transformSignature(SignWith(signer, out result), MideViaClientAPI.CADES_X_LONG, output, "1");
+
+            Assert.Equal("CAdES-BES", ((SignerStatus)transformed.getSigners()[0]).getSignatureFormat());
+            Assert.Equal("CAdES-X-Long", ((SignerStatus)transformed.getSigners()[1]).getSignatureFormat());
         }
     }
 }

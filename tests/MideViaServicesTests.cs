@@ -15,7 +15,7 @@ namespace Security.Tests
     /// <summary>Mobile signature, archive, conversion and formal documents through the stand-in.</summary>
     public class MideViaServicesTests
     {
-        private const string Phone = "05550000001";
+        private const string Phone = "+905550000001";
         private readonly MideViaClientAPI client = StandIn.Client();
 
         private static bool Verifies(string certificate, byte[] data, string signature, HashAlgorithmName hash)

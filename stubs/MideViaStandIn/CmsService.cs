@@ -2,10 +2,13 @@
 // request's fields, the signature value made by the client, and the stand-in's own PKI.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Asn1.Esf;
+using Org.BouncyCastle.Asn1.Nist;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Cms;
@@ -168,7 +171,8 @@ namespace MideViaStandIn
             }
             if (serialPath != null)
             {
-                signers[serialPath[0]] = AddCounterSignature(signers[serialPath[0]], serialPath, 1, signer);
+                signers[serialPath[0]] = AtPath(signers[serialPath[0]], serialPath, 1, target =>
+                    WithUnsigned(target, Unsigned(target).Concat(new[] { new Attribute(CmsAttributes.CounterSignature, new DerSet(signer)) }).ToList()));
             }
             else
             {
@@ -198,36 +202,33 @@ namespace MideViaStandIn
             return new DerSet(kept.ToArray());
         }
 
-        private static SignerInfo AddCounterSignature(SignerInfo target, int[] path, int depth, SignerInfo counter)
+        /// <summary>The signer at a path below the target ("0.1": counter-signature 1 of the target), changed.</summary>
+        public static SignerInfo AtPath(SignerInfo target, int[] path, int depth, Func<SignerInfo, SignerInfo> change)
         {
-            List<Asn1Encodable> unsigned = target.UnsignedAttrs == null ? new List<Asn1Encodable>() : target.UnsignedAttrs.Cast<Asn1Encodable>().ToList();
-            if (depth == path.Length)
+            if (depth == path.Length) return change(target);
+            List<Asn1Encodable> unsigned = Unsigned(target);
+            int index = 0;
+            for (int i = 0; i < unsigned.Count; i++)
             {
-                unsigned.Add(new Attribute(CmsAttributes.CounterSignature, new DerSet(counter)));
-            }
-            else
-            {
-                int index = 0;
-                bool found = false;
-                for (int i = 0; i < unsigned.Count && !found; i++)
+                Attribute attribute = Attribute.GetInstance(unsigned[i]);
+                if (!attribute.AttrType.Equals(CmsAttributes.CounterSignature)) continue;
+                Asn1Encodable[] values = attribute.AttrValues.ToArray();
+                for (int v = 0; v < values.Length; v++, index++)
                 {
-                    Attribute attribute = Attribute.GetInstance(unsigned[i]);
-                    if (!attribute.AttrType.Equals(CmsAttributes.CounterSignature)) continue;
-                    Asn1Encodable[] values = attribute.AttrValues.ToArray();
-                    for (int v = 0; v < values.Length; v++, index++)
+                    if (index == path[depth])
                     {
-                        if (index == path[depth])
-                        {
-                            values[v] = AddCounterSignature(SignerInfo.GetInstance(values[v]), path, depth + 1, counter);
-                            unsigned[i] = new Attribute(attribute.AttrType, new DerSet(values));
-                            found = true;
-                            break;
-                        }
+                        values[v] = AtPath(SignerInfo.GetInstance(values[v]), path, depth + 1, change);
+                        unsigned[i] = new Attribute(attribute.AttrType, new DerSet(values));
+                        return WithUnsigned(target, unsigned);
                     }
                 }
-                if (!found) throw new ArgumentException("The signer path does not point to a signer");
             }
-            return WithUnsigned(target, unsigned);
+            throw new ArgumentException("The signer path does not point to a signer");
+        }
+
+        public static List<Asn1Encodable> Unsigned(SignerInfo signer)
+        {
+            return signer.UnsignedAttrs == null ? new List<Asn1Encodable>() : signer.UnsignedAttrs.Cast<Asn1Encodable>().ToList();
         }
 
         public static SignerInfo WithUnsigned(SignerInfo signer, List<Asn1Encodable> unsigned)
@@ -239,7 +240,103 @@ namespace MideViaStandIn
         /// <summary>The signature timestamp attribute: a token over the signature value.</summary>
         public Attribute SignatureTimestampAttribute(byte[] signatureValue)
         {
-            return new Attribute(SignatureTimestamp, new DerSet(pki.Timestamp(signatureValue).ToCmsSignedData().ContentInfo));
+            return Attr(SignatureTimestamp, Token(signatureValue));
+        }
+
+        /// <summary>
+        /// The signer brought to the CAdES format of a transformSignature "options" value (ETSI TS
+        /// 101 733), each attribute added once: a signature timestamp; with 128 (X-Long) the complete
+        /// certificate and revocation references and values of its chain, the CA and its CRL; with
+        /// 256 the CAdES-C timestamp (Type 1); with 1024 the certs-and-CRLs timestamp (Type 2); with
+        /// 512 an archive timestamp over the whole (CAdES-A).
+        /// </summary>
+        public SignerInfo Extend(SignerInfo signer, int options, SignedData signedData, byte[] externalContent)
+        {
+            List<Asn1Encodable> unsigned = Unsigned(signer);
+            AddOnce(unsigned, SignatureTimestamp, () => Token(signer.Signature.GetOctets()));
+            if ((options & 128) != 0)
+            {
+                X509CertificateStructure ca = pki.CaCertificate.CertificateStructure;
+                CertificateList crl = pki.Crl().CertificateList;
+                AddOnce(unsigned, EsfAttributes.CertificateRefs, () => new CompleteCertificateRefs(new[] {
+                    new OtherCertID(Reference(ca), new IssuerSerial(ca.Issuer, ca.SerialNumber)) }));
+                AddOnce(unsigned, EsfAttributes.RevocationRefs, () => new CompleteRevocationRefs(new[] {
+                    new CrlOcspRef(new CrlListID(new[] { new CrlValidatedID(Reference(crl), new CrlIdentifier(crl.Issuer, crl.ThisUpdate.ToDateTime())) }), null, null),
+                    new CrlOcspRef(null, null, null) }));
+                AddOnce(unsigned, EsfAttributes.CertValues, () => new CertificateValues(new[] { ca }));
+                AddOnce(unsigned, EsfAttributes.RevocationValues, () => new RevocationValues(new[] { crl }, null, null));
+            }
+            if ((options & 256) != 0)
+                AddOnce(unsigned, EsfAttributes.EscTimeStamp, () => Token(ValidationData(WithUnsigned(signer, unsigned), EsfAttributes.EscTimeStamp)));
+            if ((options & 1024) != 0)
+                AddOnce(unsigned, EsfAttributes.CertCrlTimestamp, () => Token(ValidationData(WithUnsigned(signer, unsigned), EsfAttributes.CertCrlTimestamp)));
+            if ((options & 512) != 0)
+                AddOnce(unsigned, EsfAttributes.ArchiveTimestampV2, () => Token(ArchiveData(signedData, WithUnsigned(signer, unsigned), externalContent)));
+            return WithUnsigned(signer, unsigned);
+        }
+
+        private static void AddOnce(List<Asn1Encodable> unsigned, DerObjectIdentifier type, Func<Asn1Encodable> value)
+        {
+            if (!unsigned.Any(a => Attribute.GetInstance(a).AttrType.Equals(type))) unsigned.Add(Attr(type, value()));
+        }
+
+        private Asn1Encodable Token(byte[] data)
+        {
+            return pki.Timestamp(data).ToCmsSignedData().ContentInfo;
+        }
+
+        private static OtherHash Reference(Asn1Encodable value)
+        {
+            return new OtherHash(new OtherHashAlgAndValue(new AlgorithmIdentifier(NistObjectIdentifiers.IdSha256),
+                DigestUtilities.CalculateDigest("SHA-256", value.GetEncoded(Asn1Encodable.Der))));
+        }
+
+        /// <summary>
+        /// The data a validation-data timestamp covers, as DER encodings: for the CAdES-C timestamp
+        /// the signature value and the signature timestamp attribute, then for both the complete
+        /// certificate and revocation references attributes.
+        /// </summary>
+        private static byte[] ValidationData(SignerInfo signer, DerObjectIdentifier type)
+        {
+            Org.BouncyCastle.Asn1.Cms.AttributeTable table = new Org.BouncyCastle.Asn1.Cms.AttributeTable(signer.UnsignedAttrs);
+            Asn1Encodable[] references = { table[EsfAttributes.CertificateRefs], table[EsfAttributes.RevocationRefs] };
+            return Der(type.Equals(EsfAttributes.EscTimeStamp) ? new Asn1Encodable[] { signer.Signature, table[SignatureTimestamp] }.Concat(references) : references);
+        }
+
+        /// <summary>
+        /// The data an archive timestamp (v2) covers, as DER encodings: the encapsulated content info,
+        /// the external content when it is detached, the certificates and CRLs, and the signer's fields
+        /// with its unsigned attributes other than archive timestamps.
+        /// </summary>
+        private static byte[] ArchiveData(SignedData signedData, SignerInfo signer, byte[] externalContent)
+        {
+            byte[] content = signedData.EncapContentInfo.Content == null && externalContent != null ? externalContent : new byte[0];
+            return Der(new Asn1Encodable[] { signedData.EncapContentInfo }).Concat(content).Concat(Der(new Asn1Encodable[] {
+                signedData.Certificates, signedData.CRLs, signer.Version, signer.SignerID, signer.DigestAlgorithm,
+                signer.SignedAttrs, signer.SignatureAlgorithm, signer.Signature }.Concat(Unsigned(signer)
+                .Where(a => !Attribute.GetInstance(a).AttrType.Equals(EsfAttributes.ArchiveTimestampV2))))).ToArray();
+        }
+
+        private static byte[] Der(IEnumerable<Asn1Encodable> items)
+        {
+            MemoryStream data = new MemoryStream();
+            foreach (Asn1Encodable item in items.Where(i => i != null))
+            {
+                byte[] encoded = item.GetEncoded(Asn1Encodable.Der);
+                data.Write(encoded, 0, encoded.Length);
+            }
+            return data.ToArray();
+        }
+
+        /// <summary>The CAdES format that a signer's unsigned attributes reach.</summary>
+        private static string Format(Org.BouncyCastle.Asn1.Cms.AttributeTable unsigned)
+        {
+            if (unsigned[SignatureTimestamp] == null) return "CAdES-BES";
+            if (unsigned[EsfAttributes.CertificateRefs] == null || unsigned[EsfAttributes.RevocationRefs] == null) return "CAdES-T";
+            if (unsigned[EsfAttributes.CertValues] == null || unsigned[EsfAttributes.RevocationValues] == null) return "CAdES-C";
+            if (unsigned[EsfAttributes.ArchiveTimestampV2] != null) return "CAdES-A";
+            return unsigned[EsfAttributes.EscTimeStamp] != null ? "CAdES-X-Long-Type-1"
+                : unsigned[EsfAttributes.CertCrlTimestamp] != null ? "CAdES-X-Long-Type-2" : "CAdES-X-Long";
         }
 
         /// <summary>
@@ -269,12 +366,12 @@ namespace MideViaStandIn
                 .Select(c => new X509Certificate(X509CertificateStructure.GetInstance(c))).ToList();
             foreach (Asn1Encodable signer in signedData.SignerInfos)
             {
-                result.getSigners().Add(VerifySigner(SignerInfo.GetInstance(signer), certificates, content, contentHash));
+                result.getSigners().Add(VerifySigner(SignerInfo.GetInstance(signer), signedData, certificates, content, contentHash));
             }
             return result;
         }
 
-        private SignerStatus VerifySigner(SignerInfo signer, List<X509Certificate> certificates, byte[] content, byte[] contentHash)
+        private SignerStatus VerifySigner(SignerInfo signer, SignedData signedData, List<X509Certificate> certificates, byte[] content, byte[] contentHash)
         {
             SignerStatus status = new SignerStatus();
             IssuerAndSerialNumber id = IssuerAndSerialNumber.GetInstance(signer.SignerID.ID);
@@ -288,7 +385,12 @@ namespace MideViaStandIn
 
             bool valid = true;
             byte[] expected = content != null ? Hash(digestOid, content) : contentHash;
-            if (expected != null && !expected.SequenceEqual(messageDigest))
+            if (expected == null)
+            {
+                valid = false;
+                status.getErrors().Add(new VerificationError("vs-05", "The content or its hash is needed to check the message digest of a detached signature"));
+            }
+            else if (!expected.SequenceEqual(messageDigest))
             {
                 valid = false;
                 status.getErrors().Add(new VerificationError("vs-03", "The message digest does not match the content"));
@@ -312,7 +414,7 @@ namespace MideViaStandIn
             status.setSignature(Convert.ToBase64String(signature));
             status.setMessageDigest(Convert.ToBase64String(messageDigest));
             status.setContentType(contentType == null ? "" : contentType.ToString());
-            status.setSignatureFormat("CAdES-BES");
+            status.setSignatureFormat(signer.UnsignedAttrs == null ? "CAdES-BES" : Format(new Org.BouncyCastle.Asn1.Cms.AttributeTable(signer.UnsignedAttrs)));
             if (signer.UnsignedAttrs != null)
             {
                 foreach (Asn1Encodable item in signer.UnsignedAttrs)
@@ -324,19 +426,33 @@ namespace MideViaStandIn
                         {
                             SignatureVerificationResult timestamp = VerifyTimestampToken(value.GetEncoded(Asn1Encodable.Der), signature);
                             status.getTimeStamps().Add(timestamp);
-                            status.setTimeStampDate(new TimeStampToken(new CmsSignedData(value.GetEncoded(Asn1Encodable.Der))).TimeStampInfo.GenTime.ToLocalTime());
-                            status.setSignatureFormat("CAdES-T");
+                            status.setTimeStampDate(GenTime(value));
+                        }
+                        else if (attribute.AttrType.Equals(EsfAttributes.EscTimeStamp) || attribute.AttrType.Equals(EsfAttributes.CertCrlTimestamp))
+                        {
+                            status.getValidationDataTimeStamps().Add(VerifyTimestampToken(value.GetEncoded(Asn1Encodable.Der), ValidationData(signer, attribute.AttrType)));
+                            status.setValidationDataTimeStampDate(GenTime(value));
+                        }
+                        else if (attribute.AttrType.Equals(EsfAttributes.ArchiveTimestampV2))
+                        {
+                            status.getArchiveTimeStamps().Add(VerifyTimestampToken(value.GetEncoded(Asn1Encodable.Der), ArchiveData(signedData, signer, content)));
+                            status.setArchiveTimeStampDate(GenTime(value));
                         }
                         else if (attribute.AttrType.Equals(CmsAttributes.CounterSignature))
                         {
                             SignatureVerificationResult counter = new SignatureVerificationResult();
-                            counter.getSigners().Add(VerifySigner(SignerInfo.GetInstance(value), certificates, signature, null));
+                            counter.getSigners().Add(VerifySigner(SignerInfo.GetInstance(value), signedData, certificates, signature, null));
                             status.getCounterSignatures().Add(counter);
                         }
                     }
                 }
             }
             return status;
+        }
+
+        private static DateTime GenTime(Asn1Encodable token)
+        {
+            return new TimeStampToken(new CmsSignedData(token.GetEncoded(Asn1Encodable.Der))).TimeStampInfo.GenTime.ToLocalTime();
         }
 
         /// <summary>A timestamp token verified as a signature, its imprint checked against the SHA-256 hash of the data.</summary>

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using Org.BouncyCastle.Crypto;
@@ -30,7 +31,7 @@ namespace MideViaStandIn
                 if (!phones.ContainsKey(number))
                 {
                     AsymmetricCipherKeyPair key = Pki.NewKeyPair();
-                    phones[number] = Tuple.Create(key.Private, Pki.Issue("CN=Mobile " + number + ", O=MideVia Stand-in, C=TR", key.Public, DateTime.UtcNow.AddYears(2)));
+                    phones[number] = Tuple.Create(key.Private, Pki.Issue("CN=Mobile " + Regex.Replace(number, @"[,+=""\\<>;]", @"\$0") + ", O=MideVia Stand-in, C=TR", key.Public, DateTime.UtcNow.AddYears(2)));
                 }
                 return phones[number];
             }

@@ -328,20 +328,23 @@ namespace MideViaStandIn
         }
 
         /// <summary>CAdES extended formats: each signer gets a signature timestamp when it has none, the SignedData the CA chain and its CRL.</summary>
+        /// <summary>Brings the signer at signerInfoPath, or every top-level signer when it is empty, to the format of "options".</summary>
         private string Transform(Request r)
         {
             SignedData old = SignedData.GetInstance(ContentInfo.GetInstance(Asn1Object.FromByteArray(r.File("signature"))).Content);
-            List<SignerInfo> signers = new List<SignerInfo>();
-            foreach (SignerInfo signer in old.SignerInfos.Cast<Asn1Encodable>().Select(SignerInfo.GetInstance))
+            List<SignerInfo> signers = old.SignerInfos.Cast<Asn1Encodable>().Select(SignerInfo.GetInstance).ToList();
+            Func<SignerInfo, SignerInfo> extend = signer => Cms.Extend(signer, r.Options, old, r.File("externalContent"));
+            if (r.Get("signerInfoPath") == "")
             {
-                List<Asn1Encodable> unsigned = signer.UnsignedAttrs == null ? new List<Asn1Encodable>() : signer.UnsignedAttrs.Cast<Asn1Encodable>().ToList();
-                if (!unsigned.Any(a => Org.BouncyCastle.Asn1.Cms.Attribute.GetInstance(a).AttrType.Equals(CmsService.SignatureTimestamp)))
-                    unsigned.Add(Cms.SignatureTimestampAttribute(signer.Signature.GetOctets()));
-                signers.Add(CmsService.WithUnsigned(signer, unsigned));
+                signers = signers.Select(extend).ToList();
             }
-            byte[] cms = CmsService.Assemble(old.DigestAlgorithms.Cast<Asn1Encodable>(), old.EncapContentInfo,
-                old.Certificates.Cast<Asn1Encodable>().Concat(new[] { Pki.CaCertificate.CertificateStructure }),
-                (old.CRLs == null ? new Asn1Encodable[0] : old.CRLs.Cast<Asn1Encodable>()).Concat(new[] { Pki.Crl().CertificateList }), signers);
+            else
+            {
+                int[] path = CmsService.ParsePath(r.Get("signerInfoPath"));
+                signers[path[0]] = CmsService.AtPath(signers[path[0]], path, 1, extend);
+            }
+            byte[] cms = CmsService.Assemble(old.DigestAlgorithms.Cast<Asn1Encodable>(), old.EncapContentInfo, old.Certificates.Cast<Asn1Encodable>(),
+                old.CRLs == null ? new Asn1Encodable[0] : old.CRLs.Cast<Asn1Encodable>(), signers);
             return Ok(Tag("cms-signed-data", Convert.ToBase64String(cms)), Cms.Verify(cms, r.File("externalContent"), null).toXMLEncoded());
         }
     }

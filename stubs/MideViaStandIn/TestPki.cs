@@ -106,14 +106,14 @@ namespace MideViaStandIn
             return generator.Generate(new Asn1SignatureFactory("SHA256WithRSA", CaKey, random));
         }
 
-        /// <summary>An OCSP response signed by the CA for the certificate: good, or revoked when listed.</summary>
+        /// <summary>An OCSP response signed by the CA for the certificate: good, revoked when listed, or unknown when the CA did not issue it.</summary>
         public OcspResp Ocsp(X509Certificate certificate)
         {
             BasicOcspRespGenerator generator = new BasicOcspRespGenerator(new RespID(CaCertificate.SubjectDN));
             CertificateID id = new CertificateID(Org.BouncyCastle.Asn1.Oiw.OiwObjectIdentifiers.IdSha1.Id, CaCertificate, certificate.SerialNumber);
             DateTime date;
-            CertificateStatus status = IsRevoked(certificate.SerialNumber, out date)
-                ? new RevokedStatus(date, CrlReason.KeyCompromise) : CertificateStatus.Good;
+            CertificateStatus status = !IssuedByCa(certificate) ? new UnknownStatus()
+                : IsRevoked(certificate.SerialNumber, out date) ? new RevokedStatus(date, CrlReason.KeyCompromise) : CertificateStatus.Good;
             generator.AddResponse(id, status, DateTime.UtcNow, DateTime.UtcNow.AddDays(1), null);
             BasicOcspResp basic = generator.Generate(new Asn1SignatureFactory("SHA256WithRSA", CaKey, random), new[] { CaCertificate }, DateTime.UtcNow);
             return new OCSPRespGenerator().Generate(OcspRespStatus.Successful, basic);
@@ -155,14 +155,10 @@ namespace MideViaStandIn
             }
             result.setCertificateRevocationResult(revocation);
             result.setStatus(CertificateVerificationResult.CERT_VALID);
-            try
-            {
-                certificate.Verify(CaCertificate.GetPublicKey());
-            }
-            catch (Exception e)
+            if (!IssuedByCa(certificate))
             {
                 result.setStatus(CertificateVerificationResult.CERT_INVALID);
-                result.getErrors().Add(new VerificationError("cv-01", "Certificate does not chain to a trusted CA: " + e.Message));
+                result.getErrors().Add(new VerificationError("cv-01", "Certificate does not chain to a trusted CA"));
             }
             if (!certificate.IsValid(date))
             {
@@ -170,6 +166,19 @@ namespace MideViaStandIn
                 result.getErrors().Add(new VerificationError("cv-02", "Certificate is not within its validity at " + date.ToString("u")));
             }
             return result;
+        }
+
+        private bool IssuedByCa(X509Certificate certificate)
+        {
+            try
+            {
+                certificate.Verify(CaCertificate.GetPublicKey());
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         public static NetCertificate ToNet(X509Certificate certificate)
