@@ -62,6 +62,11 @@ namespace Security.Tests
             return control.Text + "\n" + string.Join("\n", control.Controls.Cast<Control>().Select(Texts));
         }
 
+        private static Button NextButton(Control view)
+        {
+            return view.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<Button>().Single(b => b.Text == "Devam Et");
+        }
+
         [Fact]
         public void MainWindow_HasTitleLogoAndOneProgressItemPerStep_AlsoAfterStartingOver()
         {
@@ -97,6 +102,14 @@ namespace Security.Tests
 
             Assert.True(view.Presenter.IsChecked);
             Assert.True(view.Presenter.IsPassed);
+            string shown = Texts(view);
+            foreach (SistemYazilimTestSoftware found in new SistemYazilimTestSoftware[] { new SafeNetAuthenticationClietnSoftware { IsValid = true }, new JavaSoftware { IsValid = true } })
+            {
+                Assert.Contains(found.Message, shown);
+                Assert.Contains(found.Detail, shown);
+            }
+            Assert.Same(view, form.Content);
+            NextButton(view).PerformClick();
             Assert.IsType<TokenAlgilamaView>(form.Content);
         }
 
@@ -116,6 +129,7 @@ namespace Security.Tests
             Assert.Contains(java.Detail, shown);
             Assert.Contains(java.URL.Text, shown);
             Assert.Same(view, form.Content);
+            Assert.False(NextButton(view).Visible);
         }
 
         [Fact]

@@ -32,7 +32,7 @@ namespace RalsaNex.Tester.Presenters
         }
 
         /// <summary>
-        /// Checks every required software; the token detection opens once all are found.
+        /// Checks every required software; once all are found, the view offers to go on.
         /// </summary>
         public void Check()
         {
@@ -42,14 +42,15 @@ namespace RalsaNex.Tester.Presenters
             view.IsPassed = IsPassed;
             view.IsChecked = IsChecked;
             view.Softwares = model.Softwares;
-            if (IsPassed)
-            {
-                main.ChangeContent(new TokenAlgilamaView(main, product));
-            }
-            else
-            {
-                ShowMessage("Gerekli yazılımlar eksik.");
-            }
+            ShowMessage(IsPassed ? "" : "Gerekli yazılımlar eksik.");
+        }
+
+        /// <summary>
+        /// Opens the token detection.
+        /// </summary>
+        public void Continue()
+        {
+            main.ChangeContent(new TokenAlgilamaView(main, product));
         }
 
         public void ShowMessage(string message)
