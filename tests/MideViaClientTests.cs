@@ -50,22 +50,15 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void QueryOcspAndCrl_GiveResponsesForTheCertificate_OcspUnknownForOneTheCaDidNotIssue()
+        public void QueryOcspAndCrl_GiveResponsesForTheCertificate_OcspUnknownForOneTheCaDidNotSign()
         {
             X509Certificate certificate = new X509CertificateParser().ReadCertificate(TokenCertificate);
             BasicOcspResp ocsp = (BasicOcspResp)new OcspResp(Convert.FromBase64String(client.queryOCSP(Convert.ToBase64String(TokenCertificate)).getOcspResponse())).GetResponseObject();
             Assert.Equal(certificate.SerialNumber, ocsp.Responses[0].GetCertID().SerialNumber);
             Assert.Null(ocsp.Responses[0].GetCertStatus());
-            Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair key = StandIn.Server.Pki.NewKeyPair();
-            X509V3CertificateGenerator generator = new X509V3CertificateGenerator();
-            generator.SetSerialNumber(certificate.SerialNumber);
-            generator.SetIssuerDN(certificate.IssuerDN);
-            generator.SetSubjectDN(certificate.SubjectDN);
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
-            generator.SetPublicKey(key.Public);
-            X509Certificate foreign = generator.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WithRSA", key.Private));
-            BasicOcspResp unknown = (BasicOcspResp)new OcspResp(Convert.FromBase64String(client.queryOCSP(Convert.ToBase64String(foreign.GetEncoded())).getOcspResponse())).GetResponseObject();
+            byte[] forged = (byte[])TokenCertificate.Clone();
+            forged[forged.Length - 1] ^= 1;
+            BasicOcspResp unknown = (BasicOcspResp)new OcspResp(Convert.FromBase64String(client.queryOCSP(Convert.ToBase64String(forged)).getOcspResponse())).GetResponseObject();
             Assert.IsType<UnknownStatus>(unknown.Responses[0].GetCertStatus());
 
             X509Crl crl = new X509CrlParser().ReadCrl(Convert.FromBase64String(client.queryCRL(Convert.ToBase64String(TokenCertificate), null).getCrlResponse()));

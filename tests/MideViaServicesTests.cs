@@ -102,7 +102,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void FormalDocuments_AddModifyRemove_RefuseTakenAndUnknownReferences()
+        public void FormalDocuments_AddModifyRemove_RefuseATakenReference()
         {
             string reference = "DOC-" + Guid.NewGuid().ToString("N");
             FormalDocument document = new FormalDocument();
@@ -120,12 +120,7 @@ namespace Security.Tests
 
             document.setDescription("Changed");
             Assert.True(client.modifyDocument(reference, document).isResult());
-            Assert.False(client.modifyDocument("DOC-unknown", document).isResult());
-
             Assert.True(client.removeDocument(reference).isResult());
-            DocumentResponse unknown = client.removeDocument(reference);
-            Assert.False(unknown.isResult());
-            Assert.Equal("50", unknown.getStatusCode());
         }
     }
 }

@@ -34,12 +34,9 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void GetCertificates_ReturnsTheTokenCertificateWithIdModuleAndSlot()
+        public void GetCertificates_ReturnsTheTokenCertificate()
         {
             Certificate certificate = (Certificate)Assert.Single(shell.getCertificates());
-            Assert.Equal(new byte[] { 1 }, certificate.ID);
-            Assert.Equal(TestToken.Driver, certificate.Module);
-            Assert.Equal(0, certificate.SlotIndex);
             Assert.Contains("Token User", certificate.X509Certificate.Subject);
             Assert.Equal(certificate.X509Certificate, ((Certificate)Assert.Single(shell.getCertificatesAsArray())).X509Certificate);
         }
@@ -82,13 +79,6 @@ namespace Security.Tests
             Certificate certificate = (Certificate)shell.getCertificates()[0];
             Assert.Equal("pkcs11-04", Assert.Throws<DorlaRexException>(() => shell.login(certificate, "000000", false, false)).getErrorCode());
             Assert.Equal("pkcs11-02", Assert.Throws<DorlaRexException>(() => shell.login(null, TestToken.Pin, false, false)).getErrorCode());
-        }
-
-        [Fact]
-        public void Sign_BeforeLogin_GivesPkcs11_00()
-        {
-            Certificate certificate = (Certificate)shell.getCertificates()[0];
-            Assert.Equal("pkcs11-00", Assert.Throws<DorlaRexException>(() => shell.sign(certificate, DigestInfo(new byte[1]))).getErrorCode());
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -62,9 +63,9 @@ namespace Security.Tests
             return control.Text + "\n" + string.Join("\n", control.Controls.Cast<Control>().Select(Texts));
         }
 
-        private static Button NextButton(Control view)
+        private static IEnumerable<Control> All(Control control)
         {
-            return view.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<Button>().Single(b => b.Text == "Devam Et");
+            return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
         }
 
         [Fact]
@@ -73,7 +74,7 @@ namespace Security.Tests
             Assert.Equal("RalsaNex Token Test Aracı", form.Title);
             Assert.NotNull(form.Logo);
             Main.Start();
-            Assert.Equal(MainPresenter.Steps.Length, form.ProgressItemCount);
+            Assert.Equal(MainPresenter.Steps.Length, All(form).OfType<ProgressBarItemView>().Count());
             Assert.IsType<TokenListView>(form.Content);
         }
 
@@ -109,7 +110,7 @@ namespace Security.Tests
                 Assert.Contains(found.Detail, shown);
             }
             Assert.Same(view, form.Content);
-            NextButton(view).PerformClick();
+            All(view).OfType<Button>().Single(b => b.Text == "Devam Et").PerformClick();
             Assert.IsType<TokenAlgilamaView>(form.Content);
         }
 
@@ -129,7 +130,7 @@ namespace Security.Tests
             Assert.Contains(java.Detail, shown);
             Assert.Contains(java.URL.Text, shown);
             Assert.Same(view, form.Content);
-            Assert.False(NextButton(view).Visible);
+            Assert.False(All(view).OfType<Button>().Single(b => b.Text == "Devam Et").Visible);
         }
 
         [Fact]
@@ -139,7 +140,7 @@ namespace Security.Tests
             Main.ChangeContent(failing);
             failing.Presenter.Detect();
             Assert.False(failing.Presenter.IsThereAToken);
-            Assert.Contains("notadriver.dll", failing.MessageLabel.Text);
+            Assert.Contains("notadriver.dll", Texts(failing));
             failing.Presenter.Detect();
             Assert.Same(failing, form.Content);
 
@@ -167,7 +168,7 @@ namespace Security.Tests
             Main.Shell.addModule(TestToken.Driver);
             OrnekImzalamaView view = new OrnekImzalamaView(Main, (DorlaRex.Pkcs11.Certificate)Main.Shell.getCertificates()[0]);
             Main.ChangeContent(view);
-            view.Pin = pin;
+            All(view).OfType<TextBox>().Single().Text = pin;
             view.Presenter.OrnekImzalamaBaslat();
             return view;
         }
@@ -186,9 +187,9 @@ namespace Security.Tests
         {
             OrnekImzalamaView view = SampleSigning("000000");
             Assert.Contains("✘ Karta giriş (PIN)", Texts(view));
-            Assert.Contains("pkcs11-04", view.MessageLabel.Text);
+            Assert.Contains("pkcs11-04", Texts(view));
 
-            view.Pin = TestToken.Pin;
+            All(view).OfType<TextBox>().Single().Text = TestToken.Pin;
             view.Presenter.OrnekImzalamaBaslat();
             Assert.DoesNotContain("✘", Texts(view));
         }

@@ -82,11 +82,6 @@ namespace MideViaStandIn
             }) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            listener.Stop();
-        }
-
         private void Handle(HttpListenerContext context)
         {
             string answer = null;

@@ -42,7 +42,6 @@ namespace Net.Sf.Pkcs11
 
     public enum UserType : ulong
     {
-        SO = CKU.CKU_SO,
         USER = CKU.CKU_USER
     }
 

@@ -22,9 +22,17 @@ namespace RalsaNex.Tester.Presenters
             this.product = product;
         }
 
-        public bool IsPassed { get; set; }
+        public bool IsPassed
+        {
+            get;
+            set;
+        }
 
-        public bool IsChecked { get; set; }
+        public bool IsChecked
+        {
+            get;
+            set;
+        }
 
         public void LoadSoftwares()
         {

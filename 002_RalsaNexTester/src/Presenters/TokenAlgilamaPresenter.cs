@@ -20,7 +20,11 @@ namespace RalsaNex.Tester.Presenters
             this.product = product;
         }
 
-        public bool IsThereAToken { get; set; }
+        public bool IsThereAToken
+        {
+            get;
+            set;
+        }
 
         /// <summary>
         /// Loads the product's driver and looks for a token with certificates; may be run again.

@@ -36,24 +36,43 @@ namespace RalsaNex.Tester.Views
 
         public IMainPresenter Presenter
         {
-            get { return presenter; }
+            get
+            {
+                return presenter;
+            }
         }
 
         public string Title
         {
-            get { return Text; }
-            set { Text = value; titleLabel.Text = value; }
+            get
+            {
+                return Text;
+            }
+            set
+            {
+                Text = value;
+                titleLabel.Text = value;
+            }
         }
 
         public Image Logo
         {
-            get { return logo.Image; }
-            set { logo.Image = value; }
+            get
+            {
+                return logo.Image;
+            }
+            set
+            {
+                logo.Image = value;
+            }
         }
 
         public UserControl Content
         {
-            get { return contentArea.Controls.Count == 0 ? null : (UserControl)contentArea.Controls[0]; }
+            get
+            {
+                return contentArea.Controls.Count == 0 ? null : (UserControl)contentArea.Controls[0];
+            }
             set
             {
                 contentArea.Controls.Clear();
@@ -69,11 +88,6 @@ namespace RalsaNex.Tester.Views
         public void ClearProgressBar()
         {
             progressBar.Controls.Clear();
-        }
-
-        public int ProgressItemCount
-        {
-            get { return progressBar.Controls.Count; }
         }
     }
 }

@@ -8,7 +8,9 @@ using RalsaNex.Tester.Views.Interfaces;
 
 namespace RalsaNex.Tester.Views
 {
-    /// <summary>Sample signing: the PIN, then one line per check.</summary>
+    /// <summary>
+    /// Sample signing: the PIN, then one line per check.
+    /// </summary>
     public class OrnekImzalamaView : StepView, IOrnekImzalamaView
     {
         private readonly TextBox pin = new TextBox { UseSystemPasswordChar = true, Width = 160 };
@@ -23,12 +25,18 @@ namespace RalsaNex.Tester.Views
             AddButton("İmzala", Presenter.OrnekImzalamaBaslat);
         }
 
-        public OrnekImzalamaPresenter Presenter { get; private set; }
+        public OrnekImzalamaPresenter Presenter
+        {
+            get;
+            private set;
+        }
 
         public string Pin
         {
-            get { return pin.Text; }
-            set { pin.Text = value; }
+            get
+            {
+                return pin.Text;
+            }
         }
 
         public List<IOrnekImzalamaTestItem> Results

@@ -3,7 +3,9 @@ using RalsaNex.Tester.Views.Interfaces;
 
 namespace RalsaNex.Tester.Views
 {
-    /// <summary>One step's name in the progress bar.</summary>
+    /// <summary>
+    /// One step's name in the progress bar.
+    /// </summary>
     public class ProgressBarItemView : Label, IProgressBarItemView
     {
         public ProgressBarItemView()
@@ -14,8 +16,14 @@ namespace RalsaNex.Tester.Views
 
         public string ProgressName
         {
-            get { return Text; }
-            set { Text = value; }
+            get
+            {
+                return Text;
+            }
+            set
+            {
+                Text = value;
+            }
         }
     }
 }

@@ -7,7 +7,9 @@ using RalsaNex.Tester.Views.Interfaces;
 
 namespace RalsaNex.Tester.Views
 {
-    /// <summary>Certificate choice; a single certificate is chosen at once.</summary>
+    /// <summary>
+    /// Certificate choice; a single certificate is chosen at once.
+    /// </summary>
     public class SertifikaSecimView : StepView, ISertifikaSecimView
     {
         private readonly ListBox list = new ListBox { Width = 600, Height = 200 };
@@ -22,7 +24,11 @@ namespace RalsaNex.Tester.Views
             HandleCreated += (sender, e) => BeginInvoke((MethodInvoker)(() => Presenter.IfThereIsOneCertificate()));
         }
 
-        public SertifikaSecimPresenter Presenter { get; private set; }
+        public SertifikaSecimPresenter Presenter
+        {
+            get;
+            private set;
+        }
 
         public List<CertificateDTO> Certificates
         {
@@ -33,6 +39,10 @@ namespace RalsaNex.Tester.Views
             }
         }
 
-        public Certificate SelectedCertificate { get; set; }
+        public Certificate SelectedCertificate
+        {
+            get;
+            set;
+        }
     }
 }

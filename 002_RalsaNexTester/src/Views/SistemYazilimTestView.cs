@@ -10,7 +10,9 @@ using RalsaNex.Utilities;
 
 namespace RalsaNex.Tester.Views
 {
-    /// <summary>System software check: a line per required software, with its download link when missing.</summary>
+    /// <summary>
+    /// System software check: a line per required software, with its download link when missing.
+    /// </summary>
     public class SistemYazilimTestView : StepView, ISistemYazilimTestView
     {
         private readonly Button next;
@@ -25,7 +27,11 @@ namespace RalsaNex.Tester.Views
             Presenter.LoadSoftwares();
         }
 
-        public SistemYazilimTestPresenter Presenter { get; private set; }
+        public SistemYazilimTestPresenter Presenter
+        {
+            get;
+            private set;
+        }
 
         /// <summary>
         /// Shows the button that goes on to the token detection when the check passed.
@@ -43,7 +49,11 @@ namespace RalsaNex.Tester.Views
             }
         }
 
-        public bool IsChecked { get; set; }
+        public bool IsChecked
+        {
+            get;
+            set;
+        }
 
         public ICollection<SistemYazilimTestSoftware> Softwares
         {

@@ -11,7 +11,7 @@ namespace RalsaNex.Tester.Views
     {
         protected readonly FlowLayoutPanel Body = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, AutoScroll = true, WrapContents = false };
         protected readonly FlowLayoutPanel Buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, FlowDirection = FlowDirection.RightToLeft };
-        public readonly Label MessageLabel = new Label { Dock = DockStyle.Bottom, Height = 40, ForeColor = Color.DarkRed };
+        protected readonly Label MessageLabel = new Label { Dock = DockStyle.Bottom, Height = 40, ForeColor = Color.DarkRed };
         protected readonly Label Heading = new Label { Dock = DockStyle.Top, Height = 30, Font = new Font(FontFamily.GenericSansSerif, 12, FontStyle.Bold) };
 
         public StepView(string heading)
@@ -26,7 +26,10 @@ namespace RalsaNex.Tester.Views
 
         public string Message
         {
-            set { MessageLabel.Text = value; }
+            set
+            {
+                MessageLabel.Text = value;
+            }
         }
 
         protected Button AddButton(string text, Action action)

@@ -4,7 +4,9 @@ using RalsaNex.Tester.Views.Interfaces;
 
 namespace RalsaNex.Tester.Views
 {
-    /// <summary>Token detection through the product's PKCS#11 driver; may be tried again.</summary>
+    /// <summary>
+    /// Token detection through the product's PKCS#11 driver; may be tried again.
+    /// </summary>
     public class TokenAlgilamaView : StepView, ITokenAlgilamaView
     {
         public TokenAlgilamaView(MainPresenter main, Product product) : base("Token algılama")
@@ -14,8 +16,16 @@ namespace RalsaNex.Tester.Views
             AddButton("Algıla", Presenter.Detect);
         }
 
-        public TokenAlgilamaPresenter Presenter { get; private set; }
+        public TokenAlgilamaPresenter Presenter
+        {
+            get;
+            private set;
+        }
 
-        public bool IsThereAToken { get; set; }
+        public bool IsThereAToken
+        {
+            get;
+            set;
+        }
     }
 }

@@ -6,7 +6,9 @@ using System.Windows.Forms;
 
 namespace RalsaNex.Tester.Views
 {
-    /// <summary>Token model choice: each product with its name and picture.</summary>
+    /// <summary>
+    /// Token model choice: each product with its name and picture.
+    /// </summary>
     public class TokenListView : StepView, ITokenListView
     {
         public TokenListView(MainPresenter main) : base("Token modelinizi seçiniz")
@@ -15,14 +17,28 @@ namespace RalsaNex.Tester.Views
             LoadProducts();
         }
 
-        public TokenListPresenter Presenter { get; private set; }
+        public TokenListPresenter Presenter
+        {
+            get;
+            private set;
+        }
 
-        public Product Product { get; set; }
+        public Product Product
+        {
+            get;
+            set;
+        }
 
         public string Title
         {
-            get { return Heading.Text; }
-            set { Heading.Text = value; }
+            get
+            {
+                return Heading.Text;
+            }
+            set
+            {
+                Heading.Text = value;
+            }
         }
 
         public void LoadProducts()

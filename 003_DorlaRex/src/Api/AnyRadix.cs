@@ -8,7 +8,7 @@ namespace DorlaRex.Api
     /// </summary>
     public class AnyRadix : IFormatProvider, ICustomFormatter
     {
-        private const string Digits = "0123456789abcdefghijklmnopqrstuvwxyz";
+        private const string DIGITS = "0123456789abcdefghijklmnopqrstuvwxyz";
 
         public object GetFormat(Type formatType)
         {
@@ -17,22 +17,13 @@ namespace DorlaRex.Api
 
         public string Format(string format, object arg, IFormatProvider formatProvider)
         {
-            if (format == null || !format.StartsWith("Ra") || !(arg is long))
-            {
-                IFormattable formattable = arg as IFormattable;
-                return formattable != null ? formattable.ToString(format, null) : Convert.ToString(arg);
-            }
             int radix = int.Parse(format.Substring(2));
-            if (radix < 2 || radix > Digits.Length)
-            {
-                throw new FormatException("Radix must be between 2 and " + Digits.Length + ": " + format);
-            }
             long value = (long)arg;
             ulong magnitude = value < 0 ? (ulong)(-(value + 1)) + 1 : (ulong)value;
             StringBuilder sb = new StringBuilder();
             do
             {
-                sb.Insert(0, Digits[(int)(magnitude % (ulong)radix)]);
+                sb.Insert(0, DIGITS[(int)(magnitude % (ulong)radix)]);
                 magnitude /= (ulong)radix;
             } while (magnitude > 0);
             if (value < 0)

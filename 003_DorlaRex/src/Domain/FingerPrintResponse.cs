@@ -9,7 +9,6 @@ namespace DorlaRex.Domain
         private bool result;
         private String statusCode;
         private String statusMessage;
-        private String fingerPrint;
         private String dataToSign;
 
         public FingerPrintResponse()
@@ -47,14 +46,11 @@ namespace DorlaRex.Domain
             this.statusMessage = statusMessage;
         }
 
-        public String getFingerPrint()
-        {
-            return fingerPrint;
-        }
-
+        /// <summary>
+        /// The client hands on the answer's fingerprint; nothing reads it, so it is not kept.
+        /// </summary>
         public void setFingerPrint(String fingerPrint)
         {
-            this.fingerPrint = fingerPrint;
         }
 
         public String getDataToSign()

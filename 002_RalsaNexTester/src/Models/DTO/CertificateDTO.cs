@@ -20,12 +20,41 @@ namespace RalsaNex.Tester.Models.DTO
             Serial = x509.SerialNumber;
         }
 
-        public Certificate Certificate { get; private set; }
-        public string Owner { get; private set; }
-        public string Issuer { get; private set; }
-        public DateTime ValidFrom { get; private set; }
-        public DateTime ValidTo { get; private set; }
-        public string Serial { get; private set; }
+        public Certificate Certificate
+        {
+            get;
+            private set;
+        }
+
+        public string Owner
+        {
+            get;
+            private set;
+        }
+
+        public string Issuer
+        {
+            get;
+            private set;
+        }
+
+        public DateTime ValidFrom
+        {
+            get;
+            private set;
+        }
+
+        public DateTime ValidTo
+        {
+            get;
+            private set;
+        }
+
+        public string Serial
+        {
+            get;
+            private set;
+        }
 
         public override string ToString()
         {

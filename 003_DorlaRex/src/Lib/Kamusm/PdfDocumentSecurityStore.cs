@@ -13,9 +13,20 @@ namespace DorlaRex.Lib.Kamusm
         private readonly List<byte[]> ocspResponses = new List<byte[]>();
         private readonly List<byte[]> crls = new List<byte[]>();
 
-        public IList<byte[]> Certificates { get { return certificates; } }
-        public IList<byte[]> OcspResponses { get { return ocspResponses; } }
-        public IList<byte[]> Crls { get { return crls; } }
+        public IList<byte[]> getCertificates()
+        {
+            return certificates;
+        }
+
+        public IList<byte[]> getOcspResponses()
+        {
+            return ocspResponses;
+        }
+
+        public IList<byte[]> getCrls()
+        {
+            return crls;
+        }
 
         /// <summary>Returns the key of the certificate: its index in the store.</summary>
         public int registerCertificate(byte[] certificate)

@@ -11,7 +11,7 @@ namespace DorlaRex.Lib.Kamusm
     /// </summary>
     public static class PdfExtensions
     {
-        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        private const BindingFlags PRIVATE = BindingFlags.NonPublic | BindingFlags.Instance;
 
         /// <summary>
         /// The prepared file that PreClose leaves in the appearance's in-memory buffer when
@@ -19,8 +19,8 @@ namespace DorlaRex.Lib.Kamusm
         /// </summary>
         public static byte[] GetSignedPdfBytes(this PdfSignatureAppearance appearance)
         {
-            byte[] buffer = (byte[])typeof(PdfSignatureAppearance).GetField("_bout", Private).GetValue(appearance);
-            int length = (int)typeof(PdfSignatureAppearance).GetField("_boutLen", Private).GetValue(appearance);
+            byte[] buffer = (byte[])typeof(PdfSignatureAppearance).GetField("_bout", PRIVATE).GetValue(appearance);
+            int length = (int)typeof(PdfSignatureAppearance).GetField("_boutLen", PRIVATE).GetValue(appearance);
             byte[] bytes = new byte[length];
             Array.Copy(buffer, bytes, length);
             return bytes;
@@ -33,7 +33,7 @@ namespace DorlaRex.Lib.Kamusm
         public static Hashtable GetExclusionLocations(this PdfSignatureAppearance appearance)
         {
             IDictionary<PdfName, PdfLiteral> locations = (IDictionary<PdfName, PdfLiteral>)typeof(PdfSignatureAppearance)
-                .GetField("_exclusionLocations", Private).GetValue(appearance);
+                .GetField("_exclusionLocations", PRIVATE).GetValue(appearance);
             Hashtable table = new Hashtable();
             if (locations != null)
             {
@@ -53,13 +53,13 @@ namespace DorlaRex.Lib.Kamusm
         {
             PdfWriter writer = stamper.Writer;
             PdfDictionary dssDictionary = new PdfDictionary();
-            dssDictionary.Put(new PdfName("Certs"), toStreamArray(writer, dss.Certificates));
-            dssDictionary.Put(new PdfName("OCSPs"), toStreamArray(writer, dss.OcspResponses));
-            dssDictionary.Put(new PdfName("CRLs"), toStreamArray(writer, dss.Crls));
+            dssDictionary.Put(new PdfName("Certs"), toStreamArray(writer, dss.getCertificates()));
+            dssDictionary.Put(new PdfName("OCSPs"), toStreamArray(writer, dss.getOcspResponses()));
+            dssDictionary.Put(new PdfName("CRLs"), toStreamArray(writer, dss.getCrls()));
 
             PdfDictionary catalog = stamper.Reader.Catalog;
             catalog.Put(new PdfName("DSS"), writer.AddToBody(dssDictionary).IndirectReference);
-            writer.GetType().GetMethod("MarkUsed", Private, null, new[] { typeof(PdfObject) }, null)
+            writer.GetType().GetMethod("MarkUsed", PRIVATE, null, new[] { typeof(PdfObject) }, null)
                 .Invoke(writer, new object[] { catalog });
         }
 
