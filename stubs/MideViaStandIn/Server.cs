@@ -322,7 +322,6 @@ namespace MideViaStandIn
             return Ok(Tag("cms-signed-data", Convert.ToBase64String(cms)));
         }
 
-        /// <summary>CAdES extended formats: each signer gets a signature timestamp when it has none, the SignedData the CA chain and its CRL.</summary>
         /// <summary>Brings the signer at signerInfoPath, or every top-level signer when it is empty, to the format of "options".</summary>
         private string Transform(Request r)
         {
