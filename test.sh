@@ -5,7 +5,8 @@ cd "$(dirname "$0")"
 dotnet build Security.slnx -nologo -v q
 runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 set +e
-mono "$runner" tests/bin/Debug/net48/Security.Tests.dll -parallel none "$@" | tee /tmp/xunit-$$.log
+# A zone off UTC (CI runs in UTC), so that local and UTC dates are told apart.
+TZ=Europe/Istanbul mono "$runner" tests/bin/Debug/net48/Security.Tests.dll -parallel none "$@" | tee /tmp/xunit-$$.log
 status=${PIPESTATUS[0]}
 set -e
 summary=$(grep -E 'Total: [0-9]+' /tmp/xunit-$$.log | tail -1)

@@ -52,6 +52,9 @@ namespace Security.Tests
             SignatureVerificationResult verified = client.verifySignature(Convert.ToBase64String(cms), "");
             Assert.Equal(SignatureVerificationResult.VALID, verified.getStatus());
             Assert.Equal(Content, verified.getContent());
+            Org.BouncyCastle.Asn1.Cms.Attribute signingTime = new CmsSignedData(cms).GetSignerInfos().GetSigners().First().SignedAttributes[Org.BouncyCastle.Asn1.Cms.CmsAttributes.SigningTime];
+            Assert.Equal(Org.BouncyCastle.Asn1.Cms.Time.GetInstance(signingTime.AttrValues[0]).ToDateTime(), ((SignerStatus)verified.getSigners()[0]).getSigningTime().ToUniversalTime());
+            Assert.Equal(verified.toXMLEncoded(), new SignatureVerificationResult(verified.toXMLEncoded()).toXMLEncoded());
             Assert.Contains("content to sign" + Environment.NewLine, verified.debug("en"), StringComparison.Ordinal);
             Assert.Equal("2021-03-05 15:30", VerificationError.getLocalizedDate(new DateTime(2021, 3, 5, 15, 30, 0), "en"));
 

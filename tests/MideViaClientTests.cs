@@ -47,6 +47,7 @@ namespace Security.Tests
             CertificateVerificationResult result = client.verifyCertificate(Convert.ToBase64String(revoked.GetEncoded()), DateTime.Now);
             Assert.Equal(CertificateRevocationResult.REV_REVOKED, result.getCertificateRevocationResult().getStatus());
             Assert.Equal(CertificateVerificationResult.CERT_INVALID, result.getStatus());
+            Assert.Equal(result.toXMLEncoded(), new CertificateVerificationResult(result.toXMLEncoded()).toXMLEncoded());
         }
 
         [Fact]

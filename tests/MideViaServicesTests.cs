@@ -104,7 +104,7 @@ namespace Security.Tests
         [Fact]
         public void FormalDocuments_AddModifyRemove_RefuseATakenReference()
         {
-            string reference = "DOC-" + Guid.NewGuid().ToString("N");
+            string reference = "Ar-Ge & Satış/" + Guid.NewGuid().ToString("N");
             FormalDocument document = new FormalDocument();
             document.setDocumentReference(reference);
             document.setDescription("A formal letter");

@@ -1793,9 +1793,7 @@ namespace DorlaRex.Api {
             checkLogin();
             Exception e = null;
             try {
-                // The reference is appended without escaping, so '&', '=' or '+' inside it would
-                // change the parameters.
-                string paramStr = "documentReference=" + documentReference;
+                string paramStr = "documentReference=" + EscapeDataString(documentReference);
                 string resultStr = getResultStr(makeRequest(getURL("/exchangeapi/removeDocument.htm"), paramStr));
 
                 DocumentResponse documentResponse = new DocumentResponse();

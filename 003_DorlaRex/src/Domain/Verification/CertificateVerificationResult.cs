@@ -42,12 +42,10 @@ namespace DorlaRex.Domain.Verification
             SimpleXmlParser p1 = new SimpleXmlParser(xmlEncoded);
             status = Convert.ToInt32(p1.getTagContent("status", false));
             certificate = toX509Certificate(p1.getTagContent("certificate", false));
-            // The stored value is milliseconds since 1970-01-01, so it is multiplied by 10000 to
-            // get ticks, and the local UTC offset is then added. For example, 1000 gives
-            // 1970-01-01 00:00:01 plus the offset. toXMLEncoded writes the date without taking the
-            // offset off, so each save and load moves the value by the offset unless that offset
-            // is zero.
-            verificationDate = new DateTime(Convert.ToInt64(p1.getTagContent("verification-date", false)) * 10000 + new DateTime(1970, 1, 1).Ticks + (DateTime.Now.Ticks - DateTime.UtcNow.Ticks));
+            // The stored value is milliseconds since 1970-01-01 UTC, so it is multiplied by 10000
+            // to get ticks and turned into local time. For example, 1000 gives 1970-01-01 00:00:01
+            // UTC.
+            verificationDate = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(p1.getTagContent("verification-date", false)) * 10000)).ToLocalTime();
             // The inner tags are searched only inside the ca-certificates block. Otherwise the
             // outer certificate tag would be read as a CA certificate.
             SimpleXmlParser p2 = new SimpleXmlParser(p1.getTagContent("ca-certificates", true));
@@ -272,9 +270,8 @@ namespace DorlaRex.Domain.Verification
             // stored value and means a null revocation result does not throw.
             dos.WriteLine(prefix + "\t<status>" + status + "</status>");
             dos.WriteLine(prefix + "\t<certificate>" + getCertEncoded(certificate) + "</certificate>");
-            // The date is written as milliseconds since 1970, counted from the DateTime value as
-            // it stands, with no time zone change.
-            dos.WriteLine(prefix + "\t<verification-date>" + ((verificationDate.Ticks - new DateTime(1970, 1, 1).Ticks) / 10000) + "</verification-date>");
+            // The date is written as milliseconds since 1970-01-01 UTC.
+            dos.WriteLine(prefix + "\t<verification-date>" + ((verificationDate.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / 10000) + "</verification-date>");
             dos.WriteLine(prefix + "\t<ca-certificates>");
             foreach (X509Certificate caCert in getCaCertificates())
             {

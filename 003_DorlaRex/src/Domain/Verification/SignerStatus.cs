@@ -86,11 +86,11 @@ namespace DorlaRex.Domain.Verification
 				signaturePolicyIdentifier.setSpUserNotice(idSigPolSpUserNotice);
 			}
 
-			// Dates are stored as milliseconds since 1970-01-01, with 0 standing for
-			// DateTime.MinValue. The local-minus-UTC offset is added on reading, so 3600000 with a
-			// +1h offset becomes 1970-01-01 02:00.
+			// Dates are stored as milliseconds since 1970-01-01 UTC, with 0 standing for
+			// DateTime.MinValue. They are read as local time, so 3600000 with a +1h offset becomes
+			// 1970-01-01 02:00.
 			if(timeTicks==0)signingTime=DateTime.MinValue;
-			else signingTime=new DateTime(timeTicks*10000+(new DateTime(1970,1,1)).Ticks + (DateTime.Now.Ticks-DateTime.UtcNow.Ticks));
+			else signingTime=(new DateTime(1970,1,1)+new TimeSpan(timeTicks*10000)).ToLocalTime();
 			messageDigest=parser.getTagContent("message-digest",false);
 			contentType=parser.getTagContent("content-type",false);
 			digestAlgorithm=parser.getTagContent("digest-algorithm",false);
@@ -99,15 +99,15 @@ namespace DorlaRex.Domain.Verification
 			// Same millisecond encoding and zero rule as the signing time.
 			timeTicks=Convert.ToInt64(parser.getTagContent("timestamp-date",false));
 			if(timeTicks==0)timeStampDate=DateTime.MinValue;
-			else timeStampDate=new DateTime(timeTicks*10000+(new DateTime(1970,1,1)).Ticks + (DateTime.Now.Ticks-DateTime.UtcNow.Ticks));
+			else timeStampDate=(new DateTime(1970,1,1)+new TimeSpan(timeTicks*10000)).ToLocalTime();
 			// Same millisecond encoding and zero rule as the signing time.
 			timeTicks=Convert.ToInt64(parser.getTagContent("validationdata-timestamp-date",false));
 			if(timeTicks==0)validationDataTimeStampDate=DateTime.MinValue;
-			else validationDataTimeStampDate=new DateTime(timeTicks*10000+(new DateTime(1970,1,1)).Ticks + (DateTime.Now.Ticks-DateTime.UtcNow.Ticks));
+			else validationDataTimeStampDate=(new DateTime(1970,1,1)+new TimeSpan(timeTicks*10000)).ToLocalTime();
 			// Same millisecond encoding and zero rule as the signing time.
 			timeTicks=Convert.ToInt64(parser.getTagContent("archive-timestamp-date",false));
 			if(timeTicks==0)archiveTimeStampDate=DateTime.MinValue;
-			else archiveTimeStampDate=new DateTime(timeTicks*10000+(new DateTime(1970,1,1)).Ticks + (DateTime.Now.Ticks-DateTime.UtcNow.Ticks));
+			else archiveTimeStampDate=(new DateTime(1970,1,1)+new TimeSpan(timeTicks*10000)).ToLocalTime();
 			string tmpCertVerResult=parser.getTagContent("certificate-verification-result",true);
 			// An empty certificate result leaves signerCertificateVerificationResult null.
 			// getStatus then fails for a VALID status, because it reads that result.
@@ -603,7 +603,7 @@ namespace DorlaRex.Domain.Verification
 		}
 		/// <summary>
 		/// prefix is put in front of each line for indentation. Dates are written as milliseconds
-		/// since 1970, with no UTC offset taken out.
+		/// since 1970-01-01 UTC.
 		/// </summary>
 		public string toXMLEncoded(string prefix)
 		{
@@ -619,7 +619,7 @@ namespace DorlaRex.Domain.Verification
 			sw.Write(prefix+"	"+"<signing-time>");
 			// MinValue is written as 0, because the reader maps 0 back to MinValue.
 			if(signingTime!=DateTime.MinValue)
-                sw.Write((signingTime.Ticks-(new DateTime(1970,1,1)).Ticks)/10000);
+                sw.Write((signingTime.ToUniversalTime().Ticks-(new DateTime(1970,1,1)).Ticks)/10000);
 			else
 				sw.Write("0");
 			// This tag is written without a newline, so the policy OID tag follows on the same
@@ -643,9 +643,9 @@ namespace DorlaRex.Domain.Verification
 			sw.WriteLine(prefix+"	"+"<digest-algorithm>"+digestAlgorithm+"</digest-algorithm>");
 			sw.WriteLine(prefix+"	"+"<signature-algorithm>"+signatureAlgorithm+"</signature-algorithm>");
 			sw.WriteLine(prefix+"	"+"<signature>"+signature+"</signature>");
-			sw.WriteLine(prefix+"	"+"<timestamp-date>"+((timeStampDate==DateTime.MinValue) ? 0 : (timeStampDate.Ticks-(new DateTime(1970,1,1)).Ticks)/10000) +"</timestamp-date>");
-			sw.WriteLine(prefix+"	"+"<validationdata-timestamp-date>"+((validationDataTimeStampDate==DateTime.MinValue) ? 0 : (validationDataTimeStampDate.Ticks-(new DateTime(1970,1,1)).Ticks)/10000) +"</validationdata-timestamp-date>");
-			sw.WriteLine(prefix+"	"+"<archive-timestamp-date>"+((archiveTimeStampDate==DateTime.MinValue) ? 0 : (archiveTimeStampDate.Ticks-(new DateTime(1970,1,1)).Ticks)/10000) +"</archive-timestamp-date>");
+			sw.WriteLine(prefix+"	"+"<timestamp-date>"+((timeStampDate==DateTime.MinValue) ? 0 : (timeStampDate.ToUniversalTime().Ticks-(new DateTime(1970,1,1)).Ticks)/10000) +"</timestamp-date>");
+			sw.WriteLine(prefix+"	"+"<validationdata-timestamp-date>"+((validationDataTimeStampDate==DateTime.MinValue) ? 0 : (validationDataTimeStampDate.ToUniversalTime().Ticks-(new DateTime(1970,1,1)).Ticks)/10000) +"</validationdata-timestamp-date>");
+			sw.WriteLine(prefix+"	"+"<archive-timestamp-date>"+((archiveTimeStampDate==DateTime.MinValue) ? 0 : (archiveTimeStampDate.ToUniversalTime().Ticks-(new DateTime(1970,1,1)).Ticks)/10000) +"</archive-timestamp-date>");
 			builder=new CertificateVerificationResult();
 			sw.WriteLine(prefix+"	"+"<signer-certificate>"+builder.getCertEncoded(signerCertificate)+"</signer-certificate>");
 			if(signerCertificateVerificationResult!=null)
