@@ -55,12 +55,23 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void AddMobileCertificate_ThenGetMobileCertificate_GivesItBack()
+        public void AddMobileCertificate_ThenGetMobileCertificate_GivesItBack_ARefusedOneThrows()
         {
             string certificate = client.queryMobileSignCertificate(Phone, "Operator").getMobileSignCertificate().getCertificate();
             Assert.Null(client.getMobileSignCertificate("05550000099"));
             client.addMobileSignCertificate("05550000002", certificate, 0);
             Assert.Equal(certificate, client.getMobileSignCertificate("05550000002").getCertificate());
+
+            Assert.Equal("22", Assert.Throws<DorlaRexException>(() => client.addMobileSignCertificate("05550000003", "bm90IGEgY2VydGlmaWNhdGU=", 0)).getErrorCode());
+            Assert.Null(client.getMobileSignCertificate("05550000003"));
+
+            // An organization name with a comma in it.
+            string withComma = Convert.ToBase64String(StandIn.Server.Pki.Issue("CN=Ayşe Yılmaz, O=Ar-Ge\\, Satış, C=TR", StandIn.Server.Pki.NewKeyPair().Public, DateTime.UtcNow.AddYears(1)).GetEncoded());
+            client.addMobileSignCertificate("05550000004", withComma, 0);
+            MobileSignCertificate registered = client.getMobileSignCertificate("05550000004");
+            registered.parseCertificate(registered.getCertificate());
+            Assert.Equal("Ayşe Yılmaz", registered.getFullName());
+            Assert.Contains("Ar-Ge, Satış", registered.getOrganization());
         }
 
         [Fact]
@@ -72,6 +83,7 @@ namespace Security.Tests
             client.archiveSignature(new FileInfo(file), "meta", "R&D/2026/a.p7s");
             Assert.Equal(data, DorlaRex.Pdf.PdfSigner.streamToByteArray(client.retrieveArchivedSignature("R&D/2026/a.p7s")));
             Assert.Null(client.retrieveArchivedSignature("archive/none.p7s"));
+            Assert.Equal("api-00", Assert.Throws<DorlaRexException>(() => client.archiveSignature(new FileInfo(file + ".missing"), "meta", "R&D/2026/b.p7s")).getErrorCode());
         }
 
         private static string PdfText(byte[] pdf)

@@ -58,7 +58,7 @@ namespace MideViaStandIn
                 "<supported-algorithms>\n" + string.Concat(MobileAlgorithms.Select(a => Tag("supported-algorithm", a))) + "</supported-algorithms>\n");
         }
 
-        /// <summary>The certificate registered for the phone; the client takes any status-code as failure.</summary>
+        /// <summary>The certificate registered for the phone.</summary>
         private string GetMobileCertificate(Request r)
         {
             string certificate;
@@ -67,13 +67,14 @@ namespace MideViaStandIn
                 if (!mobileCertificates.TryGetValue(r.Get("phoneNumber"), out certificate))
                     return Fail("21", "No certificate is registered for this phone");
             }
-            return Tag("subject", new X509CertificateParser().ReadCertificate(System.Convert.FromBase64String(certificate)).SubjectDN.ToString())
-                + Tag("certificate-base64", certificate);
+            return Ok(Tag("subject", new X509CertificateParser().ReadCertificate(System.Convert.FromBase64String(certificate)).SubjectDN.ToString()),
+                Tag("certificate-base64", certificate));
         }
 
         private string AddMobileCertificate(Request r)
         {
-            Certificate(r);
+            if (Certificate(r) == null)
+                return Fail("22", "Not a certificate");
             lock (mobileCertificates) mobileCertificates[r.Get("phoneNumber")] = r.Get("certificate");
             return Ok(Tag("certificate", r.Get("certificate")));
         }

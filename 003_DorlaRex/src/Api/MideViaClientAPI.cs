@@ -844,13 +844,15 @@ namespace DorlaRex.Api {
                     throw new DorlaRexException(statusCode, statusMessage, null);
                 }
                 // Base64 decoding happens only after result is checked, so a failed transform
-                // never writes to transformedSignature. Any exception here, not just I/O, is
+                // never writes to transformedSignature. Any other exception, not just I/O, is
                 // reported as "api-00".
                 byte[] buffer = Convert.FromBase64String(cmsSignedData);
                 transformedSignature.Write(buffer, 0, buffer.Length);
                 transformedSignature.Close();
 
                 return new SignatureVerificationResult(signatureVerificationResultStr);
+            } catch (DorlaRexException ex) {
+                throw ex;
             } catch (Exception ex) {
                 throw new DorlaRexException("api-00", "I/O Error connecting to MideVia Server", ex);
             }
@@ -1228,9 +1230,8 @@ namespace DorlaRex.Api {
                 statusCode = subStrBetween(resultStr, "<status-code>", "</status-code>");
                 statusMessage = subStrBetween(resultStr, "<status-message>", "</status-message>");
 
-                // Any response that contains a status-code tag, including "0", makes this method
-                // return null. A certificate is returned only when that tag is absent.
-                if (statusCode != null) {
+                // A status-code other than "0" makes this method return null.
+                if (statusCode != null && !statusCode.Equals("0")) {
                     if (debugMode)
                         Console.WriteLine("Mobil imza sertifikası alınamadı durum: " + statusCode + " - " + statusMessage);
                     return null;
@@ -1365,13 +1366,16 @@ namespace DorlaRex.Api {
         }
 
         public MobileSignCertificate queryMobileSignCertificateRef(string phoneNumber, string operatorStr) {
-            // Dereferences the result directly, so any failure inside queryMobileSignCertificate
-            // surfaces here as a NullReferenceException.
-            return this.queryMobileSignCertificate(phoneNumber, operatorStr).getMobileSignCertificate();
+            return this.queryMobileSignCertificateRef(phoneNumber, operatorStr, null);
         }
 
         public MobileSignCertificate queryMobileSignCertificateRef(string phoneNumber, string operatorStr, EndUserInfo endUserInfo) {
-            return this.queryMobileSignCertificate(phoneNumber, operatorStr, endUserInfo).getMobileSignCertificate();
+            // queryMobileSignCertificate answers null on any failure.
+            QueryCertificateResponse response = this.queryMobileSignCertificate(phoneNumber, operatorStr, endUserInfo);
+            if (response == null) {
+                throw new DorlaRexException("100", "MideVia server erişim hatası.", null);
+            }
+            return response.getMobileSignCertificate();
         }
 
         public void addMobileSignCertificate(String phoneNumber, string certificate, int options) {
@@ -1397,8 +1401,14 @@ namespace DorlaRex.Api {
                 string statusCode = subStrBetween(resultStr, "<status-code>", "</status-code>");
                 string statusMessage = subStrBetween(resultStr, "<status-message>", "</status-message>");
                 string responseCertificate = subStrBetween(resultStr, "<certificate>", "</certificate>");
+                if (!"0".Equals(statusCode)) {
+                    throw new DorlaRexException(statusCode, statusMessage, null);
+                }
+            } catch (DorlaRexException ex) {
+                throw ex;
             } catch (Exception ex) {
                 writeExceptionOnDebugMode(ex);
+                throw new DorlaRexException("100", "MideVia server erişim hatası.", null);
             }
         }
 
@@ -1412,9 +1422,7 @@ namespace DorlaRex.Api {
                 ClientHttpRequest post = new ClientHttpRequest(getURL("/adminapi/archiveSignature.htm"));
                 post.setProxy(webProxy);
                 post.setCookie(this.cookie);
-                // Network errors are only written to the console in debug mode. Server status
-                // values are read but not returned, so a failed archive is not reported to the
-                // caller.
+                // A status other than "0" and an I/O error are thrown as DorlaRexException.
                 post.setParameter("file0", signatureFile);
                 post.setParameter("path", path);
                 post.setParameter("metaData", metaData);
@@ -1425,6 +1433,8 @@ namespace DorlaRex.Api {
                 }
 
                 StringTokenizer tokenizer = new StringTokenizer(resultStr, "<>");
+                string statusCode = null;
+                string statusMessage = null;
 
                 while (tokenizer.hasMoreTokens()) {
                     string str = tokenizer.nextToken();
@@ -1432,14 +1442,17 @@ namespace DorlaRex.Api {
                         string r = tokenizer.nextToken();
                     }
                     if (str.StartsWith("status-code")) {
-                        string r = tokenizer.nextToken();
+                        statusCode = tokenizer.nextToken();
                     }
                     if (str.StartsWith("status-message")) {
-                        string r = tokenizer.nextToken();
+                        statusMessage = tokenizer.nextToken();
                     }
                 }
+                if (!"0".Equals(statusCode)) {
+                    throw new DorlaRexException(statusCode, statusMessage, null);
+                }
             } catch (IOException ex) {
-                writeExceptionOnDebugMode(ex);
+                throw new DorlaRexException("api-00", "I/O Error connecting to MideVia Server", ex);
             }
         }
 

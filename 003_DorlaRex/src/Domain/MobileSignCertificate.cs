@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1;
@@ -62,9 +63,8 @@ namespace DorlaRex.Domain
             validFrom = DateTime.Parse(x509.GetEffectiveDateString());
             validTo = DateTime.Parse(x509.GetExpirationDateString());
 
-            // A plain comma split breaks values that contain commas; a part without "=" makes
-            // subFields[1] throw.
-            String[] subjectNameArr = subject.Split(new char[]{','});
+            // Commas inside a quoted value, such as O="Ar-Ge, Satış", do not split it.
+            String[] subjectNameArr = Regex.Split(subject, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
         foreach (String str in subjectNameArr) {
             String[] subFields = str.Split(new char[]{'='});
             if(subFields[0].Trim().Equals("CN"))
