@@ -38,6 +38,10 @@ namespace Security.Tests
             Assert.Equal("old city", filled.AcroFields.GetField("city"));
             Assert.Equal(PdfFormField.FF_READ_ONLY, Flags(filled, "city") & PdfFormField.FF_READ_ONLY);
 
+            Hashtable onlyLocked = new Hashtable { { "city", PdfFiller.FLATTEN_FIELD_SET_READONLY } };
+            byte[] locked = Run((i, o) => PdfFiller.fillPdf(i, o, onlyLocked, true, false), PdfTests.MakePdf());
+            Assert.Equal(new[] { "city", "name" }, PdfFiller.enumerateFormFields(In(locked)).Cast<string>().OrderBy(f => f));
+
             Hashtable flatten = new Hashtable { { "name", "Bob" }, { "city", PdfFiller.FLATTEN_FIELD_ORIG_VALUE } };
             byte[] flat = Run((i, o) => PdfFiller.fillPdf(i, o, flatten, true, false, "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", null), PdfTests.MakePdf());
             Assert.Empty(PdfFiller.enumerateFormFields(In(flat)));
@@ -49,8 +53,10 @@ namespace Security.Tests
         {
             byte[] data = Encoding.UTF8.GetBytes("attached data");
             byte[] pdf = Run((i, o) => PdfFiller.attachFile(i, o, data, "note.txt", "a note"), PdfTests.MakePdf());
+            pdf = Run((i, o) => PdfFiller.attachFile(i, o, data, "Şubat raporu.txt", "a report"), pdf);
             Hashtable attachments = PdfFiller.getAttachments(In(pdf));
             Assert.Equal(data, (byte[])attachments["note.txt"]);
+            Assert.Equal(data, (byte[])attachments["Şubat raporu.txt"]);
         }
 
         [Fact]

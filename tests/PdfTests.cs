@@ -172,6 +172,8 @@ namespace Security.Tests
             PdfVerificationResult dss = verifier.verify(ltv, MideViaClientAPI.DIGEST_SHA2, false);
             Assert.Equal(2, dss.getSignatureFieldNames().Count);
             Assert.All(dss.getSignatureVerificationResults().Cast<SignatureVerificationResult>(), r => Assert.Equal(SignatureVerificationResult.VALID, r.getStatus()));
+            PdfVerificationResult reread = new PdfVerificationResult("<signature-verification-results>" + dss.toXMLEncoded("") + "</signature-verification-results>");
+            Assert.Equal(dss.getSignatureFieldNames().Cast<string>().OrderBy(n => n), reread.getSignatureFieldNames().Cast<string>().OrderBy(n => n));
         }
 
         [Fact]

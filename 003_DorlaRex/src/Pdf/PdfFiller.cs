@@ -54,12 +54,6 @@ namespace DorlaRex.Pdf
                     // Append mode writes an incremental update; this is what keeps earlier
                     // signatures valid.
                     PdfStamper stamper = new PdfStamper(reader, outputPdf, '\0', append);
-                    if (flatten)
-                    {
-                        // Turns on flattening, but only the fields passed to PartialFormFlattening
-                        // below are flattened; the others stay live.
-                        stamper.FormFlattening = true;
-                    }
 
                     AcroFields form = stamper.AcroFields;
 
@@ -94,6 +88,10 @@ namespace DorlaRex.Pdf
                             }
                             if (flatten)
                             {
+                                // Only the fields passed to PartialFormFlattening are flattened;
+                                // the others stay live. Flattening is turned on with the first
+                                // of them, since with none the stamper would flatten every field.
+                                stamper.FormFlattening = true;
                                 stamper.PartialFormFlattening(s);
                             }
                             else
@@ -126,9 +124,12 @@ namespace DorlaRex.Pdf
             {
                 PdfReader reader = new PdfReader(inputPdf);
                 PdfStamper stamper = new PdfStamper(reader, outputPdf, '\0');
-                // Fourth argument is the name shown for the attachment; the description becomes
-                // the annotation text. Empty path, bytes come from fileBytes.
-                stamper.AddFileAttachment(fileDescription, fileBytes, "", fileName);
+                // Third argument is the name shown for the attachment; the description becomes
+                // the annotation text. Empty path, bytes come from fileBytes. The name is also kept
+                // in Unicode (/UF), since /F holds only PDFDocEncoding characters.
+                PdfFileSpecification fileSpecification = PdfFileSpecification.FileEmbedded(stamper.Writer, "", fileName, fileBytes);
+                fileSpecification.SetUnicodeFileName(fileName, true);
+                stamper.AddFileAttachment(fileDescription, fileSpecification);
                 stamper.Close();
             }
             catch (DocumentException e)
@@ -160,11 +161,12 @@ namespace DorlaRex.Pdf
                         foreach (string key in files.Keys)
                         {
                             PdfDictionary fileDict = (PdfDictionary)PdfReader.GetPdfObject((PdfObject)files[key]);
-                            // Keyed by the /F name, so two attachments with the same name make Add
-                            // throw, which the catch turns into a partial result.
-                            PdfString fileName = (PdfString)PdfReader.GetPdfObject(fileDict.Get(PdfName.F));
+                            // Keyed by the Unicode /UF name, or the /F name when there is none, so
+                            // two attachments with the same name make Add throw, which the catch
+                            // turns into a partial result.
+                            PdfString fileName = (PdfString)PdfReader.GetPdfObject(fileDict.Get(PdfName.Uf) ?? fileDict.Get(PdfName.F));
 
-                            list.Add(fileName.ToString(), getAttachmentBytes(reader, fileDict));
+                            list.Add(fileName.ToUnicodeString(), getAttachmentBytes(reader, fileDict));
                         }
                     }
                 }

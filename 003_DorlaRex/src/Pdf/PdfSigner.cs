@@ -338,7 +338,8 @@ namespace DorlaRex.Pdf
                                 // The subfilter tells readers the contents are a detached CAdES
                                 // signature.
                                 PdfSignature signatureDictionary = new PdfSignature(PdfName.AdobePpklite, new PdfName("ETSI.CAdES.detached"));
-                                signatureDictionary.Date = (new PdfDate());
+                                // The signing time given to setSignatureParams, else the clock.
+                                signatureDictionary.Date = signingTime == DateTime.MinValue ? new PdfDate() : new PdfDate(signingTime);
 
                                 // Null descriptive values are turned into empty strings before
                                 // being set on the dictionary. The field itself is also replaced,

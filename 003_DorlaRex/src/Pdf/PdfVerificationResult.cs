@@ -125,7 +125,6 @@ namespace DorlaRex.Pdf
 				writer.WriteLine(prefix + "\t<signature-field-name>" + signatureFieldName + "</signature-field-name>");
 				writer.WriteLine(prefix + "\t<type>" + signatureVerificationResult.getType() + "</type>");
 				writer.WriteLine(prefix + "\t<errors>");
-				writer.WriteLine(prefix + "\t<ca-certificates>" );
 				foreach (VerificationError error in signatureVerificationResult.getErrors()) 
 				{
 					writer.WriteLine(error.toXMLEncoded(prefix + "\t\t"));

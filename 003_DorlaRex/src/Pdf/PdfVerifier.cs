@@ -105,12 +105,10 @@ namespace DorlaRex.Pdf
 
                     AcroFields acroFields = reader.AcroFields;
                     IList<string> signatureNames = acroFields.GetSignatureNames();
-                    // The date is declared outside the loop, so a field without an M entry is
-                    // verified with the date left over from the previous field, or null for the
-                    // first one.
-                    String date = null;
                     foreach (String signatureName in signatureNames)
                     {
+                        // A field without an M entry is verified with a null date.
+                        String date = null;
 
                         PdfDictionary dict = acroFields.GetSignatureDictionary(signatureName);
 
@@ -224,7 +222,7 @@ namespace DorlaRex.Pdf
 
 					// signatureIndex is 1-based: index starts at 1 and is compared before
 					// increment. An index of zero, a negative index or one past the count matches
-					// nothing, and the output streams are then left open and empty.
+					// nothing, and is reported as a conversion error below.
 					if(index++ == signatureIndex)
 					{
 
@@ -247,6 +245,10 @@ namespace DorlaRex.Pdf
 
 						break;
 					}
+				}
+				if (signatureIndex < 1 || signatureIndex >= index)
+				{
+					throw new ArgumentOutOfRangeException("signatureIndex", "No signature at index " + signatureIndex);
 				}
 			}
 			catch (Exception e)
