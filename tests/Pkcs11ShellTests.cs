@@ -89,7 +89,7 @@ namespace Security.Tests
             shell.deinitialize();
 
             Assert.Empty(shell.getCertificates());
-            Assert.Equal("pkcs11-00", Assert.Throws<DorlaRexException>(() => shell.sign(certificate, DigestInfo(new byte[1]))).getErrorCode());
+            Assert.Equal("pkcs11-30", Assert.Throws<DorlaRexException>(() => shell.sign(certificate, DigestInfo(new byte[1]))).getErrorCode());
 
             shell.addModule(TestToken.Driver);
             Assert.Single(shell.getCertificates());

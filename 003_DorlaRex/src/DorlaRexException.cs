@@ -74,7 +74,7 @@ namespace DorlaRex
         public const String EC_PKCS11_UNKNOWN_ERROR = "pkcs11-09";
         public const String EC_PKCS11_PRIVKEY_SEARCH_ERROR = "pkcs11-10";
         public const String EC_PKCS11_PRIVKEY_NOT_FOUND = "pkcs11-11";
-        public const String EC_PKCS11_NOT_LOGGED_IN = "pkcs11-00";
+        public const String EC_PKCS11_NOT_LOGGED_IN = "pkcs11-30";
         public const String EC_PKCS11_DEVICE_ERROR = "pkcs11-12";
         public const String EC_PKCS11_PIN_EXPIRED = "pkcs11-13";
         public const String EC_PKCS11_PIN_LENGTH_INVALID = "pkcs11-14";

@@ -205,7 +205,10 @@ namespace DorlaRex.Api
             writeln(type);
             newline();
 
-            pipe(file.OpenRead(), os);
+            using (Stream content = file.OpenRead())
+            {
+                pipe(content, os);
+            }
             newline();
         }
 

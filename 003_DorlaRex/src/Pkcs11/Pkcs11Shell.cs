@@ -224,150 +224,163 @@ namespace DorlaRex.Pkcs11
                 throw new DorlaRexException("pkcs11-03", "Seçili sertifika sistemde takılı kartlarda bulundu ama oturum açılamadı", e);
             }
 
-            // Check PIN if needed
-            TokenInfo tokenInfo = null;
-            try 
+            // A failure from here on closes the session opened above before it is thrown.
+            try
             {
-                tokenInfo = session.Token.TokenInfo;
-                // Skipped when approved; otherwise the login is refused while any PIN is on its
-                // last try or locked, so the call itself never uses up the final attempt.
-                if (!isApproved) 
-                {
-                    if (tokenInfo.UserPinFinalTry) 
-                    {
-                        throw new DorlaRexException("pkcs11-16", "Kullanıcı kart pini bloke olmadan önce sadece bir deneme hakkı bulunmaktadır", null);
-                    }
-                    if (tokenInfo.UserPinLocked) 
-                    {
-                        throw new DorlaRexException("pkcs11-18", "Kartın kullanıcı pini bloke olmuş", null);
-                    }
-                    if (tokenInfo.SoPinFinalTry) 
-                    {
-                        throw new DorlaRexException("pkcs11-17", "Kart yöneticisi pini bloke olmadan önce sadece bir deneme hakkı bulunmaktadır", null);
-                    }
-                    if (tokenInfo.SoPinLocked) 
-                    {
-                        throw new DorlaRexException("pkcs11-19", "Kartın yönetici pini bloke olmuş", null);
-                    }
-                }
-            } 
-            catch (TokenException e) 
-            {
-                throw new DorlaRexException("pkcs11-09", "Cannot get token info.", e);
-            }
-
-            // try to logout forcefully because of the some cards like
-            // smart flash cannot perform operations more than 50 times 
-            // without forcefull logout.
-            if (!cacheKeys) 
-            {
+                // Check PIN if needed
+                TokenInfo tokenInfo = null;
                 try 
                 {
-                    session.Logout();
+                    tokenInfo = session.Token.TokenInfo;
+                    // Skipped when approved; otherwise the login is refused while any PIN is on its
+                    // last try or locked, so the call itself never uses up the final attempt.
+                    if (!isApproved) 
+                    {
+                        if (tokenInfo.UserPinFinalTry) 
+                        {
+                            throw new DorlaRexException("pkcs11-16", "Kullanıcı kart pini bloke olmadan önce sadece bir deneme hakkı bulunmaktadır", null);
+                        }
+                        if (tokenInfo.UserPinLocked) 
+                        {
+                            throw new DorlaRexException("pkcs11-18", "Kartın kullanıcı pini bloke olmuş", null);
+                        }
+                        if (tokenInfo.SoPinFinalTry) 
+                        {
+                            throw new DorlaRexException("pkcs11-17", "Kart yöneticisi pini bloke olmadan önce sadece bir deneme hakkı bulunmaktadır", null);
+                        }
+                        if (tokenInfo.SoPinLocked) 
+                        {
+                            throw new DorlaRexException("pkcs11-19", "Kartın yönetici pini bloke olmuş", null);
+                        }
+                    }
                 } 
                 catch (TokenException e) 
                 {
-                    if (!(e.ErrorCode).Equals(CKR.USER_NOT_LOGGED_IN)) 
+                    throw new DorlaRexException("pkcs11-09", "Cannot get token info.", e);
+                }
+
+                // try to logout forcefully because of the some cards like
+                // smart flash cannot perform operations more than 50 times 
+                // without forcefull logout.
+                if (!cacheKeys) 
+                {
+                    try 
                     {
-                        if ((e.ErrorCode).Equals(CKR.DEVICE_REMOVED)) 
+                        session.Logout();
+                    } 
+                    catch (TokenException e) 
+                    {
+                        if (!(e.ErrorCode).Equals(CKR.USER_NOT_LOGGED_IN)) 
                         {
-                            throw new DorlaRexException("pkcs11-21", "Smart Card removed", e);
+                            if ((e.ErrorCode).Equals(CKR.DEVICE_REMOVED)) 
+                            {
+                                throw new DorlaRexException("pkcs11-21", "Smart Card removed", e);
+                            }
+                            throw new DorlaRexException("pkcs11-09", "Unknown error during login", e);
                         }
+                    }
+                }
+            
+
+                // Login
+                try 
+                {
+                    // With a protected authentication path the PIN is entered on the reader, so no PIN
+                    // is passed; otherwise a null PIN is sent as empty.
+                    if (tokenInfo != null && tokenInfo.ProtectedAuthenticationPath) 
+                    {
+                        session.Login(UserType.USER, null);
+                    } 
+                    else 
+                    {
+                        if (pin == null) 
+                        {
+                            pin = "";
+                        }
+
+                        session.Login(UserType.USER, pin);
+                    }
+                } 
+                catch (Exception e) 
+                {
+
+                    if (e is TokenException) 
+                    {
+                        TokenException te = (TokenException) e;
+                        if ((te.ErrorCode).Equals(CKR.PIN_LOCKED)) 
+                        {
+                            throw new DorlaRexException("pkcs11-06", "PIN is blocked", e);
+                        } 
+                        if ((te.ErrorCode).Equals(CKR.PIN_EXPIRED)) 
+                        {
+                            throw new DorlaRexException("pkcs11-13", "PIN is expired", e);
+                        } 
+                        if ((te.ErrorCode).Equals(CKR.PIN_LEN_RANGE)) 
+                        {
+                            throw new DorlaRexException("pkcs11-14", "PIN length is invalid", e);
+                        } 
+                        if ((te.ErrorCode).Equals(CKR.PIN_INVALID)) 
+                        {
+                            throw new DorlaRexException("pkcs11-15", "PIN is invalid", e);
+                        } 
+                        if ((te.ErrorCode).Equals(CKR.PIN_INCORRECT)) 
+                        {
+                            throw new DorlaRexException("pkcs11-04", "PIN is incorrect", e);
+                        } 
+
+                        // Ignore
+                        if ((te.ErrorCode).Equals(CKR.USER_ALREADY_LOGGED_IN)) 
+                        {
+                            // ignore
+                        } 
+                        else if ((te.ErrorCode).Equals(CKR.USER_ANOTHER_ALREADY_LOGGED_IN)) 
+                        {
+                            throw new DorlaRexException("pkcs11-22", "Another user is logged in to the card", e);
+                        } 
+                        else if ((te.ErrorCode).Equals(CKR.USER_PIN_NOT_INITIALIZED)) 
+                        {
+                            throw new DorlaRexException("pkcs11-23", "User PIN is not initialized", e);
+                        } 
+                        else if ((te.ErrorCode).Equals(CKR.DEVICE_REMOVED)) 
+                        {
+                            throw new DorlaRexException("pkcs11-21", "Smart card is removed", e);
+                        } 
+                        else if ((te.ErrorCode).Equals(CKR.FUNCTION_CANCELED)) 
+                        {
+                            throw new DorlaRexException("pkcs11-25", "Operation is cancelled.", e);
+                        }
+                        else 
+                        {
+                            throw new DorlaRexException("pkcs11-09", "Unknown pkcs11 error during login", e);
+                        }
+
+                    } 
+                    else 
+                    {
                         throw new DorlaRexException("pkcs11-09", "Unknown error during login", e);
                     }
                 }
-            }
-            
+                // Find private key
+                PrivateKey privateKey = findPrivateKey(session,certificate.ID);
 
-            // Login
-            try 
-            {
-                // With a protected authentication path the PIN is entered on the reader, so no PIN
-                // is passed; otherwise a null PIN is sent as empty.
-                if (tokenInfo != null && tokenInfo.ProtectedAuthenticationPath) 
-                {
-                    session.Login(UserType.USER, null);
-                } 
-                else 
-                {
-                    if (pin == null) 
-                    {
-                        pin = "";
-                    }
-
-                    session.Login(UserType.USER, pin);
-                }
-            } 
-            catch (Exception e) 
-            {
-
-                if (e is TokenException) 
-                {
-                    TokenException te = (TokenException) e;
-                    if ((te.ErrorCode).Equals(CKR.PIN_LOCKED)) 
-                    {
-                        throw new DorlaRexException("pkcs11-06", "PIN is blocked", e);
-                    } 
-                    if ((te.ErrorCode).Equals(CKR.PIN_EXPIRED)) 
-                    {
-                        throw new DorlaRexException("pkcs11-13", "PIN is expired", e);
-                    } 
-                    if ((te.ErrorCode).Equals(CKR.PIN_LEN_RANGE)) 
-                    {
-                        throw new DorlaRexException("pkcs11-14", "PIN length is invalid", e);
-                    } 
-                    if ((te.ErrorCode).Equals(CKR.PIN_INVALID)) 
-                    {
-                        throw new DorlaRexException("pkcs11-15", "PIN is invalid", e);
-                    } 
-                    if ((te.ErrorCode).Equals(CKR.PIN_INCORRECT)) 
-                    {
-                        throw new DorlaRexException("pkcs11-04", "PIN is incorrect", e);
-                    } 
-
-                    // Ignore
-                    if ((te.ErrorCode).Equals(CKR.USER_ALREADY_LOGGED_IN)) 
-                    {
-                        // ignore
-                    } 
-                    else if ((te.ErrorCode).Equals(CKR.USER_ANOTHER_ALREADY_LOGGED_IN)) 
-                    {
-                        throw new DorlaRexException("pkcs11-22", "Another user is logged in to the card", e);
-                    } 
-                    else if ((te.ErrorCode).Equals(CKR.USER_PIN_NOT_INITIALIZED)) 
-                    {
-                        throw new DorlaRexException("pkcs11-23", "User PIN is not initialized", e);
-                    } 
-                    else if ((te.ErrorCode).Equals(CKR.DEVICE_REMOVED)) 
-                    {
-                        throw new DorlaRexException("pkcs11-21", "Smart card is removed", e);
-                    } 
-                    else if ((te.ErrorCode).Equals(CKR.FUNCTION_CANCELED)) 
-                    {
-                        throw new DorlaRexException("pkcs11-25", "Operation is cancelled.", e);
-                    }
-                    else 
-                    {
-                        throw new DorlaRexException("pkcs11-09", "Unknown pkcs11 error during login", e);
-                    }
-
-                } 
-                else 
-                {
-                    throw new DorlaRexException("pkcs11-09", "Unknown error during login", e);
-                }
-            }
-            // Find private key
-            PrivateKey privateKey = findPrivateKey(session,certificate.ID);
-
-            // Save sessions for later signing
+                // Save sessions for later signing
 		
-            privateKeyInfo = new PrivateKeyInfo();
-            privateKeyInfo.PrivateKeySession =  session; 
-            privateKeyInfo.PrivateKey  = privateKey;
-            // An earlier entry of this certificate, as left by a login with cacheKeys false, is
-            // replaced.
-            privateKeyInfos[certificate.X509Certificate] = privateKeyInfo;
+                // An earlier entry of this certificate, as left by a login with cacheKeys false, is
+                // replaced, and its session closed.
+                if (privateKeyInfo != null)
+                {
+                    privateKeyInfo.PrivateKeySession.Dispose();
+                }
+                privateKeyInfo = new PrivateKeyInfo();
+                privateKeyInfo.PrivateKeySession =  session; 
+                privateKeyInfo.PrivateKey  = privateKey;
+                privateKeyInfos[certificate.X509Certificate] = privateKeyInfo;
+            }
+            catch (Exception)
+            {
+                session.Dispose();
+                throw;
+            }
 		
         }
 	
@@ -383,7 +396,7 @@ namespace DorlaRex.Pkcs11
             // checkForInfo
             if (privateKeyInfo == null)
             {
-                throw new DorlaRexException("pkcs11-00", "Hatalı API kullanımı, öncelikle karta oturum açılmadır, lütfen sistem yöneticisine durumu bildiriniz", null);
+                throw new DorlaRexException("pkcs11-30", "Hatalı API kullanımı, öncelikle karta oturum açılmadır, lütfen sistem yöneticisine durumu bildiriniz", null);
             }
               // Perform PKCS#11 signing
               

@@ -633,9 +633,7 @@ namespace DorlaRex.Domain.Verification
 				sw.WriteLine(prefix+"	"+"	<doc-digest-algorithm>"+getSignaturePolicyIdentifier().getHashAlgorithmOID()+"</doc-digest-algorithm>");
 				sw.WriteLine(prefix+"	"+"	<doc-digest>"+getSignaturePolicyIdentifier().getHashValue()+"</doc-digest>");
 				sw.WriteLine(prefix+"	"+"	<spuri>"+getSignaturePolicyIdentifier().getSpuri()+"</spuri>");
-				// sp-user-notice is filled from getSpuri, so after a round trip the notice equals
-				// the URI.
-				sw.WriteLine(prefix+"	"+"	<sp-user-notice>"+getSignaturePolicyIdentifier().getSpuri()+"</sp-user-notice>");
+				sw.WriteLine(prefix+"	"+"	<sp-user-notice>"+getSignaturePolicyIdentifier().getSpUserNotice()+"</sp-user-notice>");
 				sw.WriteLine("	</signature-policy-identifier>");
 			}
 			sw.WriteLine(prefix+"	"+"<message-digest>"+messageDigest+"</message-digest>");

@@ -253,20 +253,22 @@ namespace DorlaRex.Domain.Verification
         /// the joined string, not to the file.
         /// </summary>
         public static void main(String[] args) {
-            StreamReader reader = new StreamReader(File.OpenRead("/MideVia/tmp/tmpCertVerResult.xml"));
-
             StringBuilder sbuild = new StringBuilder();
-            String line;
-            while((line = reader.ReadLine()) != null){
-                sbuild.Append(line);
-            }        
+            using (StreamReader reader = new StreamReader(File.OpenRead("/MideVia/tmp/tmpCertVerResult.xml"))) {
+                String line;
+                while((line = reader.ReadLine()) != null){
+                    sbuild.Append(line);
+                }
+            }
 
             SimpleXmlParser Sp = new SimpleXmlParser(sbuild.ToString());
             Console.WriteLine("status:" + Sp.getTagContent("status", true));
             Console.WriteLine("status:" + Sp.getTagContent("status", false));
             
             SimpleXmlParser Sp2 = new SimpleXmlParser(Sp.getTagContent("ca-certificates", true));
-            Console.WriteLine(Sp2.getTagContents("certificate", false));
+            foreach (String certificate in Sp2.getTagContents("certificate", false)) {
+                Console.WriteLine(certificate);
+            }
         }		
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Collections;
+using System.Runtime.CompilerServices;
 
 namespace DorlaRex.Domain.Verification
 {
@@ -139,8 +140,10 @@ namespace DorlaRex.Domain.Verification
         /// <summary>
         /// Builds the label table only once. Keys are a base name plus "_tr" or "_en". Status keys
         /// take a numeric suffix before the language, e.g. "sig_status_1_en" gives "INVALID".
-        /// Hashtable.Add throws on a duplicate key, so every key added here must be unique.
+        /// Hashtable.Add throws on a duplicate key, so every key added here must be unique. It runs
+        /// on one thread at a time, so no caller sees the table half filled.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void InitLocalizedMessages() {
             if (messages != null) {
                 return;
