@@ -3,7 +3,7 @@
 # driver (links named after the products' driver files point at libsofthsm2.so), Mono's registry for
 # the Windows registry (kept under $TESTER_HOME/registry; the stand-in software is entered there as
 # installed, and Java when a java command is on the machine).
-# Usage: 002_RalsaNexTester/run.sh   (state, token and logs under $TESTER_HOME, default ~/.ralsanex-tester)
+# Usage: RalsaNex.Tester/run.sh   (state, token and logs under $TESTER_HOME, default ~/.ralsanex-tester)
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 home=${TESTER_HOME:-$HOME/.ralsanex-tester}
