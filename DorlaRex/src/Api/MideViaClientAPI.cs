@@ -536,7 +536,7 @@ namespace DorlaRex.Api {
                 }
                 return new SignatureVerificationResult(signatureVerificationResultStr);
             } catch (IOException ex) {
-                throw new DorlaRexException("api-00", "I/O Error connecting to MideVia Server", ex);
+                throw new DorlaRexException(DorlaRexException.EC_API_CONNECTION_ERROR, "I/O Error connecting to MideVia Server", ex);
             }
         }
 
@@ -581,7 +581,7 @@ namespace DorlaRex.Api {
                 }
                 return new SignatureVerificationResult(signatureVerificationResultStr);
             } catch (IOException ex) {
-                throw new DorlaRexException("api-00", "I/O Error connecting to MideVia Server", ex);
+                throw new DorlaRexException(DorlaRexException.EC_API_CONNECTION_ERROR, "I/O Error connecting to MideVia Server", ex);
             }
         }
 
@@ -618,7 +618,7 @@ namespace DorlaRex.Api {
                 }
                 return new PdfVerificationResult(pdfVerificationResultStr);
             } catch (IOException ex) {
-                throw new DorlaRexException("api-00", "I/O Error connecting to MideVia Server", ex);
+                throw new DorlaRexException(DorlaRexException.EC_API_CONNECTION_ERROR, "I/O Error connecting to MideVia Server", ex);
             }
         }
 
@@ -661,7 +661,7 @@ namespace DorlaRex.Api {
                 }
                 return new CertificateVerificationResult(certificateVerificationResultStr);
             } catch (IOException ex) {
-                throw new DorlaRexException("api-00", "I/O Error connecting to MideVia Server", ex);
+                throw new DorlaRexException(DorlaRexException.EC_API_CONNECTION_ERROR, "I/O Error connecting to MideVia Server", ex);
             }
         }
 
@@ -815,7 +815,7 @@ namespace DorlaRex.Api {
                     // though all signatures were extended.
                     return (SignatureVerificationResult)pdfVerificationResult2.getSignatureVerificationResults()[0];
                 } catch (IOException ex) {
-                    throw new DorlaRexException("api-00", "I/O Error connecting to MideVia Server", ex);
+                    throw new DorlaRexException(DorlaRexException.EC_API_CONNECTION_ERROR, "I/O Error connecting to MideVia Server", ex);
                 }
             }
             try {
@@ -854,7 +854,7 @@ namespace DorlaRex.Api {
             } catch (DorlaRexException ex) {
                 throw ex;
             } catch (Exception ex) {
-                throw new DorlaRexException("api-00", "I/O Error connecting to MideVia Server", ex);
+                throw new DorlaRexException(DorlaRexException.EC_API_CONNECTION_ERROR, "I/O Error connecting to MideVia Server", ex);
             }
         }
         public OcspResponse queryOCSP(String certificate) {
@@ -1192,7 +1192,7 @@ namespace DorlaRex.Api {
                 signedAttributes.setSignaturePolicyIdentifier(new SignaturePolicyIdentifier(signaturePolicyOID, hashAlgorithmOID, hashValue, spuri));
                 return signedAttributes;
             } catch (IOException ex) {
-                throw new DorlaRexException("api-00", "I/O Error connecting to MideVia Server", ex);
+                throw new DorlaRexException(DorlaRexException.EC_API_CONNECTION_ERROR, "I/O Error connecting to MideVia Server", ex);
             }
         }
 
@@ -1452,7 +1452,7 @@ namespace DorlaRex.Api {
                     throw new DorlaRexException(statusCode, statusMessage, null);
                 }
             } catch (IOException ex) {
-                throw new DorlaRexException("api-00", "I/O Error connecting to MideVia Server", ex);
+                throw new DorlaRexException(DorlaRexException.EC_API_CONNECTION_ERROR, "I/O Error connecting to MideVia Server", ex);
             }
         }
 
@@ -1902,7 +1902,7 @@ namespace DorlaRex.Api {
                 Stream stream2 = webResponse.GetResponseStream();
                 return stream2;
             } catch (Exception ex) {
-                throw new DorlaRexException("api-00", "Could not connect to MideVia server", ex);
+                throw new DorlaRexException(DorlaRexException.EC_API_CONNECTION_ERROR, "Could not connect to MideVia server", ex);
             }
         }
 

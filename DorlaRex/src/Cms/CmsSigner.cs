@@ -215,7 +215,7 @@ namespace DorlaRex.Cms
             // read.
             if (serialSignature && parallelSignature)
             {
-                throw new DorlaRexException("cms-04", "The CMS signature cannot be both parallel and serial, please chose one", null);
+                throw new DorlaRexException(DorlaRexException.EC_CMS_INVALID_PARAMETER_COMBINATION, "The CMS signature cannot be both parallel and serial, please chose one", null);
             }
             try
             {
@@ -254,7 +254,7 @@ namespace DorlaRex.Cms
                             // adding a signature requires an existing one.
                             if (verificationError.getErrorCode().Equals("vs-16"))
                             {
-                                throw new DorlaRexException("cms-03", "Specified encapsulatedContent is not signed. Content must be already signed if multiple signature will be employed", null);
+                                throw new DorlaRexException(DorlaRexException.EC_CMS_CONTENT_NOT_SIGNED, "Specified encapsulatedContent is not signed. Content must be already signed if multiple signature will be employed", null);
                             }
                         }
                         // Detached input carries no content, so the caller must supply the
@@ -265,7 +265,7 @@ namespace DorlaRex.Cms
                         }
                         else
                         {
-                            throw new DorlaRexException("cms-02", "Content not found in the signature. External message digest must be specified if multiple signature will be employed in detached signature", null);
+                            throw new DorlaRexException(DorlaRexException.EC_CMS_SIGNATURE_CONTENT_NOT_FOUND, "Content not found in the signature. External message digest must be specified if multiple signature will be employed in detached signature", null);
                         }
                     }
                     signedContent = content;
@@ -286,7 +286,7 @@ namespace DorlaRex.Cms
                     {
                         if (verificationError.getErrorCode().Equals("vs-16"))
                         {
-                            throw new DorlaRexException("cms-03", "Specified encapsulatedContent is not signed. Content must be already signed if multiple signature will be employed", null);
+                            throw new DorlaRexException(DorlaRexException.EC_CMS_CONTENT_NOT_SIGNED, "Specified encapsulatedContent is not signed. Content must be already signed if multiple signature will be employed", null);
                         }
                     }
                     if (serialSignerPath == null)
@@ -316,11 +316,11 @@ namespace DorlaRex.Cms
                     }
                     catch (ArgumentOutOfRangeException e)
                     {
-                        throw new DorlaRexException("cms-05", "Cannot sign in serial, the serial signer path does not point to an available signer." + e.Message, e);
+                        throw new DorlaRexException(DorlaRexException.EC_CMS_SERIAL_SIGNER_PATH_NOT_FOUND, "Cannot sign in serial, the serial signer path does not point to an available signer." + e.Message, e);
                     }
                     catch (Exception e)
                     {
-                        throw new DorlaRexException("cms-00", "Error calculating messageDigest in serial signature. " + e.Message, e);
+                        throw new DorlaRexException(DorlaRexException.EC_CMS_INIT_ERROR, "Error calculating messageDigest in serial signature. " + e.Message, e);
                     }
 
 
@@ -339,7 +339,7 @@ namespace DorlaRex.Cms
             }
             catch (IOException ioe)
             {
-                throw new DorlaRexException("cms-00", "IO Error", ioe);
+                throw new DorlaRexException(DorlaRexException.EC_CMS_INIT_ERROR, "IO Error", ioe);
             }
             catch (Exception e)
             {
@@ -486,7 +486,7 @@ namespace DorlaRex.Cms
             }
             catch (IOException ioe)
             {
-                throw new DorlaRexException("cms-01", "I/O Error", ioe);
+                throw new DorlaRexException(DorlaRexException.EC_CMS_IO_ERROR, "I/O Error", ioe);
             }
         }
 

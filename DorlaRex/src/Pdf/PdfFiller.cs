@@ -110,11 +110,11 @@ namespace DorlaRex.Pdf
             }
             catch (DocumentException e)
             {
-                throw new DorlaRexException("pdf-04", "Error writing pdf", e);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_ERR_WRITE_TO_OUT, "Error writing pdf", e);
             }
             catch (System.IO.IOException e)
             {
-                throw new DorlaRexException("pdf-03", "I/O Error", e);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_IO_ERROR, "I/O Error", e);
             }
         }
 
@@ -134,11 +134,11 @@ namespace DorlaRex.Pdf
             }
             catch (DocumentException e)
             {
-                throw new DorlaRexException("pdf-04", "Error writing pdf", e);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_ERR_WRITE_TO_OUT, "Error writing pdf", e);
             }
             catch (System.IO.IOException e)
             {
-                throw new DorlaRexException("pdf-03", "I/O Error", e);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_IO_ERROR, "I/O Error", e);
             }
         }
 
@@ -266,7 +266,7 @@ namespace DorlaRex.Pdf
             }
             catch (Exception ex)
             {
-                throw new DorlaRexException("pdf-07", "Error adding signature field: " + ex.Message, ex);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_ERR_ADD_SIGFIELD, "Error adding signature field: " + ex.Message, ex);
             }
         }
         /// <summary>
@@ -302,7 +302,7 @@ namespace DorlaRex.Pdf
             }
             catch (Exception ex)
             {
-                throw new DorlaRexException("pdf-08", "Error adding annotation: " + ex.Message, ex);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_ERR_ADD_ANNOT, "Error adding annotation: " + ex.Message, ex);
             }
         }
 
@@ -326,7 +326,7 @@ namespace DorlaRex.Pdf
             }
             catch (System.IO.IOException e)
             {
-                throw new DorlaRexException("pdf-03", "Error getting page size", e);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_IO_ERROR, "Error getting page size", e);
             }
             return size;
         }
@@ -352,7 +352,7 @@ namespace DorlaRex.Pdf
             }
             catch (System.IO.IOException e)
             {
-                throw new DorlaRexException("pdf-03", "Error enumerating signature fields", e);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_IO_ERROR, "Error enumerating signature fields", e);
             }
             return r;
         }
@@ -388,7 +388,7 @@ namespace DorlaRex.Pdf
             }
             catch (System.IO.IOException e)
             {
-                throw new DorlaRexException("pdf-03", "Error getting field positions", e);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_IO_ERROR, "Error getting field positions", e);
             }
             return positions;
         }
@@ -412,11 +412,11 @@ namespace DorlaRex.Pdf
             }
             catch (System.IO.IOException e)
             {
-                throw new DorlaRexException("pdf-03", "Error removing field", e);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_IO_ERROR, "Error removing field", e);
             }
             catch (DocumentException e)
             {
-                throw new DorlaRexException("pdf-03", "Error removing field", e);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_IO_ERROR, "Error removing field", e);
             }
             return r;
         }
@@ -448,7 +448,7 @@ namespace DorlaRex.Pdf
             }
             catch (Exception ex)
             {
-                throw new DorlaRexException("pdf-09", "Error adding form field: " + ex.Message, ex);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_ERR_ADD_FORM_FIELD, "Error adding form field: " + ex.Message, ex);
             }
         }
 

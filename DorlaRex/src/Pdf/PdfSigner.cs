@@ -221,7 +221,7 @@ namespace DorlaRex.Pdf
             if (pdfToSign == null)
             {
                 throw new DorlaRexException(
-                        "pdf-00", "Pdf to sign cannot be null", null);
+                        DorlaRexException.EC_PDF_NULL, "Pdf to sign cannot be null", null);
             }
 
             try
@@ -331,7 +331,7 @@ namespace DorlaRex.Pdf
                             catch (Exception e)
                             {
                                 throw new DorlaRexException(
-                                        "pdf-01", "Specified signature field not found", e);
+                                        DorlaRexException.EC_PDF_SIGNATURE_FIELD_NOT_FOUND, "Specified signature field not found", e);
                             }
 
                             {
@@ -405,7 +405,7 @@ namespace DorlaRex.Pdf
                                     if (literalTemp == null)
                                     {
                                         throw new DorlaRexException(
-                                                "pdf-02", "Unknown error in signing, please report this.", null);
+                                                DorlaRexException.EC_PDF_UNKNONW_ERROR, "Unknown error in signing, please report this.", null);
                                     }
                                     // This is the byte offset of the placeholder hex string inside
                                     // signedPdfBytes. sign() overwrites the file at this offset,
@@ -425,11 +425,11 @@ namespace DorlaRex.Pdf
             }
             catch (System.IO.IOException ex)
             {
-                throw new DorlaRexException("pdf-03", "I/O Error", ex);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_IO_ERROR, "I/O Error", ex);
             }
             catch (DocumentException ex)
             {
-                throw new DorlaRexException("pdf-04",
+                throw new DorlaRexException(DorlaRexException.EC_PDF_ERR_WRITE_TO_OUT,
                         "Error writing to pdf output stream", ex);
             }
 
@@ -554,7 +554,7 @@ namespace DorlaRex.Pdf
                 if (cmsSignedDataBytes.Length > cmsSignatureSize)
                 {
                     throw new DorlaRexException(
-                      "pdf-03", "Signature size is less than the required size. Current signatureSize value: "
+                      DorlaRexException.EC_PDF_IO_ERROR, "Signature size is less than the required size. Current signatureSize value: "
                           + cmsSignatureSize + " Set signatureSize paremeter to a value greater than "
                           + cmsSignedDataBytes.Length, null);
                 }
@@ -621,7 +621,7 @@ namespace DorlaRex.Pdf
             }
             catch (System.IO.IOException ex)
             {
-                throw new DorlaRexException("pdf-03", "I/O Error", ex);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_IO_ERROR, "I/O Error", ex);
             }
 
             return pdfVerificationResult;
@@ -664,7 +664,7 @@ namespace DorlaRex.Pdf
             }
             catch (Exception e)
             {
-                throw new DorlaRexException("pdf-11", "PAdES-LTV iptal bilgileri eklenirken hata oluştu!", e);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_LTV_ERROR, "PAdES-LTV iptal bilgileri eklenirken hata oluştu!", e);
             }
         }
 
@@ -726,7 +726,7 @@ namespace DorlaRex.Pdf
             }
             catch (IOException e)
             {
-                throw new DorlaRexException("pdf-11", "PAdES-LTV mevcut DSS iptal bilgileri okunurken hata oluştu!", e);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_LTV_ERROR, "PAdES-LTV mevcut DSS iptal bilgileri okunurken hata oluştu!", e);
             }
 
             return dss;
@@ -868,7 +868,7 @@ namespace DorlaRex.Pdf
                 TimestampResponse tsr = clientAPI.requestTimestamp(content, true);
                 if (!tsr.isResult())
                 {
-                    throw new DorlaRexException(("pdf-11"), tsr.getStatusCode() + " - " + tsr.getStatusMessage(), null);
+                    throw new DorlaRexException(DorlaRexException.EC_PDF_LTV_ERROR, tsr.getStatusCode() + " - " + tsr.getStatusMessage(), null);
                 }
 
                 byte[] timestampedBytes = tsr.getTimestamp();
@@ -885,7 +885,7 @@ namespace DorlaRex.Pdf
             }
             catch (Exception e)
             {
-                throw new DorlaRexException("pdf-11", "PAdES-LTV Belge zaman damgası eklenirken hata oluştu!", e);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_LTV_ERROR, "PAdES-LTV Belge zaman damgası eklenirken hata oluştu!", e);
             }
         }
 

@@ -162,7 +162,7 @@ namespace DorlaRex.Pdf
                 // Every failure, including a client verification error or a missing field entry,
                 // is reported as the same pdf-03 "I/O Error" code; the inner exception carries the
                 // real cause.
-                throw new DorlaRexException("pdf-03", "I/O Error", e);
+                throw new DorlaRexException(DorlaRexException.EC_PDF_IO_ERROR, "I/O Error", e);
             }
 
             return pdfVerificationResult;
@@ -253,7 +253,7 @@ namespace DorlaRex.Pdf
 			}
 			catch (Exception e)
 			{
-				throw new DorlaRexException("pdf-03", "Conversion Error", e);
+				throw new DorlaRexException(DorlaRexException.EC_PDF_IO_ERROR, "Conversion Error", e);
 			}
 		}
         #endregion public methods

@@ -35,11 +35,11 @@ namespace DorlaRex.Pkcs11
                 {
                     // Module initialisation failures get pkcs11-00; any other failure, such as a
                     // missing library file, gets pkcs11-01.
-                    throw new DorlaRexException("pkcs11-00", "Kart sürücüsü başlatılamadı", e);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_MODULE_NOT_INITED, "Kart sürücüsü başlatılamadı", e);
                 }
                 catch (Exception e)
                 {
-                    throw new DorlaRexException("pkcs11-01", "Kart sürüsücü dosyası bulunamadı:" + modulePath, e);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_MODULE_FILE_NOT_FOUND, "Kart sürüsücü dosyası bulunamadı:" + modulePath, e);
                 }
             }
         }
@@ -173,7 +173,7 @@ namespace DorlaRex.Pkcs11
             // First check for certificate		
             if (certificate == null)
             {
-                throw new DorlaRexException("pkcs11-02", "Seçilen sertifika kart okuyucularda takılı kartlarda bulunamadı", null);
+                throw new DorlaRexException(DorlaRexException.EC_PKCS11_CERT_NOT_FOUND, "Seçilen sertifika kart okuyucularda takılı kartlarda bulunamadı", null);
 
             }
 		
@@ -201,19 +201,19 @@ namespace DorlaRex.Pkcs11
                 // against the current list.
                 if (certificate.SlotIndex < 0 || certificate.SlotIndex >= slots.Length) 
                 {
-                    throw new DorlaRexException("pkcs11-20", "Verilen slot index'i hatalı.", null);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_SLOT_INDEX_INVALID, "Verilen slot index'i hatalı.", null);
                 }
 
                 Slot slot = slots[certificate.SlotIndex];
                 if (slot == null) 
                 {
-                    throw new DorlaRexException("pkcs11-02", "Seçilen sertifika kart okuyucularda takılı kartlarda bulunamadı", null);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_CERT_NOT_FOUND, "Seçilen sertifika kart okuyucularda takılı kartlarda bulunamadı", null);
                 }
 
                 Token token = slot.Token;
                 if (token == null) 
                 {
-                    throw new DorlaRexException("pkcs11-02", "Seçilen sertifika kart okuyucularda takılı kartlarda bulunamadı", null);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_CERT_NOT_FOUND, "Seçilen sertifika kart okuyucularda takılı kartlarda bulunamadı", null);
                 }
 
                 session = token.OpenSession(true);
@@ -221,7 +221,7 @@ namespace DorlaRex.Pkcs11
             }
             catch (TokenException e) 
             {
-                throw new DorlaRexException("pkcs11-03", "Seçili sertifika sistemde takılı kartlarda bulundu ama oturum açılamadı", e);
+                throw new DorlaRexException(DorlaRexException.EC_PKCS11_SESSION_NOT_OPENED, "Seçili sertifika sistemde takılı kartlarda bulundu ama oturum açılamadı", e);
             }
 
             // A failure from here on closes the session opened above before it is thrown.
@@ -238,25 +238,25 @@ namespace DorlaRex.Pkcs11
                     {
                         if (tokenInfo.UserPinFinalTry) 
                         {
-                            throw new DorlaRexException("pkcs11-16", "Kullanıcı kart pini bloke olmadan önce sadece bir deneme hakkı bulunmaktadır", null);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_USER_PIN_FINAL_TRY, "Kullanıcı kart pini bloke olmadan önce sadece bir deneme hakkı bulunmaktadır", null);
                         }
                         if (tokenInfo.UserPinLocked) 
                         {
-                            throw new DorlaRexException("pkcs11-18", "Kartın kullanıcı pini bloke olmuş", null);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_USER_PIN_BLOCKED, "Kartın kullanıcı pini bloke olmuş", null);
                         }
                         if (tokenInfo.SoPinFinalTry) 
                         {
-                            throw new DorlaRexException("pkcs11-17", "Kart yöneticisi pini bloke olmadan önce sadece bir deneme hakkı bulunmaktadır", null);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_SO_PIN_FINAL_TRY, "Kart yöneticisi pini bloke olmadan önce sadece bir deneme hakkı bulunmaktadır", null);
                         }
                         if (tokenInfo.SoPinLocked) 
                         {
-                            throw new DorlaRexException("pkcs11-19", "Kartın yönetici pini bloke olmuş", null);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_SO_PIN_BLOCKED, "Kartın yönetici pini bloke olmuş", null);
                         }
                     }
                 } 
                 catch (TokenException e) 
                 {
-                    throw new DorlaRexException("pkcs11-09", "Cannot get token info.", e);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_UNKNOWN_ERROR, "Cannot get token info.", e);
                 }
 
                 // try to logout forcefully because of the some cards like
@@ -274,9 +274,9 @@ namespace DorlaRex.Pkcs11
                         {
                             if ((e.ErrorCode).Equals(CKR.DEVICE_REMOVED)) 
                             {
-                                throw new DorlaRexException("pkcs11-21", "Smart Card removed", e);
+                                throw new DorlaRexException(DorlaRexException.EC_PKCS11_CARD_REMOVED, "Smart Card removed", e);
                             }
-                            throw new DorlaRexException("pkcs11-09", "Unknown error during login", e);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_UNKNOWN_ERROR, "Unknown error during login", e);
                         }
                     }
                 }
@@ -309,23 +309,23 @@ namespace DorlaRex.Pkcs11
                         TokenException te = (TokenException) e;
                         if ((te.ErrorCode).Equals(CKR.PIN_LOCKED)) 
                         {
-                            throw new DorlaRexException("pkcs11-06", "PIN is blocked", e);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_PIN_BLOCKED, "PIN is blocked", e);
                         } 
                         if ((te.ErrorCode).Equals(CKR.PIN_EXPIRED)) 
                         {
-                            throw new DorlaRexException("pkcs11-13", "PIN is expired", e);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_PIN_EXPIRED, "PIN is expired", e);
                         } 
                         if ((te.ErrorCode).Equals(CKR.PIN_LEN_RANGE)) 
                         {
-                            throw new DorlaRexException("pkcs11-14", "PIN length is invalid", e);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_PIN_LENGTH_INVALID, "PIN length is invalid", e);
                         } 
                         if ((te.ErrorCode).Equals(CKR.PIN_INVALID)) 
                         {
-                            throw new DorlaRexException("pkcs11-15", "PIN is invalid", e);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_PIN_INVALID, "PIN is invalid", e);
                         } 
                         if ((te.ErrorCode).Equals(CKR.PIN_INCORRECT)) 
                         {
-                            throw new DorlaRexException("pkcs11-04", "PIN is incorrect", e);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_PIN_INCORRECT, "PIN is incorrect", e);
                         } 
 
                         // Ignore
@@ -335,29 +335,29 @@ namespace DorlaRex.Pkcs11
                         } 
                         else if ((te.ErrorCode).Equals(CKR.USER_ANOTHER_ALREADY_LOGGED_IN)) 
                         {
-                            throw new DorlaRexException("pkcs11-22", "Another user is logged in to the card", e);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_USER_ANOTHER_ALREADY_LOGGED_IN, "Another user is logged in to the card", e);
                         } 
                         else if ((te.ErrorCode).Equals(CKR.USER_PIN_NOT_INITIALIZED)) 
                         {
-                            throw new DorlaRexException("pkcs11-23", "User PIN is not initialized", e);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_USER_PIN_NOT_INITIALIZED, "User PIN is not initialized", e);
                         } 
                         else if ((te.ErrorCode).Equals(CKR.DEVICE_REMOVED)) 
                         {
-                            throw new DorlaRexException("pkcs11-21", "Smart card is removed", e);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_CARD_REMOVED, "Smart card is removed", e);
                         } 
                         else if ((te.ErrorCode).Equals(CKR.FUNCTION_CANCELED)) 
                         {
-                            throw new DorlaRexException("pkcs11-25", "Operation is cancelled.", e);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_OPERATION_CANCELLED, "Operation is cancelled.", e);
                         }
                         else 
                         {
-                            throw new DorlaRexException("pkcs11-09", "Unknown pkcs11 error during login", e);
+                            throw new DorlaRexException(DorlaRexException.EC_PKCS11_UNKNOWN_ERROR, "Unknown pkcs11 error during login", e);
                         }
 
                     } 
                     else 
                     {
-                        throw new DorlaRexException("pkcs11-09", "Unknown error during login", e);
+                        throw new DorlaRexException(DorlaRexException.EC_PKCS11_UNKNOWN_ERROR, "Unknown error during login", e);
                     }
                 }
                 // Find private key
@@ -396,7 +396,7 @@ namespace DorlaRex.Pkcs11
             // checkForInfo
             if (privateKeyInfo == null)
             {
-                throw new DorlaRexException("pkcs11-30", "Hatalı API kullanımı, öncelikle karta oturum açılmadır, lütfen sistem yöneticisine durumu bildiriniz", null);
+                throw new DorlaRexException(DorlaRexException.EC_PKCS11_NOT_LOGGED_IN, "Hatalı API kullanımı, öncelikle karta oturum açılmadır, lütfen sistem yöneticisine durumu bildiriniz", null);
             }
               // Perform PKCS#11 signing
               
@@ -413,40 +413,40 @@ namespace DorlaRex.Pkcs11
                 
                 if ((e.ErrorCode).Equals(CKR.PIN_INCORRECT)) 
                 {
-                    throw new DorlaRexException("pkcs11-04", "Pin kodu hatalı", e);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_PIN_INCORRECT, "Pin kodu hatalı", e);
                 } 
                 else if ((e.ErrorCode).Equals(CKR.DEVICE_ERROR)) 
                 {
                     // USB token removed
-                    throw new DorlaRexException("pkcs11-12", "Kart okuma hatası", e);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_DEVICE_ERROR, "Kart okuma hatası", e);
                 } 
                 else if ((e.ErrorCode).Equals(CKR.TOKEN_NOT_RECOGNIZED)) 
                 {
                     // Token not recognized
-                    throw new DorlaRexException("pkcs11-05", "Kart tanınamadı", e);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_TOKEN_NOT_RECOGNIZED, "Kart tanınamadı", e);
                 } 
                 else if ((e.ErrorCode).Equals(CKR.PIN_LOCKED)) 
                 {
                     // Pin for key is locked
-                    throw new DorlaRexException("pkcs11-06", "Pin bloke oldu", e);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_PIN_BLOCKED, "Pin bloke oldu", e);
                 }
                 else if ((e.ErrorCode).Equals(CKR.CANCEL))
                 {
                     // user cancelled
-                    throw new DorlaRexException("pkcs11-07", "İşlem kullanıcı tarafından iptal edildi", e);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_CANCEL, "İşlem kullanıcı tarafından iptal edildi", e);
                 } 
                 else if ((e.ErrorCode).Equals(CKR.FUNCTION_FAILED))
                 {
                     // Function failed during signature OCF cards
-                    throw new DorlaRexException("pkcs11-08",  "İşlem başarısız: ", e);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_FUNCTION_FAILED,  "İşlem başarısız: ", e);
                 } 
                 else if ((e.ErrorCode).Equals(CKR.DEVICE_REMOVED))
                 {
                     // Smart card is removed
-                    throw new DorlaRexException("pkcs11-21", "Kart çıkartılmış", e);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_CARD_REMOVED, "Kart çıkartılmış", e);
                 }
 
-                throw new DorlaRexException("pkcs11-09", "Bilinmeyen hata, lütfen durumu sistem yöneticisine bildiriniz", e);
+                throw new DorlaRexException(DorlaRexException.EC_PKCS11_UNKNOWN_ERROR, "Bilinmeyen hata, lütfen durumu sistem yöneticisine bildiriniz", e);
 
             }
 
@@ -539,13 +539,13 @@ namespace DorlaRex.Pkcs11
             {
                 if ((tokenException.ErrorCode).Equals(CKR.DEVICE_REMOVED)) 
                 {
-                    throw new DorlaRexException("pkcs11-21", "Smart Card is removed", tokenException);
+                    throw new DorlaRexException(DorlaRexException.EC_PKCS11_CARD_REMOVED, "Smart Card is removed", tokenException);
                 }
-                throw new DorlaRexException("pkcs11-10", "Kartta gizli anahtar aranırken hata oluştu, işleme devam edilemiyor", tokenException);
+                throw new DorlaRexException(DorlaRexException.EC_PKCS11_PRIVKEY_SEARCH_ERROR, "Kartta gizli anahtar aranırken hata oluştu, işleme devam edilemiyor", tokenException);
             }
 
             // Reached when no key ID matches, which differs from a token error during the search.
-            throw new DorlaRexException("pkcs11-11", "Bu sertifikaya karşılık gelen gizli anahtar bulunamadı", null);
+            throw new DorlaRexException(DorlaRexException.EC_PKCS11_PRIVKEY_NOT_FOUND, "Bu sertifikaya karşılık gelen gizli anahtar bulunamadı", null);
 
         }
 
