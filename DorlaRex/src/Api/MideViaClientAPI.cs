@@ -189,7 +189,7 @@ namespace DorlaRex.Api {
                 // from 1970-01-01. Example: 1970-01-01 00:00:01 UTC is 10,000,000 ticks after the
                 // epoch, so it is sent as 1000. DateTime.MinValue is sent as "0", meaning no
                 // signing time.
-                string signingTime = (fingerPrintRequest.getSigningTime() == DateTime.MinValue) ? "0" : "" + ((fingerPrintRequest.getSigningTime().ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / 10000);
+                string signingTime = (fingerPrintRequest.getSigningTime() == DateTime.MinValue) ? "0" : "" + ((fingerPrintRequest.getSigningTime().ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond);
                 // Blank optional values are sent as empty parameters rather than omitted, so every
                 // parameter name is always present in the request.
                 string ocspResponse = (fingerPrintRequest.getOcspResponse() == null || fingerPrintRequest.getOcspResponse().Trim().Equals("")) ? "" : EscapeDataString(fingerPrintRequest.getOcspResponse());
@@ -389,7 +389,7 @@ namespace DorlaRex.Api {
                 string messageDigest = Convert.ToBase64String(signatureRequest.getMessageDigest());
                 post.setParameter("messageDigest", messageDigest);
                 post.setParameter("signingCertificate", signatureRequest.getSigningCertificate());
-                string signingTime = (signatureRequest.getSigningTime() == DateTime.MinValue) ? "0" : "" + ((signatureRequest.getSigningTime().ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / 10000);
+                string signingTime = (signatureRequest.getSigningTime() == DateTime.MinValue) ? "0" : "" + ((signatureRequest.getSigningTime().ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond);
                 post.setParameter("signingTime", signingTime);
                 if (signatureRequest.getOcspResponse() != null && !signatureRequest.getOcspResponse().Trim().Equals("")) {
                     post.setParameter("ocspResponse", signatureRequest.getOcspResponse());
@@ -640,7 +640,7 @@ namespace DorlaRex.Api {
                 if (verificationDate == DateTime.MinValue) {
                     verificationDateStr = "0";
                 } else {
-                    verificationDateStr = "" + ((verificationDate.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / 10000);
+                    verificationDateStr = "" + ((verificationDate.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond);
                 }
                 string paramStr = "certificate=" + certificate + "&verificationDate=" + verificationDateStr;
                 paramStr = addEndUserInfoParams(paramStr, endUserInfo);
@@ -1042,7 +1042,7 @@ namespace DorlaRex.Api {
                     // gives 10,000,000 ticks, which is 00:00:01 on 1970-01-01. The
                     // unspecified-kind epoch is treated as UTC by ToLocalTime, so the result is in
                     // local time.
-                    DateTime genTimeDate = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(genTime) * 10000)).ToLocalTime();
+                    DateTime genTimeDate = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(genTime) * TimeSpan.TicksPerMillisecond)).ToLocalTime();
                     timestampVerificationResult.setGenTime(genTimeDate);
                 }
                 string messageImprintAlgorithm = xmlParser.getTagContent("message-imprint-algorithm", false);
@@ -1180,7 +1180,7 @@ namespace DorlaRex.Api {
                 if (signingTime != null && !signingTime.Trim().Equals("")) {
                     // Same millisecond-to-DateTime conversion as for timestamp gen-time. An empty
                     // or missing signing-time leaves the attribute unset.
-                    DateTime signingTimeDateTime = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(signingTime) * 10000)).ToLocalTime();
+                    DateTime signingTimeDateTime = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(signingTime) * TimeSpan.TicksPerMillisecond)).ToLocalTime();
                     signedAttributes.setSigningTime(signingTimeDateTime);
                 }
                 signedAttributes.setCommitmentType(commitmentType);
@@ -1691,7 +1691,7 @@ namespace DorlaRex.Api {
                 post.setParameter("confidentiality", document.getConfidentiality());
                 // Sends the document date as milliseconds since 1970-01-01 UTC. Unlike the
                 // signing-time fields, DateTime.MinValue is not mapped to "0" here.
-                string date = "" + ((document.getDate().ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / 10000);
+                string date = "" + ((document.getDate().ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond);
                 post.setParameter("date", date);
                 post.setParameter("number", document.getNumber());
                 post.setParameter("priority", document.getPriority());
@@ -1754,7 +1754,7 @@ namespace DorlaRex.Api {
                     post.setParameter("file0", newDocument.getFileToSend());
                 post.setParameter("description", newDocument.getDescription());
                 post.setParameter("confidentiality", newDocument.getConfidentiality());
-                string date = "" + ((newDocument.getDate().ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / 10000);
+                string date = "" + ((newDocument.getDate().ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond);
                 post.setParameter("date", date);
                 post.setParameter("number", newDocument.getNumber());
                 post.setParameter("priority", newDocument.getPriority());

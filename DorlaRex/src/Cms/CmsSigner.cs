@@ -269,11 +269,11 @@ namespace DorlaRex.Cms
                         }
                     }
                     signedContent = content;
-                    if (digestAlgorithm == "1.3.14.3.2.26")
+                    if (digestAlgorithm == MideViaClientAPI.DIGEST_SHA1)
                     {
                         messageDigest = System.Security.Cryptography.SHA1.Create().ComputeHash(content);
                     }
-                    if (digestAlgorithm == "2.16.840.1.101.3.4.2.1")
+                    if (digestAlgorithm == MideViaClientAPI.DIGEST_SHA2)
                     {
                         messageDigest = System.Security.Cryptography.SHA256.Create().ComputeHash(content);
                     }
@@ -305,11 +305,11 @@ namespace DorlaRex.Cms
                             // first signer of its first counter-signature.
                             signerStatus = (SignerStatus)((SignatureVerificationResult)signerStatus.getCounterSignatures()[serialSignerPath[i]]).getSigners()[0];
                         }
-                        if (digestAlgorithm == "1.3.14.3.2.26")
+                        if (digestAlgorithm == MideViaClientAPI.DIGEST_SHA1)
                         {
                             messageDigest = System.Security.Cryptography.SHA1.Create().ComputeHash(Convert.FromBase64String(signerStatus.getSignature()));
                         }
-                        if (digestAlgorithm == "2.16.840.1.101.3.4.2.1")
+                        if (digestAlgorithm == MideViaClientAPI.DIGEST_SHA2)
                         {
                             messageDigest = System.Security.Cryptography.SHA256.Create().ComputeHash(Convert.FromBase64String(signerStatus.getSignature()));
                         }
@@ -327,11 +327,11 @@ namespace DorlaRex.Cms
                 }
                 else
                 {
-                    if (digestAlgorithm == "1.3.14.3.2.26")
+                    if (digestAlgorithm == MideViaClientAPI.DIGEST_SHA1)
                     {
                         messageDigest = System.Security.Cryptography.SHA1.Create().ComputeHash(contentOctect);
                     }
-                    if (digestAlgorithm == "2.16.840.1.101.3.4.2.1")
+                    if (digestAlgorithm == MideViaClientAPI.DIGEST_SHA2)
                     {
                         messageDigest = System.Security.Cryptography.SHA256.Create().ComputeHash(contentOctect);
                     }
@@ -441,8 +441,8 @@ namespace DorlaRex.Cms
                 request.setExtendedSignatureFormat(extendedSignatureFormat);
                 request.setDetached(detachedSignature);
                 // Attached signatures send both content sources. Detached ones send
-                // encapsulatedContentAlt only for extended formats 896 and 640, and the existing
-                // signature, from either setter, when adding a parallel or serial signature.
+                // encapsulatedContentAlt only for the formats CADES_A and CADES_A_NOESC, and the
+                // existing signature, from either setter, when adding a parallel or serial signature.
                 if (!detachedSignature)
                 {
                     request.setEncapsulatedContent(encapsulatedContent);
@@ -450,7 +450,7 @@ namespace DorlaRex.Cms
                 }
                 else
                 {
-                    if (extendedSignatureFormat == 896 || extendedSignatureFormat == 640)
+                    if (extendedSignatureFormat == MideViaClientAPI.CADES_A || extendedSignatureFormat == MideViaClientAPI.CADES_A_NOESC)
                     {
                         request.setExternalContent(encapsulatedContentAlt);
                     }

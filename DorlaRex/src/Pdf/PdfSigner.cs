@@ -517,8 +517,8 @@ namespace DorlaRex.Pdf
                 signatureRequest.setPdfSignature(true);
                 // Only for these two format values does the service also receive the signed byte
                 // ranges themselves, not just their digest.
-                if (extendedSignatureFormat == 896 ||
-                    extendedSignatureFormat == 640)
+                if (extendedSignatureFormat == MideViaClientAPI.CADES_A ||
+                    extendedSignatureFormat == MideViaClientAPI.CADES_A_NOESC)
                 {
                     signatureRequest.setEncapsulatedContentAlt(this.content);
                 }
@@ -526,8 +526,8 @@ namespace DorlaRex.Pdf
                 // These two formats are followed by validation data or a document timestamp below.
                 // For them a signature timestamp is always requested, whatever
                 // setTimeStampSignature set.
-                if (extendedSignatureFormat == 6144 ||
-                    extendedSignatureFormat == 2048)
+                if (extendedSignatureFormat == MideViaClientAPI.PADES_LTV ||
+                    extendedSignatureFormat == MideViaClientAPI.PADES_LTV_NO_DTS)
                 {
                     signatureRequest.setTimeStampSignature(true);
                 }
@@ -575,10 +575,10 @@ namespace DorlaRex.Pdf
                 Array.Copy(encodedBytesAsHexString, 0, signedPdfBytes,
                         pdfSignaturePosition, encodedBytesAsHexString.Length);
 
-                // Format 6144 first adds revocation data in an incremental update, then a document
+                // PADES_LTV first adds revocation data in an incremental update, then a document
                 // timestamp over the result. The timestamp has to come last so that it also covers
                 // the DSS.
-                if (extendedSignatureFormat == 6144)
+                if (extendedSignatureFormat == MideViaClientAPI.PADES_LTV)
                 {
                     MemoryStream fsSigned = new MemoryStream(signedPdfBytes);
                     MemoryStream fsLTV = new MemoryStream();
@@ -596,7 +596,7 @@ namespace DorlaRex.Pdf
                     signedPdf.Write(ltValidatedPdfBytes, 0, ltValidatedPdfBytes.Length);
                     pdfVerificationResult = clientAPI.verifyPAdESSignature(new MemoryStream(ltValidatedPdfBytes), null, null);
                 }
-                else if (extendedSignatureFormat == 2048)
+                else if (extendedSignatureFormat == MideViaClientAPI.PADES_LTV_NO_DTS)
                 {
                     MemoryStream fsSigned = new MemoryStream(signedPdfBytes);
                     MemoryStream fsLTV = new MemoryStream();

@@ -68,14 +68,14 @@ namespace DorlaRex.Domain.Verification
             revocationCertificate = xx.toX509Certificate(p1.getTagContent("revocation-certificate", false));
             // Stored milliseconds since 1970-01-01 UTC are turned into local time, as in
             // CertificateVerificationResult.
-            verificationDate = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(p1.getTagContent("verification-date", false)) * 10000)).ToLocalTime();
+            verificationDate = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(p1.getTagContent("verification-date", false)) * TimeSpan.TicksPerMillisecond)).ToLocalTime();
             revocationType = Convert.ToInt32(p1.getTagContent("revocation-type", false));
             long aux = Convert.ToInt64(p1.getTagContent("revocation-date", false));
             // A value of 0 means no revocation date. The check keeps MinValue as the sentinel,
             // instead of turning 0 into the 1970 epoch.
             if (aux != 0)
             {
-                revocationDate = (new DateTime(1970, 1, 1) + new TimeSpan(aux * 10000)).ToLocalTime();
+                revocationDate = (new DateTime(1970, 1, 1) + new TimeSpan(aux * TimeSpan.TicksPerMillisecond)).ToLocalTime();
             }
             SimpleXmlParser p2 = new SimpleXmlParser(p1.getTagContent("errors", true));
             ArrayList ccs = p2.getTagContents("verification-error", true);
@@ -218,7 +218,7 @@ namespace DorlaRex.Domain.Verification
             dos.WriteLine(prefix + "<certificate-revocation-result>");
             dos.WriteLine(prefix + "\t<status>" + status + "</status>");
             dos.WriteLine(prefix + "\t<certificate>" + xx.getCertEncoded(certificate) + "</certificate>");
-            dos.WriteLine(prefix + "\t<verification-date>" + (verificationDate.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / 10000 + "</verification-date>");
+            dos.WriteLine(prefix + "\t<verification-date>" + (verificationDate.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond + "</verification-date>");
             dos.WriteLine(prefix + "\t<revocation-certificate>" + xx.getCertEncoded(revocationCertificate) + "</revocation-certificate>");
 
             dos.WriteLine(prefix + "\t<errors>");
@@ -233,7 +233,7 @@ namespace DorlaRex.Domain.Verification
             // would give a large negative number, and that would be read as a real date.
             if (revocationDate == DateTime.MinValue)
                 dos.Write("0");
-            else dos.Write((revocationDate.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / 10000);
+            else dos.Write((revocationDate.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond);
             dos.WriteLine("</revocation-date>");
             // The nested result is written only when one is set. Its tag name must match the one
             // the string constructor looks for.

@@ -45,7 +45,7 @@ namespace DorlaRex.Domain.Verification
             // The stored value is milliseconds since 1970-01-01 UTC, so it is multiplied by 10000
             // to get ticks and turned into local time. For example, 1000 gives 1970-01-01 00:00:01
             // UTC.
-            verificationDate = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(p1.getTagContent("verification-date", false)) * 10000)).ToLocalTime();
+            verificationDate = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(p1.getTagContent("verification-date", false)) * TimeSpan.TicksPerMillisecond)).ToLocalTime();
             // The inner tags are searched only inside the ca-certificates block. Otherwise the
             // outer certificate tag would be read as a CA certificate.
             SimpleXmlParser p2 = new SimpleXmlParser(p1.getTagContent("ca-certificates", true));
@@ -271,7 +271,7 @@ namespace DorlaRex.Domain.Verification
             dos.WriteLine(prefix + "\t<status>" + status + "</status>");
             dos.WriteLine(prefix + "\t<certificate>" + getCertEncoded(certificate) + "</certificate>");
             // The date is written as milliseconds since 1970-01-01 UTC.
-            dos.WriteLine(prefix + "\t<verification-date>" + ((verificationDate.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / 10000) + "</verification-date>");
+            dos.WriteLine(prefix + "\t<verification-date>" + ((verificationDate.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond) + "</verification-date>");
             dos.WriteLine(prefix + "\t<ca-certificates>");
             foreach (X509Certificate caCert in getCaCertificates())
             {

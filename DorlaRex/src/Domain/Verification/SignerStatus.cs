@@ -68,7 +68,7 @@ namespace DorlaRex.Domain.Verification
 			signatureFormat=parser.getTagContent("signature-format",false);
 			CertificateVerificationResult resultBuilder=new CertificateVerificationResult();
 			signerCertificate=resultBuilder.toX509Certificate(parser.getTagContent("signer-certificate",false));
-			long timeTicks=Convert.ToInt64(parser.getTagContent("signing-time",false));
+			long timeMillis=Convert.ToInt64(parser.getTagContent("signing-time",false));
 			signaturePolicyOID=parser.getTagContent("signature-policy-oid",false);
 
 			// The policy identifier block is optional. It is built only when its content holds
@@ -89,25 +89,25 @@ namespace DorlaRex.Domain.Verification
 			// Dates are stored as milliseconds since 1970-01-01 UTC, with 0 standing for
 			// DateTime.MinValue. They are read as local time, so 3600000 with a +1h offset becomes
 			// 1970-01-01 02:00.
-			if(timeTicks==0)signingTime=DateTime.MinValue;
-			else signingTime=(new DateTime(1970,1,1)+new TimeSpan(timeTicks*10000)).ToLocalTime();
+			if(timeMillis==0)signingTime=DateTime.MinValue;
+			else signingTime=(new DateTime(1970,1,1)+new TimeSpan(timeMillis*TimeSpan.TicksPerMillisecond)).ToLocalTime();
 			messageDigest=parser.getTagContent("message-digest",false);
 			contentType=parser.getTagContent("content-type",false);
 			digestAlgorithm=parser.getTagContent("digest-algorithm",false);
 			signatureAlgorithm=parser.getTagContent("signature-algorithm",false);
 			signature=parser.getTagContent("signature",false);
 			// Same millisecond encoding and zero rule as the signing time.
-			timeTicks=Convert.ToInt64(parser.getTagContent("timestamp-date",false));
-			if(timeTicks==0)timeStampDate=DateTime.MinValue;
-			else timeStampDate=(new DateTime(1970,1,1)+new TimeSpan(timeTicks*10000)).ToLocalTime();
+			timeMillis=Convert.ToInt64(parser.getTagContent("timestamp-date",false));
+			if(timeMillis==0)timeStampDate=DateTime.MinValue;
+			else timeStampDate=(new DateTime(1970,1,1)+new TimeSpan(timeMillis*TimeSpan.TicksPerMillisecond)).ToLocalTime();
 			// Same millisecond encoding and zero rule as the signing time.
-			timeTicks=Convert.ToInt64(parser.getTagContent("validationdata-timestamp-date",false));
-			if(timeTicks==0)validationDataTimeStampDate=DateTime.MinValue;
-			else validationDataTimeStampDate=(new DateTime(1970,1,1)+new TimeSpan(timeTicks*10000)).ToLocalTime();
+			timeMillis=Convert.ToInt64(parser.getTagContent("validationdata-timestamp-date",false));
+			if(timeMillis==0)validationDataTimeStampDate=DateTime.MinValue;
+			else validationDataTimeStampDate=(new DateTime(1970,1,1)+new TimeSpan(timeMillis*TimeSpan.TicksPerMillisecond)).ToLocalTime();
 			// Same millisecond encoding and zero rule as the signing time.
-			timeTicks=Convert.ToInt64(parser.getTagContent("archive-timestamp-date",false));
-			if(timeTicks==0)archiveTimeStampDate=DateTime.MinValue;
-			else archiveTimeStampDate=(new DateTime(1970,1,1)+new TimeSpan(timeTicks*10000)).ToLocalTime();
+			timeMillis=Convert.ToInt64(parser.getTagContent("archive-timestamp-date",false));
+			if(timeMillis==0)archiveTimeStampDate=DateTime.MinValue;
+			else archiveTimeStampDate=(new DateTime(1970,1,1)+new TimeSpan(timeMillis*TimeSpan.TicksPerMillisecond)).ToLocalTime();
 			string tmpCertVerResult=parser.getTagContent("certificate-verification-result",true);
 			// An empty certificate result leaves signerCertificateVerificationResult null.
 			// getStatus then fails for a VALID status, because it reads that result.
@@ -619,7 +619,7 @@ namespace DorlaRex.Domain.Verification
 			sw.Write(prefix+"	"+"<signing-time>");
 			// MinValue is written as 0, because the reader maps 0 back to MinValue.
 			if(signingTime!=DateTime.MinValue)
-                sw.Write((signingTime.ToUniversalTime().Ticks-(new DateTime(1970,1,1)).Ticks)/10000);
+                sw.Write((signingTime.ToUniversalTime().Ticks-(new DateTime(1970,1,1)).Ticks)/TimeSpan.TicksPerMillisecond);
 			else
 				sw.Write("0");
 			// This tag is written without a newline, so the policy OID tag follows on the same
@@ -641,9 +641,9 @@ namespace DorlaRex.Domain.Verification
 			sw.WriteLine(prefix+"	"+"<digest-algorithm>"+digestAlgorithm+"</digest-algorithm>");
 			sw.WriteLine(prefix+"	"+"<signature-algorithm>"+signatureAlgorithm+"</signature-algorithm>");
 			sw.WriteLine(prefix+"	"+"<signature>"+signature+"</signature>");
-			sw.WriteLine(prefix+"	"+"<timestamp-date>"+((timeStampDate==DateTime.MinValue) ? 0 : (timeStampDate.ToUniversalTime().Ticks-(new DateTime(1970,1,1)).Ticks)/10000) +"</timestamp-date>");
-			sw.WriteLine(prefix+"	"+"<validationdata-timestamp-date>"+((validationDataTimeStampDate==DateTime.MinValue) ? 0 : (validationDataTimeStampDate.ToUniversalTime().Ticks-(new DateTime(1970,1,1)).Ticks)/10000) +"</validationdata-timestamp-date>");
-			sw.WriteLine(prefix+"	"+"<archive-timestamp-date>"+((archiveTimeStampDate==DateTime.MinValue) ? 0 : (archiveTimeStampDate.ToUniversalTime().Ticks-(new DateTime(1970,1,1)).Ticks)/10000) +"</archive-timestamp-date>");
+			sw.WriteLine(prefix+"	"+"<timestamp-date>"+((timeStampDate==DateTime.MinValue) ? 0 : (timeStampDate.ToUniversalTime().Ticks-(new DateTime(1970,1,1)).Ticks)/TimeSpan.TicksPerMillisecond) +"</timestamp-date>");
+			sw.WriteLine(prefix+"	"+"<validationdata-timestamp-date>"+((validationDataTimeStampDate==DateTime.MinValue) ? 0 : (validationDataTimeStampDate.ToUniversalTime().Ticks-(new DateTime(1970,1,1)).Ticks)/TimeSpan.TicksPerMillisecond) +"</validationdata-timestamp-date>");
+			sw.WriteLine(prefix+"	"+"<archive-timestamp-date>"+((archiveTimeStampDate==DateTime.MinValue) ? 0 : (archiveTimeStampDate.ToUniversalTime().Ticks-(new DateTime(1970,1,1)).Ticks)/TimeSpan.TicksPerMillisecond) +"</archive-timestamp-date>");
 			builder=new CertificateVerificationResult();
 			sw.WriteLine(prefix+"	"+"<signer-certificate>"+builder.getCertEncoded(signerCertificate)+"</signer-certificate>");
 			if(signerCertificateVerificationResult!=null)
