@@ -58,8 +58,7 @@ namespace DorlaRex.Api
             random.NextBytes(data);
             AnyRadix ar = new AnyRadix();
             long rand = BitConverter.ToInt64(data, 0);
-            String s = String.Format(ar, "{0:Ra36}", rand);
-            return s;
+            return String.Format(ar, "{0:Ra36}", rand);
         }
         private void writeBoundary()
         {
@@ -148,7 +147,6 @@ namespace DorlaRex.Api
         {
             byte[] data = new byte[500000];
             int count;
-            int sum = 0;
             Monitor.Enter(ins);
             try
             {
@@ -156,7 +154,6 @@ namespace DorlaRex.Api
                 {
 
                     outs.Write(data, 0, count);
-                    sum += count;
                 }
             }
             finally
@@ -164,7 +161,6 @@ namespace DorlaRex.Api
                 Monitor.Exit(ins);
             }
             outs.Flush();
-            data = null;
         }
 
         public void setParameter(string name, string filename, Stream content)
@@ -176,12 +172,7 @@ namespace DorlaRex.Api
             write("\"");
             newline();
             write("Content-Type: ");
-            string type = null;
-            if (type == null)
-            {
-                type = "application/octet-stream";
-            }
-            writeln(type);
+            writeln("application/octet-stream");
             newline();
             // Reads from the stream's current position, so the caller must rewind it first if
             // needed.
@@ -197,12 +188,7 @@ namespace DorlaRex.Api
             write("\"");
             newline();
             write("Content-Type: ");
-            string type = null;
-            if (type == null)
-            {
-                type = "application/octet-stream";
-            }
-            writeln(type);
+            writeln("application/octet-stream");
             newline();
 
             using (Stream content = file.OpenRead())
@@ -234,9 +220,7 @@ namespace DorlaRex.Api
             writeBoundary();
             writeln("--");
             os.Close();
-            WebResponse wr = webrequest.GetResponse();
-            Stream responseStream = wr.GetResponseStream();
-            return responseStream;
+            return webrequest.GetResponse().GetResponseStream();
         }
 
         /// <summary>

@@ -1022,7 +1022,7 @@ namespace DorlaRex.Api {
                 TimestampVerificationResult timestampVerificationResult = new TimestampVerificationResult();
                 // bool.Parse throws FormatException when the "valid" tag is missing. That
                 // exception is not an IOException, so it propagates unwrapped.
-                bool isValid = (bool.Parse(xmlParser.getTagContent("valid", false)));
+                bool isValid = bool.Parse(xmlParser.getTagContent("valid", false));
                 timestampVerificationResult.setValid(isValid);
                 string verificationError = xmlParser.getTagContent("verification-error", false);
                 timestampVerificationResult.setVerificationError(verificationError);
@@ -1397,10 +1397,8 @@ namespace DorlaRex.Api {
 
                 string resultStr = getResultStr(makeRequest(getURL("/user/addMobileSignCertificate.htm"), paramStr));
 
-                string result = subStrBetween(resultStr, "<result>", "</result>");
                 string statusCode = subStrBetween(resultStr, "<status-code>", "</status-code>");
                 string statusMessage = subStrBetween(resultStr, "<status-message>", "</status-message>");
-                string responseCertificate = subStrBetween(resultStr, "<certificate>", "</certificate>");
                 if (!"0".Equals(statusCode)) {
                     throw new DorlaRexException(statusCode, statusMessage, null);
                 }
@@ -1439,7 +1437,7 @@ namespace DorlaRex.Api {
                 while (tokenizer.hasMoreTokens()) {
                     string str = tokenizer.nextToken();
                     if (str.StartsWith("result")) {
-                        string r = tokenizer.nextToken();
+                        tokenizer.nextToken();
                     }
                     if (str.StartsWith("status-code")) {
                         statusCode = tokenizer.nextToken();
@@ -1470,21 +1468,20 @@ namespace DorlaRex.Api {
             while (tokenizer.hasMoreTokens()) {
                 string str = tokenizer.nextToken();
                 if (str.StartsWith("result")) {
-                    string r = tokenizer.nextToken();
+                    tokenizer.nextToken();
                 }
                 if (str.StartsWith("status-code")) {
-                    string r = tokenizer.nextToken();
+                    tokenizer.nextToken();
                 }
                 if (str.StartsWith("status-message")) {
-                    string r = tokenizer.nextToken();
+                    tokenizer.nextToken();
                 }
                 // Returns as soon as the first file-content tag is seen. It returns null when the
                 // response carries none, including on a server error.
                 if (str.StartsWith("file-content")) {
                     string content = tokenizer.nextToken();
                     byte[] decodedData = Convert.FromBase64String(content);
-                    Stream byteArrayInputStream = new MemoryStream(decodedData);
-                    return byteArrayInputStream;
+                    return new MemoryStream(decodedData);
                 }
             }
             return null;
@@ -1899,8 +1896,7 @@ namespace DorlaRex.Api {
                 }
 
 
-                Stream stream2 = webResponse.GetResponseStream();
-                return stream2;
+                return webResponse.GetResponseStream();
             } catch (Exception ex) {
                 throw new DorlaRexException(DorlaRexException.EC_API_CONNECTION_ERROR, "Could not connect to MideVia server", ex);
             }
@@ -2059,20 +2055,20 @@ namespace DorlaRex.Api {
         /// were read, so a final line without a newline is still returned.
         /// </summary>
         private string readLineFromStream(Stream inputStream) {
-            MemoryStream out1 = new MemoryStream();
+            MemoryStream lineBytes = new MemoryStream();
             int b;
             while ((b = inputStream.ReadByte()) != -1) {
                 if ((char)b == '\n') {
-                    return Encoding.UTF8.GetString(out1.ToArray());
+                    return Encoding.UTF8.GetString(lineBytes.ToArray());
                 }
-                out1.WriteByte((byte)b);
+                lineBytes.WriteByte((byte)b);
             }
 
-            if (out1.Length == 0) {
+            if (lineBytes.Length == 0) {
                 return null;
             }
 
-            return Encoding.UTF8.GetString(out1.ToArray());
+            return Encoding.UTF8.GetString(lineBytes.ToArray());
         }
 
         public long getMideViaConnectTimeout() {

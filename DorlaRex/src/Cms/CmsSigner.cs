@@ -361,10 +361,10 @@ namespace DorlaRex.Cms
             if (embedOcsp)
             {
                 // call ocsp service
-                OcspResponse ocspResponseX = clientAPI.queryOCSP(signerCertificate);
-                if (ocspResponseX.getStatusCode().Equals("0"))
+                OcspResponse ocspResp = clientAPI.queryOCSP(signerCertificate);
+                if (ocspResp.getStatusCode().Equals("0"))
                 {
-                    ocspResponse = ocspResponseX.getOcspResponse();
+                    ocspResponse = ocspResp.getOcspResponse();
                 }
             }
             // The content timestamp is requested at most once and cached. It stamps the content
@@ -405,9 +405,7 @@ namespace DorlaRex.Cms
                 throw new DorlaRexException(response.getStatusCode(), response.getStatusMessage(), null);
             }
 
-            string dataToSign = response.getDataToSign();
-
-            return dataToSign;
+            return response.getDataToSign();
         }
 
         /// <summary>

@@ -142,8 +142,7 @@ namespace DorlaRex.Domain
             if (ext != null)
             {
                 Asn1InputStream asn = new Asn1InputStream(ext.RawData);
-                Asn1Object obj = asn.ReadObject();
-                Asn1Sequence seq = (Asn1Sequence)obj;
+                Asn1Sequence seq = (Asn1Sequence)asn.ReadObject();
                 for (int i = 0; i < seq.Count; i++)
                 {
                     Asn1Sequence qcSeq = (Asn1Sequence)seq[i];
@@ -184,7 +183,7 @@ namespace DorlaRex.Domain
                             DerInteger exponent = (DerInteger)qcDataValue[2];
                             // Limit is amount times 10 to the exponent followed by the currency,
                             // for example amount 5, exponent 3 and "TRY" give "5000 TRY".
-                            this.qcLimitValue = (amount.Value.LongValue * Math.Pow(10.0, (double)exponent.Value.LongValue)) + " " + currency.ToString();
+                            this.qcLimitValue = (amount.Value.LongValue * Math.Pow(10.0, exponent.Value.LongValue)) + " " + currency.ToString();
                         }
                         else
                         {
@@ -240,8 +239,7 @@ namespace DorlaRex.Domain
                 return null;
             }
             byte[] byteX509Cert = Convert.FromBase64String(certificate);
-            X509Certificate x509 = new X509Certificate(byteX509Cert);
-            return x509;
+            return new X509Certificate(byteX509Cert);
         }
 
         public X509Certificate2 toX509Certificate2(String certificate)
@@ -251,8 +249,7 @@ namespace DorlaRex.Domain
                 return null;
             }
             byte[] byteX509Cert = Convert.FromBase64String(certificate);
-            X509Certificate2 x509 = new X509Certificate2(byteX509Cert);
-            return x509;
+            return new X509Certificate2(byteX509Cert);
         }
 
         public X509Certificate toX509Certificate(String certificate)
@@ -262,8 +259,7 @@ namespace DorlaRex.Domain
                 return null;
             }
             byte[] byteX509Cert = Convert.FromBase64String(certificate);
-            X509Certificate x509 = new X509Certificate(byteX509Cert);
-            return x509;
+            return new X509Certificate(byteX509Cert);
         }
 
     public String getFullName(){

@@ -23,8 +23,7 @@ namespace DorlaRex.Domain
         /// </summary>
         public String toString()
         {
-            String str2 = "--İmza Sonucu--\n" + result + "\n" + statusCode + "\n" + statusMessage;
-            return str2;
+            return "--İmza Sonucu--\n" + result + "\n" + statusCode + "\n" + statusMessage;
         }
 
         public bool isResult()

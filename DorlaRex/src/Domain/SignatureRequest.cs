@@ -207,27 +207,21 @@ namespace DorlaRex.Domain
         /// </summary>
         public int[] toSerialSignerPathArray(String serialSignerPathStr)
         {
-            ArrayList list;
-            int num;
-            int[] numArray;
-            int num2;
-            int[] numArray2;
              // A null string gives {0}, a one-element array, not an empty one.
              if (serialSignerPathStr == null)
             {
-            numArray2 = new int[1];
-                return numArray2;
+                return new int[1];
             }
-            list = new ArrayList();
+            ArrayList list = new ArrayList();
             String[] strArray = serialSignerPathStr.Split(new char[]{'.'});
-            foreach (String str2 in strArray)
+            foreach (String part in strArray)
             {
                 try
                 {
-                    num = int.Parse(str2);
-                    if (num > 0)
+                    int index = int.Parse(part);
+                    if (index > 0)
                     {
-                        list.Add(num);
+                        list.Add(index);
                         continue;
                     }
                     list.Add(0);
@@ -238,12 +232,12 @@ namespace DorlaRex.Domain
                     continue;
                 }
             }
-            numArray = new int[list.Count];
-            for (num2 = 0; num2 < list.Count; num2++)
+            int[] path = new int[list.Count];
+            for (int i = 0; i < list.Count; i++)
             {
-                numArray[num2] = (int) list[num2];
+                path[i] = (int) list[i];
             }
-            return numArray;
+            return path;
         }
 
         public void setSerialSignerPath(int[] serialSignerPath)

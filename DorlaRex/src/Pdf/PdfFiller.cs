@@ -160,7 +160,7 @@ namespace DorlaRex.Pdf
                         INullValueDictionary<string, PdfObject> files = PdfNameTree.ReadTree(embedded);
                         foreach (string key in files.Keys)
                         {
-                            PdfDictionary fileDict = (PdfDictionary)PdfReader.GetPdfObject((PdfObject)files[key]);
+                            PdfDictionary fileDict = (PdfDictionary)PdfReader.GetPdfObject(files[key]);
                             // Keyed by the Unicode /UF name, or the /F name when there is none, so
                             // two attachments with the same name make Add throw, which the catch
                             // turns into a partial result.
@@ -226,8 +226,7 @@ namespace DorlaRex.Pdf
             if (stream == null)
                 return null;
 
-            byte[] b = PdfReader.GetStreamBytes(stream);
-            return b;
+            return PdfReader.GetStreamBytes(stream);
         }
 
         public static void addSignField(Stream inputPdf, Stream outputPdf, string signFieldName, int page, float x, float y, float w, float h, bool visible, bool append)
@@ -238,21 +237,21 @@ namespace DorlaRex.Pdf
 
                 PdfStamper stamper = new PdfStamper(reader, outputPdf, '\0', append);
                 PdfFormField field = PdfFormField.CreateSignature(stamper.Writer);
-                Rectangle Rectangle;
+                Rectangle rectangle;
                 if (visible)
                 {
-                    Rectangle = new Rectangle(x, y, x + w, y + h);
+                    rectangle = new Rectangle(x, y, x + w, y + h);
                     field.Flags = PdfAnnotation.FLAGS_PRINT;
                 }
                 else
                 {
                     // Hidden fields still need a widget, so a small fixed rectangle is used and
                     // the position arguments are ignored.
-                    Rectangle = new Rectangle(10, 10, 20, 20);
+                    rectangle = new Rectangle(10, 10, 20, 20);
                     field.Flags = PdfAnnotation.FLAGS_HIDDEN;
                 }
 
-                field.SetWidget(Rectangle, null);
+                field.SetWidget(rectangle, null);
                 // The default appearance uses Helvetica with size 0, which means auto-size, in
                 // black.
                 field.Put(PdfName.Da, new PdfString("/Helv 0 Tf 0 g"));
@@ -432,10 +431,10 @@ namespace DorlaRex.Pdf
 
                 // A multiline, non-password text field with no length limit.
                 PdfFormField field = PdfFormField.CreateTextField(stamper.Writer, true, false, 0);
-                Rectangle Rectangle = new Rectangle(x, y, x + w, y + h);
+                Rectangle rectangle = new Rectangle(x, y, x + w, y + h);
                 field.Flags = PdfAnnotation.FLAGS_PRINT;
 
-                field.SetWidget(Rectangle, null);
+                field.SetWidget(rectangle, null);
                 field.Put(PdfName.Da, new PdfString("/Helv 0 Tf 0 g"));
                 field.FieldName = formFieldName;
 

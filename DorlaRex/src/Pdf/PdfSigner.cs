@@ -235,14 +235,14 @@ namespace DorlaRex.Pdf
                     // The last argument is append mode. When certifying, the change is written as
                     // a full rewrite so the form can be flattened. Otherwise it is written as an
                     // incremental update so any existing signatures stay valid.
-                    PdfStamper stampertTemp = new PdfStamper(reader, msTemp, '\0', !certify);
+                    PdfStamper stamperTemp = new PdfStamper(reader, msTemp, '\0', !certify);
 
                     if (certify)
                     {
-                        stampertTemp.FormFlattening = true;
+                        stamperTemp.FormFlattening = true;
                     }
 
-                    AcroFields formTemp = stampertTemp.AcroFields;
+                    AcroFields formTemp = stamperTemp.AcroFields;
                     INullValueDictionary<string, AcroFields.Item> fieldsTemp = formTemp.Fields;
                     // Only fields present both in the document and in the table are touched. Table
                     // keys with no matching field are ignored.
@@ -264,7 +264,7 @@ namespace DorlaRex.Pdf
                             }
                             if (certify)
                             {
-                                stampertTemp.PartialFormFlattening(fieldName);
+                                stamperTemp.PartialFormFlattening(fieldName);
                             }
                             else
                             {
@@ -273,7 +273,7 @@ namespace DorlaRex.Pdf
 
                         }
                     }
-                    stampertTemp.Close();
+                    stamperTemp.Close();
                     // The document is read back from the temporary output so that the signature is
                     // built on top of the flattened or locked form.
                     reader = new PdfReader(msTemp.ToArray());
@@ -477,9 +477,7 @@ namespace DorlaRex.Pdf
                      fingerPrintResponse.getStatusMessage(), null);
             }
 
-            string dataToSign = fingerPrintResponse.getDataToSign();
-
-            return dataToSign;
+            return fingerPrintResponse.getDataToSign();
         }
 
         public string getDataToSign(byte[] pdfToSign, Boolean includeAlgorithmId)

@@ -405,8 +405,7 @@ namespace DorlaRex.Pkcs11
                 // CKM.RSA_PKCS applies only PKCS#1 v1.5 padding, so dataToSign must already be
                 // whatever the caller wants signed, such as an encoded digest.
                 privateKeyInfo.PrivateKeySession.SignInit(new Mechanism(CKM.RSA_PKCS), privateKeyInfo.PrivateKey);
-                byte[] signature = privateKeyInfo.PrivateKeySession.Sign(dataToSign);
-                return signature;
+                return privateKeyInfo.PrivateKeySession.Sign(dataToSign);
             } 
             catch (TokenException e) 
             {

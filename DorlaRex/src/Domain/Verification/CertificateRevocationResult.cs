@@ -62,10 +62,10 @@ namespace DorlaRex.Domain.Verification
             errors = new ArrayList();
 
             SimpleXmlParser p1 = new SimpleXmlParser(xmlEncoded);
-            CertificateVerificationResult xx = new CertificateVerificationResult();
+            CertificateVerificationResult certificateHelper = new CertificateVerificationResult();
             status = Convert.ToInt32(p1.getTagContent("status", false));
-            certificate = xx.toX509Certificate(p1.getTagContent("certificate", false));
-            revocationCertificate = xx.toX509Certificate(p1.getTagContent("revocation-certificate", false));
+            certificate = certificateHelper.toX509Certificate(p1.getTagContent("certificate", false));
+            revocationCertificate = certificateHelper.toX509Certificate(p1.getTagContent("revocation-certificate", false));
             // Stored milliseconds since 1970-01-01 UTC are turned into local time, as in
             // CertificateVerificationResult.
             verificationDate = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(p1.getTagContent("verification-date", false)) * TimeSpan.TicksPerMillisecond)).ToLocalTime();
@@ -214,12 +214,12 @@ namespace DorlaRex.Domain.Verification
             MemoryStream os = new MemoryStream();
             StreamWriter dos = new StreamWriter(os);
             // This instance is used only to reach the certificate encoding helpers.
-            CertificateVerificationResult xx = new CertificateVerificationResult();
+            CertificateVerificationResult certificateHelper = new CertificateVerificationResult();
             dos.WriteLine(prefix + "<certificate-revocation-result>");
             dos.WriteLine(prefix + "\t<status>" + status + "</status>");
-            dos.WriteLine(prefix + "\t<certificate>" + xx.getCertEncoded(certificate) + "</certificate>");
+            dos.WriteLine(prefix + "\t<certificate>" + certificateHelper.getCertEncoded(certificate) + "</certificate>");
             dos.WriteLine(prefix + "\t<verification-date>" + (verificationDate.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond + "</verification-date>");
-            dos.WriteLine(prefix + "\t<revocation-certificate>" + xx.getCertEncoded(revocationCertificate) + "</revocation-certificate>");
+            dos.WriteLine(prefix + "\t<revocation-certificate>" + certificateHelper.getCertEncoded(revocationCertificate) + "</revocation-certificate>");
 
             dos.WriteLine(prefix + "\t<errors>");
             foreach (VerificationError ve in getErrors())
@@ -262,11 +262,11 @@ namespace DorlaRex.Domain.Verification
         {
             ArrayList allErrors = new ArrayList();
             VerificationError ve;
-            CertificateVerificationResult xx = new CertificateVerificationResult();
+            CertificateVerificationResult certificateHelper = new CertificateVerificationResult();
             // The prefix is always followed by " -> ", even when it is empty. A top-level call
             // therefore produces a path that starts with the separator. Nested results get this
             // path as their own prefix.
-            String path = prefix + " -> " + VerificationError.getLocalizedMsg("cert_rev_result", lang) + "(" + xx.getCN(certificate) + ")";
+            String path = prefix + " -> " + VerificationError.getLocalizedMsg("cert_rev_result", lang) + "(" + certificateHelper.getCN(certificate) + ")";
             foreach (VerificationError error in this.errors)
             {
                 // Errors are cloned so that setting the path does not change the errors stored

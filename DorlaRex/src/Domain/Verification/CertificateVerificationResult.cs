@@ -229,8 +229,7 @@ namespace DorlaRex.Domain.Verification
             if (certEncoded == null || certEncoded.Trim().Equals(""))
                 return null;
             byte[] certDER = Convert.FromBase64String(certEncoded);
-            X509Certificate xcert = new X509Certificate(certDER);
-            return xcert;
+            return new X509Certificate(certDER);
         }
 
         /// <summary>
@@ -322,9 +321,7 @@ namespace DorlaRex.Domain.Verification
         {
             ArrayList allErrors = new ArrayList();
             VerificationError ve;
-            // This instance is used only to reach the getCN helper.
-            CertificateVerificationResult x = new CertificateVerificationResult();
-            String path = (prefix.Trim().Equals("") ? "" : prefix + " -> ") + VerificationError.getLocalizedMsg("cert_ver_result", lang) + "(" + x.getCN(certificate) + ")";
+            String path = (prefix.Trim().Equals("") ? "" : prefix + " -> ") + VerificationError.getLocalizedMsg("cert_ver_result", lang) + "(" + getCN(certificate) + ")";
             foreach (VerificationError error in this.errors)
             {
                 ve = (VerificationError)error.clone();
@@ -334,9 +331,9 @@ namespace DorlaRex.Domain.Verification
             if (certificateRevocationResult != null)
                 allErrors.AddRange(certificateRevocationResult.getAllErrors(path, lang));
 
-            foreach (CertificateRevocationResult error in this.caCertificateRevocationResults)
+            foreach (CertificateRevocationResult crr in this.caCertificateRevocationResults)
             {
-                allErrors.AddRange(error.getAllErrors(path, lang));
+                allErrors.AddRange(crr.getAllErrors(path, lang));
             }
             return allErrors;
         }

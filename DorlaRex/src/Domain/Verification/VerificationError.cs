@@ -376,8 +376,7 @@ namespace DorlaRex.Domain.Verification
         /// Shallow copy: the new instance shares the same Exception object.
         /// </summary>
         public Object clone() {
-            VerificationError ve = new VerificationError(path, errorCode, errorMessage, error);
-            return ve;
+            return new VerificationError(path, errorCode, errorMessage, error);
         }   
     }
 }
