@@ -55,7 +55,7 @@ namespace Security.Tests
 
         private static Product Token(string driver)
         {
-            return new Product { Name = "Test token", DriverLibraryName = driver, Software = new SafeNetAuthenticationClietnSoftware() };
+            return new Product { Name = "Test token", DriverLibraryName = driver, Software = new SafeNetAuthenticationClientSoftware() };
         }
 
         private static string Texts(Control control)
@@ -104,7 +104,7 @@ namespace Security.Tests
             Assert.True(view.Presenter.IsChecked);
             Assert.True(view.Presenter.IsPassed);
             string shown = Texts(view);
-            foreach (SistemYazilimTestSoftware found in new SistemYazilimTestSoftware[] { new SafeNetAuthenticationClietnSoftware { IsValid = true }, new JavaSoftware { IsValid = true } })
+            foreach (SistemYazilimTestSoftware found in new SistemYazilimTestSoftware[] { new SafeNetAuthenticationClientSoftware { IsValid = true }, new JavaSoftware { IsValid = true } })
             {
                 Assert.Contains(found.Message, shown);
                 Assert.Contains(found.Detail, shown);

@@ -220,26 +220,26 @@ namespace DorlaRex.Cms
             try
             {
 
-                byte[] contentOctect = null;
+                byte[] contentOctets = null;
 
                 // A file set with setEncapsulatedContent takes precedence over
                 // setEncapsulatedContentAlt bytes.
                 if (encapsulatedContent != null)
                 {
-                    contentOctect = streamToByteArray(encapsulatedContent.OpenRead());
+                    contentOctets = streamToByteArray(encapsulatedContent.OpenRead());
                 }
                 else
                 {
-                    contentOctect = encapsulatedContentAlt;
+                    contentOctets = encapsulatedContentAlt;
                 }
-                signedContent = contentOctect;
+                signedContent = contentOctets;
 
                 // A parallel signature covers the same content as the existing signature. The
                 // digest is therefore taken over the content recovered from the signed data, not
                 // over the signed container itself.
                 if (parallelSignature)
                 {
-                    SignatureVerificationResult signatureVerificationResult = clientAPI.verifySignature(System.Convert.ToBase64String(contentOctect), "");
+                    SignatureVerificationResult signatureVerificationResult = clientAPI.verifySignature(System.Convert.ToBase64String(contentOctets), "");
                     byte[] content;
 
                     if (signatureVerificationResult.getContent() != null)
@@ -281,7 +281,7 @@ namespace DorlaRex.Cms
                 }
                 else if (serialSignature)
                 {
-                    SignatureVerificationResult signatureVerificationResult = clientAPI.verifySignature(System.Convert.ToBase64String(contentOctect), "");
+                    SignatureVerificationResult signatureVerificationResult = clientAPI.verifySignature(System.Convert.ToBase64String(contentOctets), "");
                     foreach (VerificationError verificationError in signatureVerificationResult.getErrors())
                     {
                         if (verificationError.getErrorCode().Equals("vs-16"))
@@ -329,11 +329,11 @@ namespace DorlaRex.Cms
                 {
                     if (digestAlgorithm == MideViaClientAPI.DIGEST_SHA1)
                     {
-                        messageDigest = System.Security.Cryptography.SHA1.Create().ComputeHash(contentOctect);
+                        messageDigest = System.Security.Cryptography.SHA1.Create().ComputeHash(contentOctets);
                     }
                     if (digestAlgorithm == MideViaClientAPI.DIGEST_SHA2)
                     {
-                        messageDigest = System.Security.Cryptography.SHA256.Create().ComputeHash(contentOctect);
+                        messageDigest = System.Security.Cryptography.SHA256.Create().ComputeHash(contentOctets);
                     }
                 }
             }

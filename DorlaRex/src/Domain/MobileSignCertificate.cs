@@ -346,7 +346,7 @@ return subjectAlternativeName;
         public bool checkQualifiedDigitalSignatureCertificate(X509Certificate2 certificate2)
         {
             bool ret = false;
-            bool qcStatment = false;
+            bool qcStatement = false;
             foreach (X509Extension ext in certificate2.Extensions)
             {
                 if (ext.Oid.Value.Equals("2.5.29.15"))
@@ -361,10 +361,10 @@ return subjectAlternativeName;
                 }
                 if (ext.Oid.Value.Equals("1.3.6.1.5.5.7.1.3"))
                 {
-                    qcStatment = true;
+                    qcStatement = true;
                 }
             }
-            return ret && qcStatment;
+            return ret && qcStatement;
         }
 
         public bool isQualifiedDigitalSignatureCertificate()

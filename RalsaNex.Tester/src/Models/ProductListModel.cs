@@ -16,7 +16,7 @@ namespace RalsaNex.Tester.Models
             set;
         } = new List<Product>
         {
-            new Product { Name = "SafeNet eToken", Images = new Image[] { new Bitmap(96, 64) }, DriverLibraryName = "eTPKCS11.dll", Software = new SafeNetAuthenticationClietnSoftware() },
+            new Product { Name = "SafeNet eToken", Images = new Image[] { new Bitmap(96, 64) }, DriverLibraryName = "eTPKCS11.dll", Software = new SafeNetAuthenticationClientSoftware() },
             new Product { Name = "Genuine Token", Images = new Image[] { new Bitmap(96, 64) }, DriverLibraryName = "gclib.dll", Software = new GenuineSoftware() }
         };
     }

@@ -261,12 +261,12 @@ namespace DorlaRex.Domain.Verification
                 }
             }
 
-            SimpleXmlParser Sp = new SimpleXmlParser(sbuild.ToString());
-            Console.WriteLine("status:" + Sp.getTagContent("status", true));
-            Console.WriteLine("status:" + Sp.getTagContent("status", false));
+            SimpleXmlParser parser = new SimpleXmlParser(sbuild.ToString());
+            Console.WriteLine("status:" + parser.getTagContent("status", true));
+            Console.WriteLine("status:" + parser.getTagContent("status", false));
             
-            SimpleXmlParser Sp2 = new SimpleXmlParser(Sp.getTagContent("ca-certificates", true));
-            foreach (String certificate in Sp2.getTagContents("certificate", false)) {
+            SimpleXmlParser certificatesParser = new SimpleXmlParser(parser.getTagContent("ca-certificates", true));
+            foreach (String certificate in certificatesParser.getTagContents("certificate", false)) {
                 Console.WriteLine(certificate);
             }
         }		

@@ -2,9 +2,9 @@ using RalsaNex.Tester.Models.Interfaces;
 
 namespace RalsaNex.Tester.Entities
 {
-    public class SafeNetAuthenticationClietnSoftware : SistemYazilimTestSoftware
+    public class SafeNetAuthenticationClientSoftware : SistemYazilimTestSoftware
     {
-        public SafeNetAuthenticationClietnSoftware()
+        public SafeNetAuthenticationClientSoftware()
         {
             Name = "SafeNet Authentication Client";
             RegexPattern = @"SafeNet Authentication Client(.+)";
