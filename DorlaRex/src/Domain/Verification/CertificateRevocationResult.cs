@@ -61,34 +61,34 @@ namespace DorlaRex.Domain.Verification
         {
             errors = new ArrayList();
 
-            SimpleXmlParser p1 = new SimpleXmlParser(xmlEncoded);
+            SimpleXmlParser parser = new SimpleXmlParser(xmlEncoded);
             CertificateVerificationResult certificateHelper = new CertificateVerificationResult();
-            status = Convert.ToInt32(p1.getTagContent("status", false));
-            certificate = certificateHelper.toX509Certificate(p1.getTagContent("certificate", false));
-            revocationCertificate = certificateHelper.toX509Certificate(p1.getTagContent("revocation-certificate", false));
+            status = Convert.ToInt32(parser.getTagContent("status", false));
+            certificate = certificateHelper.toX509Certificate(parser.getTagContent("certificate", false));
+            revocationCertificate = certificateHelper.toX509Certificate(parser.getTagContent("revocation-certificate", false));
             // Stored milliseconds since 1970-01-01 UTC are turned into local time, as in
             // CertificateVerificationResult.
-            verificationDate = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(p1.getTagContent("verification-date", false)) * TimeSpan.TicksPerMillisecond)).ToLocalTime();
-            revocationType = Convert.ToInt32(p1.getTagContent("revocation-type", false));
-            long aux = Convert.ToInt64(p1.getTagContent("revocation-date", false));
+            verificationDate = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(parser.getTagContent("verification-date", false)) * TimeSpan.TicksPerMillisecond)).ToLocalTime();
+            revocationType = Convert.ToInt32(parser.getTagContent("revocation-type", false));
+            long revocationMillis = Convert.ToInt64(parser.getTagContent("revocation-date", false));
             // A value of 0 means no revocation date. The check keeps MinValue as the sentinel,
             // instead of turning 0 into the 1970 epoch.
-            if (aux != 0)
+            if (revocationMillis != 0)
             {
-                revocationDate = (new DateTime(1970, 1, 1) + new TimeSpan(aux * TimeSpan.TicksPerMillisecond)).ToLocalTime();
+                revocationDate = (new DateTime(1970, 1, 1) + new TimeSpan(revocationMillis * TimeSpan.TicksPerMillisecond)).ToLocalTime();
             }
-            SimpleXmlParser p2 = new SimpleXmlParser(p1.getTagContent("errors", true));
-            ArrayList ccs = p2.getTagContents("verification-error", true);
-            foreach (String cs in ccs)
+            SimpleXmlParser sectionParser = new SimpleXmlParser(parser.getTagContent("errors", true));
+            ArrayList items = sectionParser.getTagContents("verification-error", true);
+            foreach (String item in items)
             {
-                this.errors.Add(new VerificationError(cs));
+                this.errors.Add(new VerificationError(item));
             }
 
             {
                 // A nested certificate-verification-result block here holds the result for the
                 // revocation certificate. It is parsed recursively, and a blank block leaves the
                 // field null.
-                String content = p1.getTagContent("certificate-verification-result", true);
+                String content = parser.getTagContent("certificate-verification-result", true);
                 if (!content.Trim().Equals(""))
                     this.revocationCertificateVerificationResult = new CertificateVerificationResult(content);
             }

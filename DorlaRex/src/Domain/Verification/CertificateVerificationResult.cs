@@ -39,41 +39,41 @@ namespace DorlaRex.Domain.Verification
             caCertificates = new ArrayList();
             caCertificateRevocationResults = new ArrayList();
 
-            SimpleXmlParser p1 = new SimpleXmlParser(xmlEncoded);
-            status = Convert.ToInt32(p1.getTagContent("status", false));
-            certificate = toX509Certificate(p1.getTagContent("certificate", false));
+            SimpleXmlParser parser = new SimpleXmlParser(xmlEncoded);
+            status = Convert.ToInt32(parser.getTagContent("status", false));
+            certificate = toX509Certificate(parser.getTagContent("certificate", false));
             // The stored value is milliseconds since 1970-01-01 UTC, so it is multiplied by 10000
             // to get ticks and turned into local time. For example, 1000 gives 1970-01-01 00:00:01
             // UTC.
-            verificationDate = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(p1.getTagContent("verification-date", false)) * TimeSpan.TicksPerMillisecond)).ToLocalTime();
+            verificationDate = (new DateTime(1970, 1, 1) + new TimeSpan(Convert.ToInt64(parser.getTagContent("verification-date", false)) * TimeSpan.TicksPerMillisecond)).ToLocalTime();
             // The inner tags are searched only inside the ca-certificates block. Otherwise the
             // outer certificate tag would be read as a CA certificate.
-            SimpleXmlParser p2 = new SimpleXmlParser(p1.getTagContent("ca-certificates", true));
-            ArrayList ccs = p2.getTagContents("certificate", false);
-            foreach (String cs in ccs)
+            SimpleXmlParser sectionParser = new SimpleXmlParser(parser.getTagContent("ca-certificates", true));
+            ArrayList items = sectionParser.getTagContents("certificate", false);
+            foreach (String item in items)
             {
-                X509Certificate x = toX509Certificate(cs);
-                if (x != null) caCertificates.Add(x);
+                X509Certificate caCertificate = toX509Certificate(item);
+                if (caCertificate != null) caCertificates.Add(caCertificate);
             }
-            p2 = new SimpleXmlParser(p1.getTagContent("errors", true));
-            ccs = p2.getTagContents("verification-error", true);
-            foreach (String cs in ccs)
+            sectionParser = new SimpleXmlParser(parser.getTagContent("errors", true));
+            items = sectionParser.getTagContents("verification-error", true);
+            foreach (String item in items)
             {
-                this.errors.Add(new VerificationError(cs));
+                this.errors.Add(new VerificationError(item));
             }
 
             {
-                String content = p1.getTagContent("certificate-revocation-result", true);
+                String content = parser.getTagContent("certificate-revocation-result", true);
                 // An absent or blank block leaves certificateRevocationResult null. getStatus
                 // dereferences it whenever the stored status is CERT_VALID.
                 if (!content.Trim().Equals(""))
                     certificateRevocationResult = new CertificateRevocationResult(content);
-                p2 = new SimpleXmlParser(p1.getTagContent("ca-certificate-revocation-results", true));
-                ccs = p2.getTagContents("certificate-revocation-result", true);
-                foreach (String cs in ccs)
+                sectionParser = new SimpleXmlParser(parser.getTagContent("ca-certificate-revocation-results", true));
+                items = sectionParser.getTagContents("certificate-revocation-result", true);
+                foreach (String item in items)
                 {
-                    if (!cs.Trim().Equals(""))
-                        this.caCertificateRevocationResults.Add(new CertificateRevocationResult(cs));
+                    if (!item.Trim().Equals(""))
+                        this.caCertificateRevocationResults.Add(new CertificateRevocationResult(item));
                 }
             }
         }
